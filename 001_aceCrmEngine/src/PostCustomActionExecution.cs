@@ -1,0 +1,24 @@
+using Microsoft.Xrm.Sdk;
+using System;
+
+namespace ace.Crm.Engine
+{
+    /// <summary>
+    /// Copies shared variables of the execution context into its output parameters.
+    /// </summary>
+    public class PostCustomActionExecution : IPlugin
+    {
+        public void Execute(IServiceProvider serviceProvider)
+        {
+            // Obtain the execution context
+            IExecutionContext context = (IExecutionContext)serviceProvider.GetService(typeof(IExecutionContext));
+            // A plug-in registered after the main step can use this to return values the earlier
+            // step put in shared variables. An existing output parameter with the same key is
+            // overwritten.
+            foreach (var key in context.SharedVariables)
+            {
+                context.OutputParameters[key.Key] = key.Value;
+            }
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Configuration;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace ace.Tracer {
+    [Serializable]
+    public sealed class TraceReceiverSection : ConfigurationSection {
+        /// <summary>
+        /// The field is static, so every instance of this section shares the configuration last
+        /// deserialized.
+        /// </summary>
+        private static ReceiverConfiguration _config;
+
+        #region Constructor
+
+        /// <summary>
+        /// Initalisiert eine neue Instanz der <see cref="TraceReceiverSection"/> Klasse.
+        /// </summary>
+        public TraceReceiverSection() {
+        }
+
+        #endregion
+        #region Properties
+        public ReceiverConfiguration Config {
+            get { return _config; }
+        }
+
+        public ReceiverFactoryCollection Receivers {
+            get { return _config == null? null : _config.Receivers; }
+        }
+        #endregion
+        /// <summary>
+        /// Liest die Konfiguration aus der XML Datei.
+        /// </summary>
+        /// <param name="reader">Der XmlReader.</param>
+        /// <param name="serializeCollectionKey">Varriable.</param>
+        protected override void DeserializeElement(XmlReader reader, bool serializeCollectionKey) {
+            // An empty element leaves the previously loaded configuration in place.
+            if (!reader.IsEmptyElement) {
+                // The root name is taken from the reader, so the section can be declared under any
+                // element name.
+                XmlRootAttribute rootAtt = new XmlRootAttribute(reader.Name);
+                XmlSerializer serializer = new XmlSerializer(typeof(ReceiverConfiguration), rootAtt);
+                _config = (ReceiverConfiguration)serializer.Deserialize(reader);
+            }
+        }
+
+        /// <summary>
+        /// Gibt an ob irgendwas geändert ist.
+        /// </summary>
+        /// <returns>true wenn geändert wurde.</returns>
+        protected override bool IsModified() {
+            // Always reports a change, so saving writes this section every time.
+            return true;
+        }
+
+        /// <summary>
+        /// Schreibt die Konfiguration zurück.
+        /// </summary>
+        /// <param name="writer">Der XmlWriter.</param>
+        /// <param name="serializeCollectionKey">Varriable</param>
+        /// <returns></returns>
+        protected override bool SerializeElement(XmlWriter writer, bool serializeCollectionKey) {
+            if (writer != null) {
+                // The serializer here uses the default root name, not the element name read in
+                // DeserializeElement.
+                new XmlSerializer(typeof(ReceiverConfiguration)).Serialize(writer, _config);
+            }
+            return true;
+        }
+    }
+}
