@@ -9,7 +9,7 @@ namespace ace.Tracer
   /// Fixed 16384 byte record with Pack 1 and Unicode strings, so it can be copied as one block;
   /// field sizes and order must not change or the layout no longer matches.
   /// </summary>
-  [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1, Size = 16384)]
+  [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
   public struct TraceData {
     // 1 byte
     public byte Version;
@@ -52,6 +52,14 @@ namespace ace.Tracer
     /// </summary>
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
     public string User;
+
+    /// <summary>
+    /// 1 pad byte fills the record to 16384 bytes (no StructLayout Size: Mono rejects value types
+    /// of 10000 bytes or more as arguments).
+    /// </summary>
+#pragma warning disable 169
+    private byte _padding;
+#pragma warning restore 169
   }
   /// <summary>
   /// Stored as a 4 byte unsigned value in TraceData, so the numeric values are part of the record
@@ -75,7 +83,9 @@ namespace ace.Tracer
     //7
     Value,
 		//8
-		Scope
+		Scope,
+		//9
+		InitTrace
   }
 
 	/// <summary>

@@ -275,6 +275,8 @@ namespace ace.Tracer
             // The name of the enclosing element ends the loop, so a nested element with the same
             // name would end it too.
             string endElementName = reader.Name;
+            // An empty element has no end tag: reading past it must not wait for one.
+            bool isEmpty = reader.IsEmptyElement;
 
             reader.ReadStartElement();
 
@@ -282,7 +284,7 @@ namespace ace.Tracer
 
             // If the end element is never reached, reader.Name eventually becomes empty and the
             // loop keeps reading.
-            while (reader.Name != endElementName)
+            while (!isEmpty && reader.Name != endElementName)
             {
                 string typeName = reader.GetAttribute("type");
                 string name = reader.GetAttribute("name");
@@ -317,6 +319,13 @@ namespace ace.Tracer
                             // Throws when the created object is not an ITraceListener; the outer
                             // catch then moves to the next node.
                             listener.Name = name;
+                            // The serializer did not read this element, so step past it.
+                            reader.Read();
+                        }
+                        else if (listener.Name == null)
+                        {
+                            // The serializer maps no name attribute for this type.
+                            listener.Name = name;
                         }
 
                         // Keep the listener if one was created.
@@ -337,7 +346,10 @@ namespace ace.Tracer
                 }
             }
 
-            reader.ReadEndElement();
+            if (!isEmpty)
+            {
+                reader.ReadEndElement();
+            }
 
             // Replaces the whole list, so listeners added before this call are discarded.
             _listeners = listeners.ToArray();

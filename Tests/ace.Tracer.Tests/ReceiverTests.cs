@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using Xunit;
+
+namespace ace.Tracer.Tests
+{
+    public class ReceiverTests
+    {
+        [Fact]
+        public void CollectionFromConfiguredFactoriesReraisesItsMembersEvents()
+        {
+            var section = (TraceReceiverSection)ConfigurationManager.GetSection("traceReceivers");
+            var receivers = new ReceiverCollection();
+            receivers.AddFromFactories(section.Receivers);
+            var first = (TestReceiver)receivers["first"];
+            var second = (TestReceiver)receivers["second"];
+            var seen = new List<string>();
+            receivers.TraceReceived += (s, e) => seen.Add((s == first ? "first " : "second ") + e.TraceData.TextBuffer);
+            receivers.ExceptionReceived += (s, e) => seen.Add((s == first ? "first " : "second ") + e.Exception.Message);
+
+            receivers.StartListening();
+            first.Raise(new TraceData { TextBuffer = "one" });
+            second.Raise(new Exception("two"));
+            receivers.Remove("first");
+            first.Raise(new TraceData { TextBuffer = "after remove" });
+
+            Assert.True(first.Listening && second.Listening);
+            Assert.Equal(new[] { "first one", "second two" }, seen);
+        }
+
+        [Fact]
+        public void ReceiverThatFailsToStartIsRemovedWhenTheErrorHandlerSaysSo()
+        {
+            var receivers = new ReceiverCollection();
+            receivers.Add("failing", new TestReceiver { FailOnStart = true });
+            receivers.Add("good", new TestReceiver());
+            receivers.ReceiverError += (s, e) => e.Action = ReceiverErrorResult.RemoveFromCollection;
+
+            receivers.StartListening();
+
+            Assert.Equal(1, receivers.Count);
+            Assert.True(((TestReceiver)receivers["good"]).Listening);
+        }
+    }
+}
