@@ -13,22 +13,4 @@ namespace ace.Crm.Engine
 		/// <summary>the tag is in sandbox - reserved for future use</summary>
 		Sandbox = 2
 	}
-
-	/// <summary>
-	/// Constants for indicating when the registration of this plug-in step on a given message occurs
-	///		- PreValidation = executed prior to main system validation (Not supported for asynchronous execution)
-	///		- PreOperation = executed prior to main system operation but after validation
-	///		- PostOperation = executed after main system operation
-	/// </summary>
-	public enum PluginStepStage
-	{
-		/// <summary>the plugin is registered for prevalidation stage</summary>
-		PreValidation = 10,
-
-		/// <summary>the plugin is registered for preoperation stage</summary>
-		PreOperation = 20,
-
-		/// <summary>the plugin is registered for postoperation stage</summary>
-		PostOperation = 40,
-	}
 }

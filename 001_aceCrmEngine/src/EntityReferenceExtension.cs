@@ -6,10 +6,11 @@ namespace ace.Crm.Engine
     /// <summary>
     /// Extension methods that wrap single organization-service requests; each call sends exactly
     /// one request and returns nothing from the response.
+    /// Plain static helpers: the extension-method forms are EntityExtension.Assign/Share.
     /// </summary>
     public static class EntityReferenceExtension
     {
-        public static void Assign(this EntityReference target, IOrganizationService crmService, EntityReference assignee)
+        public static void Assign(EntityReference target, IOrganizationService crmService, EntityReference assignee)
         {
             AssignRequest assign = new AssignRequest();
             assign.Target = target;
@@ -22,7 +23,7 @@ namespace ace.Crm.Engine
         /// Sends ModifyAccessRequest, which changes rights the principal already holds on the
         /// record.
         /// </summary>
-        public static void Share(this EntityReference entity, IOrganizationService crmService, PrincipalAccess principalAccess)
+        public static void Share(EntityReference entity, IOrganizationService crmService, PrincipalAccess principalAccess)
         {
             ModifyAccessRequest modifyAccessRequest = new ModifyAccessRequest();
             modifyAccessRequest.Target = entity;

@@ -140,6 +140,33 @@ namespace ace.Crm.Engine
     }
 
     /// <summary>
+    /// Shared body for both GetAllOptions overloads: option value to user-localized label of a
+    /// picklist (or state/status) attribute, or 0/1 to the labels of a boolean attribute. Other
+    /// attribute types give an empty dictionary.
+    /// </summary>
+    private static Dictionary<int, string> GetAllOptionsInternal(string entName, string attributeName, IOrganizationService adminService)
+    {
+      var result = new Dictionary<int, string>();
+      AttributeMetadata attrMetadata = GetAttributeMetadataInternal(entName, attributeName, adminService);
+
+      if (attrMetadata is EnumAttributeMetadata enumMetadata && enumMetadata.OptionSet != null)
+      {
+        foreach (OptionMetadata option in enumMetadata.OptionSet.Options)
+        {
+          if (option.Value.HasValue)
+            result[option.Value.Value] = option.Label.UserLocalizedLabel.Label;
+        }
+      }
+      else if (attrMetadata is BooleanAttributeMetadata boolMetadata && boolMetadata.OptionSet != null)
+      {
+        result[0] = boolMetadata.OptionSet.FalseOption.Label.UserLocalizedLabel.Label;
+        result[1] = boolMetadata.OptionSet.TrueOption.Label.UserLocalizedLabel.Label;
+      }
+
+      return result;
+    }
+
+    /// <summary>
     /// Gets the metadata for the entity.
     /// </summary>
     public static EntityMetadata GetEntityMetadata(string entName)

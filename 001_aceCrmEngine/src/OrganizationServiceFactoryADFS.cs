@@ -1,5 +1,4 @@
 using Microsoft.Crm.Sdk.Messages;
-using Microsoft.IdentityModel.Claims;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Discovery;
@@ -74,12 +73,12 @@ namespace ace.Crm.Engine
                 // account, not from the claims.
                 userPrincipalName = UserPrincipal.Current.UserPrincipalName;
             }
-            else if (Thread.CurrentPrincipal is IClaimsPrincipal)
+            else if (Thread.CurrentPrincipal is ClaimsPrincipal)
             {
                 // Uses only the first identity; with no UPN claim the name stays null.
                 userPrincipalName =
-                    (from c in ((IClaimsPrincipal)Thread.CurrentPrincipal).Identities[0].Claims
-                     where c.ClaimType == System.IdentityModel.Claims.ClaimTypes.Upn
+                    (from c in ((ClaimsPrincipal)Thread.CurrentPrincipal).Identities.First().Claims
+                     where c.Type == System.IdentityModel.Claims.ClaimTypes.Upn
                      select c.Value).FirstOrDefault();
             }
 

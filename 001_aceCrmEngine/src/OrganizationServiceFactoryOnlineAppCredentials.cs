@@ -197,7 +197,7 @@ namespace ace.Crm.Engine
             var claimIdentity = ClaimsPrincipal.Current;
             if(claimIdentity != null)
             {
-                var upnClaim = claimIdentity.FindFirst(ClaimTypes.Upn);
+                var upnClaim = claimIdentity.FindFirst(System.Security.Claims.ClaimTypes.Upn);
                 if(upnClaim != null && !string.IsNullOrEmpty(upnClaim.Value))
                 {
                     upn = upnClaim.Value;

@@ -33,5 +33,14 @@ namespace ace.Crm.Engine.Config
 			// Always true, so a save rewrites this section even when nothing changed.
 			return true;
 		}
+
+		/// <summary>
+		/// Writes the whole section in every save mode: Mono's Minimal and Modified modes leave out
+		/// elements that serialize themselves (CrmConnection), which would drop the section on save.
+		/// </summary>
+		protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
+		{
+			return base.SerializeSection(parentElement, name, ConfigurationSaveMode.Full);
+		}
 	}
 }

@@ -7,7 +7,7 @@ using System.ServiceModel;
 
 using Microsoft.Xrm.Sdk;
 
-using ace.Crm.Engine.Extensions;
+using ace.Crm.Engine;
 using ace.Crm.Engine.Tracing;
 using ace.Crm.Engine.Config;
 
@@ -46,7 +46,7 @@ namespace ace.Crm.Engine.Context
             : base(executionContext, serviceFactory, name)
         {
             _executionContext = executionContext;
-            bool isSandbox = _executionContext.IsolationMode == (int)IsolationMode.Sandbox;
+            bool isSandbox = _executionContext.IsolationMode == (int)PluginAssemblyIsolationMode.Sandbox;
             // The target is read before shared variables are chosen, and stays null when the input
             // holds no Target entity.
             SetTarget();
@@ -54,7 +54,7 @@ namespace ace.Crm.Engine.Context
             var innerContext = _executionContext;
             // A step with MessageNone stage uses its parent's shared variables, so trace messages
             // are passed through the parent rather than lost.
-            if (innerContext.Stage == (int)ExecuteMode.MessageNone && innerContext.ParentContext != null)
+            if (innerContext.Stage == (int)PluginStepStage.MainOperation && innerContext.ParentContext != null)
                 innerContext = innerContext.ParentContext;
             _sharedVariables = ((IExecutionContext)innerContext).SharedVariables;
 

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Microsoft.Xrm.Sdk;
 
 using ace.Crm.Engine.Tracing;
-using ace.Crm.Engine.Helper.Types;
+using static ace.Crm.Engine.Helper.Types;
 
 namespace ace.Crm.Engine.Context
 {

@@ -7,7 +7,7 @@ using System.ServiceModel.Channels;
 
 using Microsoft.Xrm.Sdk;
 
-using ace.Crm.Engine.Helper.Types;
+using static ace.Crm.Engine.Helper.Types;
 
 namespace ace.Crm.Engine.Context
 {

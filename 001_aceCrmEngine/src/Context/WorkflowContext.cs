@@ -16,7 +16,7 @@ namespace ace.Crm.Engine.Context
     /// Context for custom workflow activities, built from the extensions of the
     /// CodeActivityContext.
     /// </summary>
-    internal class WorkflowContext : CrmInternalContextBase
+    internal class WorkflowContext : CrmInternalContextBase, IContext
     {
         #region Class Members
 
@@ -43,7 +43,7 @@ namespace ace.Crm.Engine.Context
             _workflowActivityContext = executionContext;
             _executionContext = executionContext.GetExtension<IWorkflowContext>();
 #pragma warning disable CS0618 // Type or member is obsolete
-            bool isSandbox = _executionContext.IsolationMode == (int)IsolationMode.Sandbox;
+            bool isSandbox = _executionContext.IsolationMode == (int)PluginAssemblyIsolationMode.Sandbox;
 #pragma warning restore CS0618 // Type or member is obsolete
             _sharedVariables = _executionContext.SharedVariables;
 

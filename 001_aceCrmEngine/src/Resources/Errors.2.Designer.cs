@@ -6,46 +6,7 @@ namespace ace.Crm.Engine.Resources {
     // class via a tool like ResGen or Visual Studio.
     // To add or remove a member, edit your .ResX file then rerun ResGen
     // with the /str option, or rebuild your VS project.
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    public class Errors {
-        
-        private static global::System.Resources.ResourceManager resourceMan;
-        
-        private static global::System.Globalization.CultureInfo resourceCulture;
-        
-        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal Errors() {
-        }
-        
-        /// <summary>
-        ///   Returns the cached ResourceManager instance used by this class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        public static global::System.Resources.ResourceManager ResourceManager {
-            get {
-                if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("ace.Crm.Engine.Resources.Errors", typeof(Errors).Assembly);
-                    resourceMan = temp;
-                }
-                return resourceMan;
-            }
-        }
-        
-        /// <summary>
-        ///   Overrides the current thread's CurrentUICulture property for all
-        ///   resource lookups using this strongly typed resource class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        public static global::System.Globalization.CultureInfo Culture {
-            get {
-                return resourceCulture;
-            }
-            set {
-                resourceCulture = value;
-            }
-        }
+    partial class Errors {
         
         /// <summary>
         ///   Sucht eine lokalisierte Zeichenfolge, die AttemptToUseDisposedContextFed ähnelt.
@@ -201,24 +162,6 @@ namespace ace.Crm.Engine.Resources {
         }
         
         /// <summary>
-        ///   Sucht eine lokalisierte Zeichenfolge, die NoCrmConfigurationElementFound ähnelt.
-        /// </summary>
-        public static string NoCrmConfigurationElementFound {
-            get {
-                return ResourceManager.GetString("NoCrmConfigurationElementFound", resourceCulture);
-            }
-        }
-        
-        /// <summary>
-        ///   Sucht eine lokalisierte Zeichenfolge, die NoCrmConfigurationSectionFound ähnelt.
-        /// </summary>
-        public static string NoCrmConfigurationSectionFound {
-            get {
-                return ResourceManager.GetString("NoCrmConfigurationSectionFound", resourceCulture);
-            }
-        }
-        
-        /// <summary>
         ///   Sucht eine lokalisierte Zeichenfolge, die NoConfigurationProviderConfiguredFed ähnelt.
         /// </summary>
         public static string NoConfigurationProviderConfiguredFed {
@@ -314,15 +257,6 @@ namespace ace.Crm.Engine.Resources {
         public static string SourceEntityFromXmlContextIsAlreadyDiposedFed {
             get {
                 return ResourceManager.GetString("SourceEntityFromXmlContextIsAlreadyDiposedFed", resourceCulture);
-            }
-        }
-        
-        /// <summary>
-        ///   Sucht eine lokalisierte Zeichenfolge, die TypeDoesNotImplementInterface ähnelt.
-        /// </summary>
-        public static string TypeDoesNotImplementInterface {
-            get {
-                return ResourceManager.GetString("TypeDoesNotImplementInterface", resourceCulture);
             }
         }
         

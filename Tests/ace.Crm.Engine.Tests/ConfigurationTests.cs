@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+
+using Xunit;
+
+using ace.Crm.Engine.Config;
+
+namespace ace.Crm.Engine.Tests
+{
+    /// <summary>
+    /// C5 configuration: CrmInstallConfigurationProvider reads and writes the aceCrmEngine section
+    /// of a given config file.
+    /// </summary>
+    public class ConfigurationTests : IDisposable
+    {
+        private const string ConfigText =
+@"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <configSections>
+    <section name=""aceCrmEngine"" type=""ace.Crm.Engine.Config.CrmEngineConfigurationSection, ace.Crm.Engine"" />
+  </configSections>
+  <aceCrmEngine>
+    <OrganizationServiceFactory TypeName=""{0}"" />
+    <CrmConnection>
+      <CRMOrganizationService>http://localhost/org</CRMOrganizationService>
+      <ServiceUserName>svc</ServiceUserName>
+    </CrmConnection>
+  </aceCrmEngine>
+</configuration>";
+
+        private readonly string _path = Path.Combine(Path.GetTempPath(), "ace-crm-" + Guid.NewGuid().ToString("N") + ".config");
+
+        public void Dispose()
+        {
+            File.Delete(_path);
+        }
+
+        [Fact]
+        public void LoadsSectionAndSavesConnectionBack()
+        {
+            File.WriteAllText(_path, string.Format(ConfigText, "ace.Crm.Engine.CRMOrganizationServiceFactory, ace.Crm.Engine"));
+            var provider = new CrmInstallConfigurationProvider(_path);
+
+            CrmEngineConfig config = provider.LoadConfiguration();
+            Assert.Equal(typeof(CRMOrganizationServiceFactory), config.OrganizationServiceFactoryType);
+            Assert.Equal("http://localhost/org", config.CrmConnection.CRMOrganizationService);
+            Assert.Equal("svc", config.CrmConnection.ServiceUserName);
+
+            config.CrmConnection = new CrmConnectionConfig { CRMOrganizationService = "http://localhost/neworg", ServiceUserName = "svc2" };
+            provider.SaveConfiguration(config);
+
+            var saved = XDocument.Load(_path).Root.Element("aceCrmEngine").Element("CrmConnection");
+            Assert.Equal("http://localhost/neworg", (string)saved.Element("CRMOrganizationService"));
+            CrmEngineConfig reloaded = new CrmInstallConfigurationProvider(_path).LoadConfiguration();
+            Assert.Equal("svc2", reloaded.CrmConnection.ServiceUserName);
+            Assert.Equal("http://localhost/neworg/XRMServices/2011/Organization.svc", reloaded.CrmConnection.GetFullCRMOrgServiceUrl());
+        }
+
+        [Fact]
+        public void FactoryTypeThatIsNoOrganizationServiceFactory_IsSkipped()
+        {
+            File.WriteAllText(_path, string.Format(ConfigText, "System.String"));
+
+            CrmEngineConfig config = new CrmInstallConfigurationProvider(_path).LoadConfiguration();
+
+            Assert.Null(config.OrganizationServiceFactoryType);
+            Assert.Equal("http://localhost/org", config.CrmConnection.CRMOrganizationService);
+        }
+    }
+}
