@@ -935,6 +935,7 @@ namespace ace.DocumentList.Engine
             DocumentContent newVersion = new DocumentContent();
             newVersion.Content = storeDocument.Content;
             newVersion.Name = storeDocument.Name;
+            newVersion.DocumentId = documentId;
 
             // Alle Eigenschaften übernehmen
             newVersion.Properties.SetAll(storeDocument.Properties);

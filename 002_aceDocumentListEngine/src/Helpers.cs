@@ -75,6 +75,9 @@ namespace ace.DocumentList.Engine
 				[Description("Inactive")]
 				[EnumMember]
 				Inactive = 2,
+				[Description("Archived")]
+				[EnumMember]
+				Archived = 805290000,
 			}
         }
 
@@ -157,6 +160,18 @@ namespace ace.DocumentList.Engine
 			public const string timezoneruleversionnumber = "timezoneruleversionnumber";
 			public const string utcconversiontimezonecode = "utcconversiontimezonecode";
 			public const string versionnumber = "versionnumber";
+		}
+
+		/// <summary>
+		/// Field names in the spelling the root folder query builders use.
+		/// </summary>
+		public class Fields
+		{
+			public const string ace_folderId = AttrNames.ace_folderid;
+			public const string ace_name = AttrNames.ace_name;
+			public const string ace_ParentFolderId = AttrNames.ace_parentfolderid;
+			public const string StateCode = AttrNames.statecode;
+			public const string ownerid = AttrNames.ownerid;
 		}
 
         public class ace_folderEnums

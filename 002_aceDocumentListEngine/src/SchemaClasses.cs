@@ -169,4 +169,17 @@ namespace ace.DocumentList.Engine
 
         public const string SchemaName = "SystemUser";
     }
+
+    /// <summary>
+    /// Names of the favourite entity, which marks a folder as a favourite of its owner.
+    /// </summary>
+    public static class ace_favourite
+    {
+        public const string EntityLogicalName = "ace_favourite";
+
+        public class Fields
+        {
+            public const string ace_folderid = "ace_folderid";
+        }
+    }
 }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
 
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
@@ -40,7 +42,7 @@ namespace ace.DocumentList.Engine.Helper
         /// Returns null when requests is null or empty, so callers must check the result before
         /// reading Responses.
         /// </summary>
-        private static ExecuteMultipleResponse ExecuteMultipleInternal(this IOrganizationService crmService, bool continueOnError, IEnumerable<OrganizationRequest> requests)
+        internal static ExecuteMultipleResponse ExecuteMultipleInternal(this IOrganizationService crmService, bool continueOnError, IEnumerable<OrganizationRequest> requests)
         {
             ExecuteMultipleResponse retVal = null;
 
@@ -64,6 +66,19 @@ namespace ace.DocumentList.Engine.Helper
             }
 
             return retVal;
+        }
+
+        /// <summary>
+        /// Throws the first fault of the batch as FaultException; a null response (no request was
+        /// sent) has no fault.
+        /// </summary>
+        public static void ThrowIfFaulted(this ExecuteMultipleResponse response)
+        {
+            var faulted = response?.Responses.FirstOrDefault(r => r.Fault != null);
+            if (faulted != null)
+            {
+                throw new FaultException<OrganizationServiceFault>(faulted.Fault, faulted.Fault.Message);
+            }
         }
 
         /// <summary>

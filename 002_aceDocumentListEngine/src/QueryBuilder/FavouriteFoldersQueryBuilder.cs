@@ -1,3 +1,4 @@
+using ace_folderState = ace.DocumentList.Engine.FolderHelper.ace_folderEnums.ace_folder_statecode;
 namespace ace.DocumentList.Engine.QueryBuilder
 {
     using ace.DocumentList.Engine.Helper;

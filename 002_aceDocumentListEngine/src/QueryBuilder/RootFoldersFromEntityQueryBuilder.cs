@@ -1,4 +1,5 @@
-using ace.DBStore.Engine.Extensions;
+using ace_folder = ace.DocumentList.Engine.FolderHelper;
+using ace_folderState = ace.DocumentList.Engine.FolderHelper.ace_folderEnums.ace_folder_statecode;
 using ace.DocumentList.Engine.Helper;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

@@ -6,7 +6,6 @@ using ace.DocumentList.Messages;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Schema = ace.DocumentList.Entity;
 
 namespace ace.DocumentList.Engine.QueryBuilder {
 	public class RootFoldersFromFolderIdAttributeQueryBuilder : RootFoldersQueryBuilderBase {
@@ -67,14 +66,14 @@ namespace ace.DocumentList.Engine.QueryBuilder {
 			};
 
 			//create request for sub parent folders
-			var firstSubFolderQuery = new QueryExpression(Schema.Folder.EntityLogicalName)
+			var firstSubFolderQuery = new QueryExpression(FolderHelper.EntityLogicalName)
 				.Select(
-					Schema.Folder.Attributes.AceFolderId,
-					Schema.Folder.Attributes.AceName,
-					Schema.Folder.Attributes.AceParentFolderId,
-					Schema.Folder.Attributes.StateCode
+					FolderHelper.AttrNames.ace_folderid,
+					FolderHelper.AttrNames.ace_name,
+					FolderHelper.AttrNames.ace_parentfolderid,
+					FolderHelper.AttrNames.statecode
 				)
-				.OrderBy(Schema.Folder.Attributes.AceName);
+				.OrderBy(FolderHelper.AttrNames.ace_name);
 
 			// A null or empty array adds nothing; the four fixed columns are always loaded.
 			if (additionalAttributes != null && additionalAttributes.Length > 0) {
@@ -83,8 +82,8 @@ namespace ace.DocumentList.Engine.QueryBuilder {
 
 			// Two inner joins: folder to its parent folder, then the parent to the record through
 			// the folder-reference field, so only children of the root folder match.
-			firstSubFolderQuery.AddLink(Schema.Folder.EntityLogicalName, Schema.Folder.Attributes.AceParentFolderId, Schema.Folder.Attributes.AceFolderId)
-				.AddLink(currentEntity.LogicalName, Schema.Folder.Attributes.AceFolderId, RootFolderIdAttributeLogicalName).LinkCriteria.AddCondition(
+			firstSubFolderQuery.AddLink(FolderHelper.EntityLogicalName, FolderHelper.AttrNames.ace_parentfolderid, FolderHelper.AttrNames.ace_folderid)
+				.AddLink(currentEntity.LogicalName, FolderHelper.AttrNames.ace_folderid, RootFolderIdAttributeLogicalName).LinkCriteria.AddCondition(
 					currentEntityPrimaryKeyAttr,
 					ConditionOperator.Equal,
 					new Object[] { currentEntity.Id });
@@ -92,20 +91,20 @@ namespace ace.DocumentList.Engine.QueryBuilder {
 			// Filters on the subfolders themselves, not on the parent; an inactive root folder's
 			// active children are still returned.
 			if (!includeInactive) {
-				firstSubFolderQuery.Where(Schema.Folder.Attributes.StateCode, ConditionOperator.Equal, (Int32)Schema.FolderState.Active);
+				firstSubFolderQuery.Where(FolderHelper.AttrNames.statecode, ConditionOperator.Equal, (Int32)FolderHelper.ace_folderEnums.ace_folder_statecode.Active);
 			}
 
 			result.FirstSubFoldersRequest = firstSubFolderQuery.AsRetrieveMultipleRequest();
 
 			//create request for root folders
-			var rootFoldersQuery = new QueryExpression(Schema.Folder.EntityLogicalName)
+			var rootFoldersQuery = new QueryExpression(FolderHelper.EntityLogicalName)
 				.Select(
-					Schema.Folder.Attributes.AceFolderId,
-					Schema.Folder.Attributes.AceName,
-					Schema.Folder.Attributes.AceParentFolderId,
-					Schema.Folder.Attributes.StateCode
+					FolderHelper.AttrNames.ace_folderid,
+					FolderHelper.AttrNames.ace_name,
+					FolderHelper.AttrNames.ace_parentfolderid,
+					FolderHelper.AttrNames.statecode
 				)
-				.OrderBy(Schema.Folder.Attributes.AceName);
+				.OrderBy(FolderHelper.AttrNames.ace_name);
 
 			if (additionalAttributes != null && additionalAttributes.Length > 0) {
 				rootFoldersQuery.ColumnSet.AddColumns(additionalAttributes);
@@ -113,14 +112,14 @@ namespace ace.DocumentList.Engine.QueryBuilder {
 
 			// Inner join on the folder-reference field; a record whose field is empty yields no
 			// root folders.
-			rootFoldersQuery.AddLink(currentEntity.LogicalName, Schema.Folder.Attributes.AceFolderId, RootFolderIdAttributeLogicalName)
+			rootFoldersQuery.AddLink(currentEntity.LogicalName, FolderHelper.AttrNames.ace_folderid, RootFolderIdAttributeLogicalName)
 				.LinkCriteria.AddCondition(
 					currentEntityPrimaryKeyAttr,
 					ConditionOperator.Equal,
 					new Object[] { currentEntity.Id });
 
 			if (!includeInactive) {
-				rootFoldersQuery.Where(Schema.Folder.Attributes.StateCode, ConditionOperator.Equal, (Int32)Schema.FolderState.Active);
+				rootFoldersQuery.Where(FolderHelper.AttrNames.statecode, ConditionOperator.Equal, (Int32)FolderHelper.ace_folderEnums.ace_folder_statecode.Active);
 			}
 
 			result.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();

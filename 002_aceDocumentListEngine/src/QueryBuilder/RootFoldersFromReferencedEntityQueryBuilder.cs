@@ -1,3 +1,4 @@
+using ace_folderState = ace.DocumentList.Engine.FolderHelper.ace_folderEnums.ace_folder_statecode;
 using ace.DocumentList.Engine.Helper;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;

@@ -1,3 +1,4 @@
+using ace_document = ace.DocumentList.Engine.DocumentHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

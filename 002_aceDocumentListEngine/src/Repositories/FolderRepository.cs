@@ -947,9 +947,9 @@ namespace ace.DocumentList.Engine.Repositories
 
             // ShowFoldersFrom must have a value; its integer is cast to the option, and any value
             // not handled here throws.
-            switch ((ConfigurationOptionsHelper.ShowFolderOption)loadFolderConfig.ShowFoldersFrom.Value)
+            switch ((ace_documentcontrolconfig.ace_documentcontrolconfigEnums.ace_documentcontrolconfig_ace_showfoldersfrom)loadFolderConfig.ShowFoldersFrom.Value)
             {
-                case ConfigurationOptionsHelper.ShowFolderOption.Entity:
+                case ace_documentcontrolconfig.ace_documentcontrolconfigEnums.ace_documentcontrolconfig_ace_showfoldersfrom.Entity:
                     builder = new RootFoldersFromEntityQueryBuilder(cache)
                     {
                         LookupLogicalName = loadFolderConfig.FolderLookupLogicalName,
@@ -958,7 +958,7 @@ namespace ace.DocumentList.Engine.Repositories
                     };
 
                     break;
-                case ConfigurationOptionsHelper.ShowFolderOption.ReferencedEntity:
+                case ace_documentcontrolconfig.ace_documentcontrolconfigEnums.ace_documentcontrolconfig_ace_showfoldersfrom.ReferencedEntity:
                     string parentLookup = null;
                     // The parent lookup applies only when the referenced entity differs from the
                     // entity itself, compared without case; otherwise it stays null.
@@ -976,7 +976,7 @@ namespace ace.DocumentList.Engine.Repositories
                     };
 
                     break;
-                case ConfigurationOptionsHelper.ShowFolderOption.CustomAttribute:
+                case ace_documentcontrolconfig.ace_documentcontrolconfigEnums.ace_documentcontrolconfig_ace_showfoldersfrom.FolderIDAttribute:
                     builder = new RootFoldersFromFolderIdAttributeQueryBuilder(cache)
                     {
                         RootFolderIdAttributeLogicalName = loadFolderConfig.RootFolderIdAttributeLogicalName
