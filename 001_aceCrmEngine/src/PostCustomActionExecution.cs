@@ -10,8 +10,8 @@ namespace ace.Crm.Engine
     {
         public void Execute(IServiceProvider serviceProvider)
         {
-            // Obtain the execution context
-            IExecutionContext context = (IExecutionContext)serviceProvider.GetService(typeof(IExecutionContext));
+            // Obtain the execution context (the pipeline hands it out as IPluginExecutionContext)
+            IExecutionContext context = (IExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             // A plug-in registered after the main step can use this to return values the earlier
             // step put in shared variables. An existing output parameter with the same key is
             // overwritten.

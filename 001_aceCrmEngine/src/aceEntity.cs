@@ -64,7 +64,8 @@ namespace ace.Crm.Engine
       // Copies the entity first so Id and LogicalName carry over; then its attributes are replaced
       // by the change set only.
       EntityType entity = this.ToEntity<EntityType>();
-      entity.Attributes.Clear();
+      // ToEntity shares this entity's attribute collection: the copy gets a collection of its own.
+      entity.Attributes = new Microsoft.Xrm.Sdk.AttributeCollection();
       entity.Attributes.AddRange(_changedAttributes);
 
       return entity;

@@ -2,15 +2,18 @@ using System;
 using System.IO;
 using System.Xml.Linq;
 
+using Microsoft.Xrm.Sdk;
 using Xunit;
 
 using ace.Crm.Engine.Config;
+using ace.Stubs.Crm;
 
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
     /// C5 configuration: CrmInstallConfigurationProvider reads and writes the aceCrmEngine section
-    /// of a given config file.
+    /// of a given config file; a plug-in run makes PluginConfigurationProvider the engine's source.
+    /// (DefaultConfigurationProvider, the app.config section, runs in ExternalContextTests.)
     /// </summary>
     public class ConfigurationTests : IDisposable
     {
@@ -66,6 +69,17 @@ namespace ace.Crm.Engine.Tests
 
             Assert.Null(config.OrganizationServiceFactoryType);
             Assert.Equal("http://localhost/org", config.CrmConnection.CRMOrganizationService);
+        }
+
+        [Fact]
+        public void PluginRun_MakesThePipelinesFactoryTheEngineFactory()
+        {
+            var step = new PluginExecutionContext(Crm.Server) { MessageName = "Create", PrimaryEntityName = "account" };
+            new ServiceProvider(Crm.Server, step).Execute(new TestPlugin(context => { }));
+
+            Assert.Equal(typeof(PluginOrganizationServiceFactory), ConfigManager.CurrentConfig.OrganizationServiceFactoryType);
+            var id = CRMOrganizationServiceFactory.Instance.CreateOrganizationService(null).Create(new Entity("account"));
+            Assert.Equal(Crm.Server.SystemUserId, Crm.Server.Get("account", id).GetAttributeValue<EntityReference>("createdby").Id);
         }
     }
 }

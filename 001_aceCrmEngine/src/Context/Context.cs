@@ -268,7 +268,8 @@ namespace ace.Crm.Engine.Context
 
         public EntityType GetChangedTarget()
         {
-            var changes = Target.GetChanges(GetPreImage());
+            // GetChanges gives null when nothing differs: the result then holds the id alone.
+            var changes = Target.GetChanges(GetPreImage()) ?? new EntityType();
 
             changes.Id = Target.Id;
             // The primary key attribute is taken as the logical name plus "id", so "account" gives
@@ -390,6 +391,8 @@ namespace ace.Crm.Engine.Context
                 var messages = _tracingService.GetAllTraceMessages();
                 _sharedVariables["TraceMessages"] = messages;
             }
+
+            base.OnDisposed();
         }
         #endregion Overrides
     }

@@ -4,6 +4,7 @@ using Microsoft.Xrm.Sdk.Query;
 using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Security.Principal;
@@ -25,9 +26,9 @@ namespace ace.Crm.Engine.Context
         {
             // Frame 1 is the constructor's caller, so the context name is the calling method, for
             // example "Ns.Service.GetData". Inlining of the caller can change which method is
-            // found.
-            var frame = new StackFrame(1, false); // caller
-            var method = frame.GetMethod();
+            // found. The context factories of this assembly in between are skipped.
+            var method = new StackTrace(1, false).GetFrames().Select(f => f.GetMethod())
+                .First(m => m.DeclaringType != null && m.DeclaringType.Assembly != typeof(ExternalServiceContext).Assembly); // caller
 
             _name = string.Format("{0}.{1}", method.DeclaringType.FullName, method.Name);
         }

@@ -140,13 +140,14 @@ namespace ace.Crm.Engine.Context
         }
 
         /// <summary>
-        /// Casts to OrganizationServiceProxy and clears CallerId so calls run as the service
-        /// identity; a factory returning another type throws InvalidCastException.
+        /// Clears CallerId of an OrganizationServiceProxy so calls run as the service identity; any
+        /// other service the factory returns for the null user already runs as the system user.
         /// </summary>
         private IOrganizationService CreateSystemServiceNone()
         {
             var service = ServiceFactory.CreateOrganizationService(null);
-            ((OrganizationServiceProxy)service).CallerId = Guid.Empty;
+            var proxy = service as OrganizationServiceProxy;
+            if (proxy != null) proxy.CallerId = Guid.Empty;
             return service;
         }
 
