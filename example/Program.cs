@@ -8,6 +8,7 @@ namespace ace.Example
         public static void Main()
         {
             CrmEngineExample.Run();
+            DocumentListExample.Run();
         }
     }
 }

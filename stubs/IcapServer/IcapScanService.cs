@@ -1,6 +1,5 @@
 // Stand-in for the ICAP virus-scan server (an outside server): implements the IICAPService contract
 // of ace.DocumentList.Engine and really scans what it gets for the EICAR anti-virus test string.
-using System.ServiceModel;
 using System.Text;
 using ace.DocumentList.Engine.ICAP;
 
@@ -9,7 +8,6 @@ namespace ace.Stubs.Icap
     /// <summary>
     /// Scans a file's content: 300 when clean, Infected when it holds the EICAR test string.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class IcapScanService : IICAPService
     {
         /// <summary>The answer for a clean file.</summary>

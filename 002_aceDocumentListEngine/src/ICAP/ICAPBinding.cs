@@ -42,7 +42,11 @@ namespace ace.DocumentList.Engine.ICAP
                 };
                 // The reliable-session idle timeout is set on the TCP and HTTP bindings only; the
                 // named-pipe binding keeps its defaults for that setting.
-                _netTcpBinding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(1);
+                // Mono's NetTcpBinding has no reliable session.
+                if (_netTcpBinding.ReliableSession != null)
+                {
+                    _netTcpBinding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(1);
+                }
             }
 
             return _netTcpBinding;

@@ -1,7 +1,9 @@
 using System;
+using System.Runtime.CompilerServices;
 
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Transactions;
 
 namespace ace.DocumentList.Engine.ICAP
 {
@@ -16,6 +18,23 @@ namespace ace.DocumentList.Engine.ICAP
         /// and address reuse one factory instead of building a new one each time.
         /// </summary>
         static ICAPServiceClient()
+        {
+            try
+            {
+                SetCacheSetting();
+            }
+            catch (TypeLoadException)
+            {
+                // Mono's WCF has no CacheSetting; each client then builds its own channel factory.
+            }
+        }
+
+        /// <summary>
+        /// Kept apart from the static constructor, so a runtime without CacheSetting fails when
+        /// this method is compiled and the constructor can go on.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SetCacheSetting()
         {
             ClientBase<IICAPService>.CacheSetting = CacheSetting.AlwaysOn;
         }
@@ -34,8 +53,19 @@ namespace ace.DocumentList.Engine.ICAP
         {
             ICAPServiceClient retVal = null;
 
-            retVal = new ICAPServiceClient(binding, new EndpointAddress(serviceUrl, new AddressHeader[]{}));
-            retVal.Open();
+            // Mono's WCF leaves a transaction of its own as the thread's ambient transaction when
+            // it builds the channel (a store connection opened later would enlist in it); the
+            // caller's ambient transaction is put back.
+            Transaction ambient = Transaction.Current;
+            try
+            {
+                retVal = new ICAPServiceClient(binding, new EndpointAddress(serviceUrl, new AddressHeader[]{}));
+                retVal.Open();
+            }
+            finally
+            {
+                Transaction.Current = ambient;
+            }
 
             return retVal;
         }

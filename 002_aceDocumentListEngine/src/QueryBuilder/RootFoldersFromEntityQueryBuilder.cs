@@ -488,7 +488,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                     .Where(
                         ace_folder.Fields.StateCode,
                         ConditionOperator.Equal,
-                        ace_folderState.Active);
+                        (int)ace_folderState.Active);
                 }
 
                 // The favourite link is a left outer join restricted to the calling user's
@@ -601,7 +601,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 firstSubFolderQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             requests.FirstSubFoldersRequest = firstSubFolderQuery.AsRetrieveMultipleRequest();
@@ -649,7 +649,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 rootFoldersQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             requests.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();
@@ -710,7 +710,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 firstSubFolderQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             // The chain runs child to named parent to top-level folder of the record. This mirrors
@@ -783,7 +783,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 rootFoldersQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
             requests.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();
             return requests;
@@ -872,7 +872,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 firstSubFolderQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             requests.FirstSubFoldersRequest = firstSubFolderQuery.AsRetrieveMultipleRequest();
@@ -916,7 +916,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 rootFoldersQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             requests.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();
@@ -1065,7 +1065,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 firstSubFolderQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             // The link filters the parent by name and record. The child's own lookup is not
@@ -1115,7 +1115,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 rootFoldersQuery.Where(
                     ace_folder.Fields.StateCode,
                     ConditionOperator.Equal,
-                    ace_folderState.Active);
+                    (int)ace_folderState.Active);
             }
 
             requests.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();
