@@ -291,6 +291,8 @@ namespace ace.Tracer
 
                 if (typeName != null)
                 {
+                    // Set once the serializer has read the add element, so it is not stepped past twice.
+                    bool isRead = false;
                     try
                     {
                         ITraceListener listener = null;
@@ -302,8 +304,10 @@ namespace ace.Tracer
                         {
                             XmlSerializer serializer = new XmlSerializer(type, xmlRoot);
                             // The serializer reads the whole add element when it succeeds, so no
-                            // extra Read is needed.
-                            listener = serializer.Deserialize(reader) as ITraceListener;
+                            // extra Read is needed, even when the object read is no listener.
+                            object item = serializer.Deserialize(reader);
+                            isRead = true;
+                            listener = item as ITraceListener;
                         }
                         catch (Exception)
                         {
@@ -317,7 +321,7 @@ namespace ace.Tracer
                             Assembly assembly = type.Assembly;
                             listener = assembly.CreateInstance(type.FullName) as ITraceListener;
                             // Throws when the created object is not an ITraceListener; the outer
-                            // catch then moves to the next node.
+                            // catch then steps past the element unless the serializer has read it.
                             listener.Name = name;
                             // The serializer did not read this element, so step past it.
                             reader.Read();
@@ -337,7 +341,10 @@ namespace ace.Tracer
                     catch (Exception)
                     {
                         // Failed to read, next element.
-                        reader.Read();
+                        if (!isRead)
+                        {
+                            reader.Read();
+                        }
                     }
                 }
                 else

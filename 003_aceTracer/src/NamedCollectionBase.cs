@@ -397,13 +397,17 @@ namespace ace.Tracer
         protected virtual T ReadItem(XmlReader reader, XmlRootAttribute xmlRoot, string itemName, string typeName)
         {
             T result = default(T);
+            // Set once the serializer has read the element, so it is not stepped past twice.
+            bool isRead = false;
             Type type = Type.GetType(typeName);
             if (type != null)
             {
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(type, xmlRoot);
-                    result = (T)serializer.Deserialize(reader);
+                    object item = serializer.Deserialize(reader);
+                    isRead = true;
+                    result = (T)item;
                 }
                 catch (Exception)
                 {
@@ -414,10 +418,13 @@ namespace ace.Tracer
                 if (object.Equals(result, default(T)))
                 {
                     result = CreateInstanceFromType(type);
-                    // Skips one node after the fallback, because the serializer did not read this
-                    // element.
-                    reader.Read();
                 }
+            }
+            // Steps past the element when the serializer did not read it, so the reader is always
+            // left on the next node.
+            if (!isRead)
+            {
+                reader.Read();
             }
             return result;
         }
@@ -451,14 +458,14 @@ namespace ace.Tracer
                         if (itemName != null && typeName != null)
                         {
                             T value = ReadItem(reader, xmlRoot, itemName, typeName);
+                            // ReadItem has already moved the reader past this element, so the
+                            // extra Read is skipped.
+                            isHandled = false;
 
                             // Add this value to the collection.
                             if (!object.Equals(value, default(T)))
                             {
                                 AddInternal(itemName, value);
-                                // ReadItem has already moved the reader past this element, so the
-                                // extra Read is skipped.
-                                isHandled = false;
                             }
                         }
                     }

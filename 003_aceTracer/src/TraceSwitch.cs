@@ -26,16 +26,5 @@ namespace ace.Tracer {
         public bool TraceMessage(byte level) {
             return level <= _traceLevel;
         }
-
-        #region Switch Members
-
-        /// <summary>
-        /// Keeps the cached level in step with SwitchSetting when the configured value changes at
-        /// run time.
-        /// </summary>
-        protected override void OnSwitchSettingChanged() {
-            _traceLevel = (SwitchSetting == 0) ? (int)TraceDefaultLevel.dl_default : SwitchSetting;
-        }
-        #endregion
     }
 }

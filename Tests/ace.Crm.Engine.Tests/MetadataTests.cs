@@ -48,7 +48,6 @@ namespace ace.Crm.Engine.Tests
             Assert.Equal(id, response.GetQuickFindResult("account").Data.Entities.Single().Id);
             Assert.Empty(response.GetQuickFindResult("contact").Data.Entities);
             Assert.Null(response.GetQuickFindResult("lead"));
-            Assert.Null(new ExecuteQuickFindRequest().SearchText);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace ace.Tracer.Tests
   <mixed>
     <listeners>
       <add name=""Rejected"" type=""ace.Tracer.Tests.RejectedListener, ace.Tracer.Tests"" />
-      <add name=""Plain"" type=""ace.Tracer.Tests.PlainListener, ace.Tracer.Tests"" />
+      <add name=""Wrong"" type=""System.Object"" /><add name=""Plain"" type=""ace.Tracer.Tests.PlainListener, ace.Tracer.Tests"" />
     </listeners>
   </mixed>
 </configuration>");
@@ -54,6 +54,7 @@ namespace ace.Tracer.Tests
             Assert.Equal(0, Read("empty").Count);
             ListenersCollection mixed = Read("mixed");
             Assert.Equal(2, mixed.Count);
+            Assert.Null(mixed.FindByName("wrong"));
             Assert.IsType<RejectedListener>(mixed.FindByName("rejected"));
             Assert.Equal(1, mixed.IndexOf("plain"));
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ace.Tracer.Tests
@@ -10,9 +11,11 @@ namespace ace.Tracer.Tests
         [Fact]
         public void CollectionFromConfiguredFactoriesReraisesItsMembersEvents()
         {
-            var section = (TraceReceiverSection)ConfigurationManager.GetSection("traceReceivers");
+            // The wrong entry of App.config is skipped; on a task, so a read that never ends fails.
+            var read = Task.Run(() => ((TraceReceiverSection)ConfigurationManager.GetSection("traceReceivers")).Receivers);
+            Assert.True(read.Wait(10000), "the receivers were never read to their end");
             var receivers = new ReceiverCollection();
-            receivers.AddFromFactories(section.Receivers);
+            receivers.AddFromFactories(read.Result);
             var first = (TestReceiver)receivers["first"];
             var second = (TestReceiver)receivers["second"];
             var seen = new List<string>();

@@ -27,7 +27,6 @@ namespace ace.Stubs.Crm
         internal Dictionary<Tuple<Guid, Guid>, AccessRights> Access = new Dictionary<Tuple<Guid, Guid>, AccessRights>();
         private readonly Dictionary<string, EntityMetadata> _entityMetadata = new Dictionary<string, EntityMetadata>();
         private readonly Dictionary<string, AttributeMetadata> _attributeMetadata = new Dictionary<string, AttributeMetadata>();
-        private readonly List<Assembly> _proxyAssemblies = new List<Assembly>();
         private readonly Dictionary<Assembly, Dictionary<string, Type>> _proxyTypes = new Dictionary<Assembly, Dictionary<string, Type>>();
 
         /// <summary>
@@ -151,21 +150,6 @@ namespace ace.Stubs.Crm
             }
         }
 
-        /// <summary>
-        /// Records come back as the early-bound classes of this assembly (as with ProxyTypesBehavior).
-        /// Assemblies marked with ProxyTypesAssemblyAttribute are used without this call.
-        /// </summary>
-        public void EnableProxyTypes(Assembly assembly)
-        {
-            lock (SyncRoot)
-            {
-                if (!_proxyAssemblies.Contains(assembly))
-                {
-                    _proxyAssemblies.Add(assembly);
-                }
-            }
-        }
-
         /// <summary>Registers the metadata RetrieveEntity reports for an entity.</summary>
         public EntityMetadata AddEntityMetadata(string logicalName, string displayName, bool isActivity = false)
         {
@@ -263,8 +247,7 @@ namespace ace.Stubs.Crm
         internal Type FindProxyType(string name, bool response, Assembly alsoIn)
         {
             var assemblies = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic && a.IsDefined(typeof(ProxyTypesAssemblyAttribute), false))
-                .Concat(_proxyAssemblies);
+                .Where(a => !a.IsDynamic && a.IsDefined(typeof(ProxyTypesAssemblyAttribute), false));
             if (alsoIn != null)
             {
                 assemblies = new[] { alsoIn }.Concat(assemblies);

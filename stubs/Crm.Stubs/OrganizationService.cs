@@ -194,12 +194,6 @@ namespace ace.Stubs.Crm
                         return request.RequestName == "GrantAccess" ? (OrganizationResponse)new GrantAccessResponse() : new ModifyAccessResponse();
                     case "RetrieveVersion":
                         return Response(new RetrieveVersionResponse(), "Version", Server.Version);
-                    case "WhoAmI":
-                        var user = Find("systemuser", UserId);
-                        var response = Response(new WhoAmIResponse(), "UserId", UserId);
-                        response.Results["BusinessUnitId"] = user.GetAttributeValue<EntityReference>("businessunitid").Id;
-                        response.Results["OrganizationId"] = Server.OrganizationId;
-                        return response;
                     case "RetrieveEntity":
                         return Response(new RetrieveEntityResponse(), "EntityMetadata", Server.GetEntityMetadata((string)request["LogicalName"]));
                     case "RetrieveAttribute":

@@ -52,7 +52,7 @@ namespace ace.Crm.Engine.Context
             SetTarget();
 
             var innerContext = _executionContext;
-            // A step with MessageNone stage uses its parent's shared variables, so trace messages
+            // A step in the MainOperation stage uses its parent's shared variables, so trace messages
             // are passed through the parent rather than lost.
             if (innerContext.Stage == (int)PluginStepStage.MainOperation && innerContext.ParentContext != null)
                 innerContext = innerContext.ParentContext;
