@@ -140,7 +140,7 @@ namespace ace.Stubs.Crm
             }
         }
 
-        /// <summary>The rights shared with the principal on the record (GrantAccess/ModifyAccess).</summary>
+        /// <summary>The rights shared with the principal on the record (ModifyAccess).</summary>
         public AccessRights GetAccess(EntityReference record, EntityReference principal)
         {
             lock (SyncRoot)
@@ -266,7 +266,7 @@ namespace ace.Stubs.Crm
 
         /// <summary>
         /// Hands a copied record out as the server does: its lookups carry the referenced record's
-        /// name, and it comes as its early-bound class when one is enabled.
+        /// name, and it comes as its early-bound class when an assembly marked ProxyTypesAssembly holds one.
         /// </summary>
         internal Entity Output(Entity entity)
         {

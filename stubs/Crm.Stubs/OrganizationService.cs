@@ -182,16 +182,12 @@ namespace ace.Stubs.Crm
                         var assigned = (EntityReference)request["Target"];
                         Update(new Entity(assigned.LogicalName, assigned.Id) { ["ownerid"] = request["Assignee"] });
                         return new AssignResponse();
-                    case "GrantAccess":
                     case "ModifyAccess":
                         var record = (EntityReference)request["Target"];
                         var access = (PrincipalAccess)request["PrincipalAccess"];
                         Find(record.LogicalName, record.Id);
-                        var key = Tuple.Create(record.Id, access.Principal.Id);
-                        AccessRights granted;
-                        Server.Access.TryGetValue(key, out granted);
-                        Server.Access[key] = request.RequestName == "GrantAccess" ? granted | access.AccessMask : access.AccessMask;
-                        return request.RequestName == "GrantAccess" ? (OrganizationResponse)new GrantAccessResponse() : new ModifyAccessResponse();
+                        Server.Access[Tuple.Create(record.Id, access.Principal.Id)] = access.AccessMask;
+                        return new ModifyAccessResponse();
                     case "RetrieveVersion":
                         return Response(new RetrieveVersionResponse(), "Version", Server.Version);
                     case "RetrieveEntity":

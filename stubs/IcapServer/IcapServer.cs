@@ -10,6 +10,7 @@ using System.Globalization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
+using System.Transactions;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -40,7 +41,7 @@ namespace ace.Stubs.Icap
                 }
             };
             _listener = binding.BuildChannelListener<IDuplexSessionChannel>(Url);
-            OnOwnThread(_listener.Open);
+            KeepAmbientTransaction(_listener.Open);
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
@@ -61,7 +62,7 @@ namespace ace.Stubs.Icap
         public void Dispose()
         {
             _stopping = true;
-            OnOwnThread(_listener.Close);
+            KeepAmbientTransaction(_listener.Close);
         }
 
         /// <summary>
@@ -131,27 +132,18 @@ namespace ace.Stubs.Icap
         /// <summary>
         /// Mono's WCF leaves a transaction of its own as the ambient transaction of the thread that
         /// opens or closes a listener (a later database connection there would enlist in it), so
-        /// that runs on a thread of its own.
+        /// the caller's ambient transaction is put back, as ICAPServiceClient.CreateInstance does.
         /// </summary>
-        private static void OnOwnThread(Action action)
+        private static void KeepAmbientTransaction(Action action)
         {
-            Exception error = null;
-            var thread = new Thread(() =>
+            Transaction ambient = Transaction.Current;
+            try
             {
-                try
-                {
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-            });
-            thread.Start();
-            thread.Join();
-            if (error != null)
+                action();
+            }
+            finally
             {
-                throw error;
+                Transaction.Current = ambient;
             }
         }
 
