@@ -183,8 +183,7 @@ namespace ace.Tracer
                     throw new ArgumentOutOfRangeException("index", Strings.ERR_INDEX_GREATER_ZERO);
                 }
 
-                // The range is based on the key list, which can hold duplicate keys that point to
-                // the same item.
+                // The range is based on the key list, which holds each key once.
                 if (index >= _keys.Count)
                 {
                     throw new ArgumentOutOfRangeException("index", Strings.ERR_INDEX_OUT_OF_RANGE);
@@ -286,9 +285,12 @@ namespace ace.Tracer
                 // A subclass can veto the add by returning false; nothing is changed then.
                 if (OnBeforeAdd(key, item))
                 {
-                    // A duplicate key is added to the list again, while the dictionary entry is
-                    // overwritten, so Count and the enumeration then show the item twice.
-                    _keys.Add(key);
+                    // Checks the dictionary, which ignores case, so a duplicate key is not added to
+                    // the list again; its dictionary entry is overwritten.
+                    if (!_items.ContainsKey(key))
+                    {
+                        _keys.Add(key);
+                    }
                     _items[key] = item;
 
                     OnAfterAdd(key, item);
@@ -520,8 +522,7 @@ namespace ace.Tracer
                 if (OnBeforeRemove(key))
                 {
                     _items.Remove(key);
-                    // Only this position is removed, so a duplicate copy of the key stays in the
-                    // list without a dictionary entry.
+                    // Keys are added once, so removing this position drops the key from the list.
                     _keys.RemoveAt(index);
 
                     OnAfterRemove(key);
@@ -569,11 +570,13 @@ namespace ace.Tracer
                     Type type = item.GetType();
 
                     bool isWriteSuccessful = false;
-                    XmlSerializer serializer = new XmlSerializer(type, xmlRoot);
 
                     // Get the XML for the listener.
                     try
                     {
+                        // Created in the try, so a type the serializer cannot handle takes the
+                        // legacy path below.
+                        XmlSerializer serializer = new XmlSerializer(type, xmlRoot);
                         XmlDocument doc = new XmlDocument();
 
                         // Write the data into a string first.

@@ -130,7 +130,11 @@ namespace ace.Tracer
             if (TraceReceived != null)
             {
                 if (_useAsnyReceivedHandler)
-                    TraceReceived.BeginInvoke(this, new TraceReceivedEventArgs(data), null, null);
+                {
+                    // BeginInvoke takes a single target only, so each handler is started on its own
+                    foreach (EventHandler<TraceReceivedEventArgs> handler in TraceReceived.GetInvocationList())
+                        handler.BeginInvoke(this, new TraceReceivedEventArgs(data), null, null);
+                }
                 else
                     TraceReceived(this, new TraceReceivedEventArgs(data));
             }
@@ -142,7 +146,11 @@ namespace ace.Tracer
         private void OnUpgradedToOwner()
         {
             if (UpgradedToOwner != null)
-                UpgradedToOwner.BeginInvoke(this, EventArgs.Empty, null, null);
+            {
+                // BeginInvoke takes a single target only, so each handler is started on its own
+                foreach (EventHandler handler in UpgradedToOwner.GetInvocationList())
+                    handler.BeginInvoke(this, EventArgs.Empty, null, null);
+            }
         }
 
         private void OwnerClosedCallback(Object state, Boolean timedOut)
@@ -398,7 +406,8 @@ namespace ace.Tracer
                 Boolean releasedCompletely = false;
                 if (_slaveSync != null)
                 {
-                    Int32 retCnt = _slaveSync.Release();
+                    // take a slot before releasing it, so no slot is released that was not waited on
+                    Int32 retCnt = _slaveSync.WaitOne(0) ? _slaveSync.Release() : 0;
                     releasedCompletely = (retCnt == 63);
                     _slaveSync.Close();
                     _slaveSync = null;
@@ -636,6 +645,9 @@ namespace ace.Tracer
                 {
                     // create owner mutex
                     _ownerMutex = UnmanagedMutex.CreateOrOpen(_sa, true, STR_OWNER_MUTEX);
+                    // close the owner closed event opened as slave before it is replaced
+                    if (_ownerClosed != null)
+                        _ownerClosed.Close();
                     _ownerClosed = UnmanagedEventWaitHandle.CreateOrOpen(_sa, false, false, STR_EV_DEBUG_OWNER_CLOSED); 
 
                     // close slave handles
@@ -760,6 +772,13 @@ namespace ace.Tracer
             {
                 _debugMutex.Close();
                 _debugMutex = null;
+            }
+
+            // close owner mutex, so slaves no longer see an owner
+            if (_ownerMutex != null)
+            {
+                _ownerMutex.Close();
+                _ownerMutex = null;
             }
         }
 

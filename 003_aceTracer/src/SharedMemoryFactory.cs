@@ -41,8 +41,7 @@ namespace ace.Tracer {
         public bool? UseAsyncReceivedHandler
         {
             get { return _useAsyncReceivedHandler; }
-            // The setter always stores false, whatever value is assigned.
-            set { _useAsyncReceivedHandler = false; }
+            set { _useAsyncReceivedHandler = value; }
         }
     }
 }

@@ -63,9 +63,9 @@ namespace ace.Tracer {
         /// <returns></returns>
         protected override bool SerializeElement(XmlWriter writer, bool serializeCollectionKey) {
             if (writer != null) {
-                // The serializer here uses the default root name, not the element name read in
-                // DeserializeElement.
-                new XmlSerializer(typeof(ReceiverConfiguration)).Serialize(writer, _config);
+                // The section element is already written, so only its receivers element goes
+                // inside it, as DeserializeElement reads it.
+                new XmlSerializer(typeof(ReceiverFactoryCollection)).Serialize(writer, Receivers);
             }
             return true;
         }

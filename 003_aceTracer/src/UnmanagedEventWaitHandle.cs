@@ -111,11 +111,12 @@ namespace ace.Tracer
             UnmanagedEventWaitHandle ue = null;
 
             // The attributes are copied into unmanaged memory because CreateEvent takes a raw
-            // pointer; this block is never freed here.
+            // pointer; the block is freed right after the call, which has copied it.
             IntPtr securityAttr = Marshal.AllocCoTaskMem(Marshal.SizeOf(lpSecurityAttributes));
             Marshal.StructureToPtr(lpSecurityAttributes, securityAttr, false);
 
             SafeWaitHandle sh = CreateEvent(securityAttr, bManualReset, bInitialState, lpName);
+            Marshal.FreeCoTaskMem(securityAttr);
             if (!sh.IsInvalid)
             {
                 // CreateEvent returns a valid handle for an existing name and sets the last error
@@ -145,9 +146,8 @@ namespace ace.Tracer
             SafeWaitHandle sh = OpenEvent(dwDesiredAccess, bInheritHandle, lpName);
             if (!sh.IsInvalid)
             {
-                // OpenEvent never creates an object, so this flag comes from whatever last error
-                // the call left.
-                bool owner = Marshal.GetLastWin32Error() == 0;
+                // OpenEvent never creates an object, so this instance is never the owner.
+                bool owner = false;
 				ue = new UnmanagedEventWaitHandle(sh);
 				ue._isOwner = owner;
 				ue._name = lpName;

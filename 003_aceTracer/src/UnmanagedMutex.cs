@@ -65,15 +65,15 @@ namespace ace.Tracer {
         }
 
         /// <summary>
-        /// Returns the mutex already acquired, or null; on a timeout or failed wait the handle is
-        /// closed so it does not leak.
+        /// Returns the mutex already acquired, also when it was abandoned, or null; on a timeout or
+        /// failed wait the handle is closed so it does not leak.
         /// </summary>
         public static UnmanagedMutex OpenAndLock(MutexRights dwDesiredAccess, bool bInheritHandle, string lpName, int dwMillisecondsTimeout) {
             UnmanagedMutex ret = null;
             SafeWaitHandle handle = OpenMutex(dwDesiredAccess, bInheritHandle, lpName);
             if (!handle.IsInvalid) {
                 uint res = WaitForSingleObject(handle, dwMillisecondsTimeout);
-                if (res == NativeMethods.WAIT_OBJECT_0) {
+                if (res == NativeMethods.WAIT_OBJECT_0 || res == NativeMethods.WAIT_ABANDONED) {
                     ret = new UnmanagedMutex(handle);
                 }
                 else {
@@ -107,16 +107,18 @@ namespace ace.Tracer {
         }
 
         /// <summary>
-        /// exitContext is ignored; the result is true only for WAIT_OBJECT_0, so an abandoned mutex
-        /// counts as not acquired.
+        /// exitContext is ignored; the result is true for WAIT_OBJECT_0 and for WAIT_ABANDONED, since
+        /// an abandoned mutex is then owned by the calling thread.
         /// </summary>
         public override bool WaitOne(int millisecondsTimeout, bool exitContext) {
-            return WaitForSingleObject(this.SafeWaitHandle, millisecondsTimeout) == NativeMethods.WAIT_OBJECT_0;
+            uint res = WaitForSingleObject(this.SafeWaitHandle, millisecondsTimeout);
+            return res == NativeMethods.WAIT_OBJECT_0 || res == NativeMethods.WAIT_ABANDONED;
         }
 
         public override bool WaitOne(TimeSpan timeout, bool exitContext) {
             // A timeout longer than int.MaxValue milliseconds overflows in the cast.
-            return WaitForSingleObject(this.SafeWaitHandle, (int)timeout.TotalMilliseconds) == NativeMethods.WAIT_OBJECT_0;
+            uint res = WaitForSingleObject(this.SafeWaitHandle, (int)timeout.TotalMilliseconds);
+            return res == NativeMethods.WAIT_OBJECT_0 || res == NativeMethods.WAIT_ABANDONED;
         }
 
         /// <summary>

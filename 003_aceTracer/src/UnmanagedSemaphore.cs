@@ -85,11 +85,12 @@ namespace ace.Tracer
             UnmanagedSemaphore us = null;
 
             // The attributes are copied into unmanaged memory because CreateSemaphore takes a raw
-            // pointer; this block is never freed in this method.
+            // pointer; the block is freed right after the call, which has copied it.
             IntPtr securityAttr = Marshal.AllocCoTaskMem(Marshal.SizeOf(lpSecurityAttributes));
             Marshal.StructureToPtr(lpSecurityAttributes, securityAttr, false);
            
             SafeWaitHandle sh = CreateSemaphore(securityAttr, lInitialCount, lMaximumCount, lpName);
+            Marshal.FreeCoTaskMem(securityAttr);
             if (!sh.IsInvalid)
             {
                 // CreateSemaphore returns a valid handle even when the name already exists and
@@ -119,9 +120,9 @@ namespace ace.Tracer
             SafeWaitHandle sh = OpenSemaphore(dwDesiredAccess, bInheritHandle, lpName);
             if (!sh.IsInvalid)
             {
-                // OpenSemaphore only opens an existing object, so this flag comes from whatever
-                // last error the call left rather than from creating anything.
-                bool owner = Marshal.GetLastWin32Error() == 0;
+                // OpenSemaphore only opens an existing object and never creates one, so this
+                // instance is never the owner.
+                bool owner = false;
                 us = new UnmanagedSemaphore(sh);
 				us._isOwner = owner;
 			}

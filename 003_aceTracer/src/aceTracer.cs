@@ -949,8 +949,11 @@ namespace ace.Tracer
                                         try {
                                             // Stack lines go one level deeper than the exception
                                             // line; the finally block restores the level even when
-                                            // sending throws.
-                                            _indentLevel++;
+                                            // sending throws. Locked like the other indent
+                                            // changes.
+                                            lock (typeof(aceTracer)) {
+                                                _indentLevel++;
+                                            }
                                             string stackTrace = curEx.StackTrace;
                                             int last = 0;
                                             int i = 0;
@@ -966,7 +969,9 @@ namespace ace.Tracer
                                             SendTraceData(mem, levelStack, MessageType.Info, stackTrace.Substring(last, i - last));
                                         }
                                         finally {
-                                            _indentLevel--;
+                                            lock (typeof(aceTracer)) {
+                                                _indentLevel--;
+                                            }
                                         }
                                     }
                                 }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace ace.Tracer.Tests
@@ -44,6 +47,59 @@ namespace ace.Tracer.Tests
 
             Assert.Equal(1, receivers.Count);
             Assert.True(((TestReceiver)receivers["good"]).Listening);
+        }
+
+        [Fact]
+        public void CollectionKeepsOneEntryPerNameAndWritesWhatTheSerializerRejects()
+        {
+            var receivers = new ReceiverCollection();
+            var second = new RejectedReceiver();
+            receivers.Add("r", new TestReceiver());
+            receivers.Add("R", second);
+
+            Assert.Equal(new IReceiver[] { second }, receivers.ToArray());
+
+            var serializer = new XmlSerializer(typeof(ReceiverCollection));
+            var xml = new StringWriter();
+            serializer.Serialize(xml, receivers);
+            var back = (ReceiverCollection)serializer.Deserialize(new StringReader(xml.ToString()));
+            Assert.IsType<RejectedReceiver>(back["r"]);
+
+            receivers.RemoveAt(0);
+            Assert.Empty(receivers);
+        }
+
+        [Fact]
+        public void SavedSectionReadsBackItsReceiversAndTheirSettings()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ace.Tracer.Tests.receivers.config");
+            string saved = Path.Combine(Path.GetTempPath(), "ace.Tracer.Tests.receivers.saved.config");
+            File.WriteAllText(path, @"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration>
+  <configSections>
+    <section name=""receivers"" type=""ace.Tracer.TraceReceiverSection, ace.Tracer.TraceClient"" />
+  </configSections>
+  <receivers>
+    <receivers>
+      <add name=""shared"" type=""ace.Tracer.SharedMemoryFactory, ace.Tracer.TraceClient""><UseAsyncReceivedHandler>true</UseAsyncReceivedHandler></add>
+    </receivers>
+  </receivers>
+</configuration>");
+            SharedMemoryFactory Read(string file)
+            {
+                var conf = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
+                var section = (TraceReceiverSection)conf.GetSection("receivers");
+                Assert.NotNull(section.Receivers);
+                var factory = (SharedMemoryFactory)section.Receivers["shared"];
+                if (file == path)
+                {
+                    conf.SaveAs(saved, ConfigurationSaveMode.Full, true);
+                }
+                return factory;
+            }
+
+            Assert.True(Read(path).UseAsyncReceivedHandler);
+            Assert.True(Read(saved).UseAsyncReceivedHandler);
         }
     }
 }

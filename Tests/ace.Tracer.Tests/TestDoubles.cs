@@ -58,4 +58,10 @@ namespace ace.Tracer.Tests
         public void ResumeListening() { }
         public void Dispose() { }
     }
+
+    /// <summary>Test receiver that XmlSerializer rejects (interface-typed member).</summary>
+    public class RejectedReceiver : TestReceiver
+    {
+        public IDisposable Resource { get; set; }
+    }
 }
