@@ -180,7 +180,9 @@ namespace ace.DocumentList.Engine
                 }
 
                 // The extra columns are loaded so they can be copied to the new record; the key
-                // columns below are always added, so the count check after them is always true.
+                // columns below are always added, so the column count check after them is always
+                // true. With no document to load no query is sent, as an In condition needs at
+                // least one value.
                 ColumnSet columns = GetCopyColumnSet(attributesToCopy);
                 columns.AddColumn("ace_name");
                 columns.AddColumn("ace_filesize");
@@ -189,7 +191,7 @@ namespace ace.DocumentList.Engine
 
                 Dictionary<Guid, Entity> loadedDocumentEntities = new Dictionary<Guid, Entity>();
 
-                if (columns.Columns.Count > 0)
+                if (columns.Columns.Count > 0 && documentToLoadIds.Count > 0)
                 {
                     QueryExpression query = new QueryExpression("ace_document");
                     query.Where("ace_documentid", ConditionOperator.In, documentToLoadIds.ToArray());
@@ -366,11 +368,12 @@ namespace ace.DocumentList.Engine
 
             Guid emailId = _emailRepository.CreateEmail(fromUserRef, subject, regardingObject);
 
-            // Unlike AddAsAttachments, faults are not checked here, so failed attachments leave
-            // the e-mail created without them.
+            // As in AddAsAttachments, ThrowIfFaulted raises on any failed attachment request; the
+            // e-mail stays created.
             _crmService.ExecuteMultiple(IterateDocumentModels(documentIds)
                 .Where(d => d.Content != null && d.Content.Length > 0)
-                .Select(d => SimpleRequestBuilder.AddAttachmentRequest(emailId, d)));
+                .Select(d => SimpleRequestBuilder.AddAttachmentRequest(emailId, d)))
+                .ThrowIfFaulted();
 
             return emailId;
         }
@@ -1565,11 +1568,14 @@ namespace ace.DocumentList.Engine
 
             if (attributesToCopy != null)
             {
+                HashSet<string> keyAttributes = new HashSet<string>(_defaultAttributes, StringComparer.OrdinalIgnoreCase);
+
                 foreach (string attr in attributesToCopy)
                 {
                     // Requested attributes missing from the source record are added as null, so
-                    // the destination value is cleared rather than kept.
-                    if (!copyDocumentAttributes.ContainsKey(attr))
+                    // the destination value is cleared rather than kept; null names and the key
+                    // fields are skipped, as for the loaded columns.
+                    if (attr != null && !keyAttributes.Contains(attr) && !copyDocumentAttributes.ContainsKey(attr))
                     {
                         copyDocumentAttributes[attr] = null;
                     }

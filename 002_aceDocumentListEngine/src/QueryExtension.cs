@@ -257,12 +257,12 @@ namespace ace.DocumentList.Engine
 
                 moreRecords = entities.MoreRecords;
 
-                // If more records are reported but no cookie is given, the same request is sent
-                // again.
+                // If more records are reported but no cookie is given, the next page is asked for
+                // by its number alone.
                 if( entities.PagingCookie != null ) {
                     query.PageInfo.PagingCookie = entities.PagingCookie;
-                    query.PageInfo.PageNumber = ++page;
                 }
+                query.PageInfo.PageNumber = ++page;
             }
         }
 

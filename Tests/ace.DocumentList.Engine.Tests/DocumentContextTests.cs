@@ -216,6 +216,26 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
+        public void D7_ReplaceKeepsTheStoreLinkOfTheTarget()
+        {
+            Guid folder = _host.Folder("D7 replace"), otherStore = _host.Folder("D7 replace store 1", 1);
+            using (var context = _host.Context())
+            {
+                Guid source = context.Create("s.txt", folder, Bytes("source"));
+                Guid destination = context.Create("d.txt", otherStore, Bytes("destination"));
+                string externalId = ExternalId(destination);
+
+                context.Copy(Models(new DocumentMoveModel(source) { ReplaceDocumentId = destination }), "ace_storetype", "ace_externalid");
+                Entity record = _host.Document(destination);
+                Assert.Equal(((int?)1, externalId), (record.GetAttributeValue<OptionSetValue>("ace_storetype")?.Value, record.GetAttributeValue<string>("ace_externalid")));
+                Assert.Equal("source", Text(context.GetDocumentContent(destination)));
+
+                context.Copy(Models(new DocumentMoveModel(source) { ReplaceDocumentId = destination }), null, "ace_readonly");
+                Assert.Equal(new[] { 1, 2, 3 }, context.IterateDocumentAllVersionsInformation(destination).Select(v => v.VersionNumber));
+            }
+        }
+
+        [Fact]
         public void D8_DeletesRecordsAndContent()
         {
             Guid folder = _host.Folder("D8");

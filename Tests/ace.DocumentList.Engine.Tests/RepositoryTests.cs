@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using ace.DocumentList.Engine.Helper;
 using ace.DocumentList.Engine.Models;
 using ace.DocumentList.Engine.Repositories;
 using ace.Stubs.Crm;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using Xunit;
 using static ace.DocumentList.Engine.Tests.DocumentListHost;
@@ -73,6 +76,59 @@ namespace ace.DocumentList.Engine.Tests
             Assert.Equal(quarter.Id, favourite.RelatedEntities[FolderHelper.Relations.ReferencedFolders].Entities.Single().Id);
             folders.RemoveFromFavourites(year.Id);
             Assert.Empty(folders.IterateFavouriteFolders());
+        }
+
+        [Fact]
+        public void D12_ListsRootFoldersOfAnActivityAndOnCrm2011()
+        {
+            Entity contracts, year, quarter;
+            EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
+            IFolderRepository folders = _host.Folders;
+
+            // A task's key is activityid; the "taskid" that the stand-in stores with every record is removed, as a task has none.
+            _host.Server.AddEntityMetadata("task", "Task", true);
+            Guid taskId = Guid.NewGuid();
+            _host.Server.Add(new Entity("task", taskId) { ["activityid"] = taskId, ["regardingobjectid"] = account });
+            _host.Service.Update(new Entity("task", taskId) { ["taskid"] = null });
+            Assert.Equal(new[] { "Contracts", "Letters" }, Names(folders.IterateRootFolders(new EntityReference("task", taskId), "ace_accountid", true, "regardingobjectid", null)));
+
+            // On CRM 2011 a root hangs below a folder of no record; inactive roots and first subfolders are left out.
+            var template = new EntityReference("ace_folder", _host.Server.Add(new Entity("ace_folder") { ["ace_name"] = "Template" }));
+            Func<string, EntityReference, int, EntityReference> folder = (name, parent, state) => new EntityReference("ace_folder", _host.Server.Add(new Entity("ace_folder")
+                { ["ace_name"] = name, ["ace_parentfolderid"] = parent, ["ace_accountid"] = account, ["statecode"] = new OptionSetValue(state), ["statuscode"] = new OptionSetValue(state + 1) }));
+            EntityReference open = folder("Open", template, 0);
+            folder("Closed", template, 1);
+            folder("Current", open, 0);
+            folder("Old", open, 1);
+            var configuration = new ControlConfiguration(new Entity("ace_documentcontrolconfig") { ["ace_folderlookuplogicalname"] = "ace_accountid",
+                ["ace_showfoldersfrom"] = new OptionSetValue(805290000), ["ace_parentcontrolconfigid"] = new EntityReference("ace_documentcontrolconfig", _host.ControlConfigurationId) });
+            FieldInfo isCrm2011 = typeof(MetadataCache).GetField("_isCrm2011", BindingFlags.NonPublic | BindingFlags.Static);
+            object version = isCrm2011.GetValue(null);
+            isCrm2011.SetValue(null, true);
+            try
+            {
+                Entity root = folders.IterateRootFolders(account, configuration, false).Single();
+                Assert.Equal("Open", root["ace_name"]);
+                Assert.Equal(new[] { "Current" }, Names(root.RelatedEntities[FolderHelper.Relations.ReferencedFolders].Entities));
+            }
+            finally
+            {
+                isCrm2011.SetValue(null, version);
+            }
+        }
+
+        [Fact]
+        public void D12_PagesWithoutACookie()
+        {
+            Entity contracts, year, quarter;
+            EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
+            ControlConfiguration configuration = ConfigRepositoryFactory.Instance.CreateRepository(_host.Service).GetControlConfiguration("account");
+            var service = new StrictService(_host.Service);
+
+            // Bounded, so a page asked for again and again fails instead of hanging.
+            List<Guid> all = FolderRepositoryFactory.Instance.CreateRepository(service).IterateAllFolders(account, configuration).Take(10).Select(f => f.Id).ToList();
+            Assert.Equal((4, 4), (all.Count, all.Distinct().Count()));
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Names(DocumentRepositoryFactory.Instance.CreateRepository(service).IterateByFolderIds(new[] { contracts.Id }, "ace_name").Take(10)).OrderBy(n => n));
         }
 
         [Fact]
@@ -145,6 +201,20 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
+        public void D13_QueriesNoDocumentsForNoIdsOrNames()
+        {
+            var service = new StrictService(_host.Service);
+            IDocumentRepository documents = DocumentRepositoryFactory.Instance.CreateRepository(service);
+
+            Assert.Empty(documents.IterateByFolderIds(new Guid[0], "ace_name"));
+            Assert.Empty(documents.IterateByNames(_host.Folder("D13 none"), new List<string>()));
+            using (var context = DocumentHelper.CreateDocumentContext(service))
+            {
+                Assert.Empty(context.Copy(new List<DocumentMoveModel>()));
+            }
+        }
+
+        [Fact]
         public void D14_ReadsTheGlobalDocumentsConfiguration()
         {
             _host.Server.Add(new Entity("ace_globaldocuments") { ["ace_name"] = "All records" });
@@ -192,6 +262,69 @@ namespace ace.DocumentList.Engine.Tests
             Assert.False(ConfigRepositoryFactory.Instance.CreateRepository(bare.CreateService()).GetICAPConfiguration().Enabled);
             Assert.Equal("No default store configuration was found.",
                 Assert.Throws<ApplicationException>(() => DocumentHelper.CreateDocumentContext(bare.CreateService()).Create("x.txt", null, Bytes("x"))).Message);
+        }
+
+        /// <summary>
+        /// The service as a server that rejects an In condition without values, pages every query
+        /// expression by one record and sends no paging cookie.
+        /// </summary>
+        private sealed class StrictService : IOrganizationService
+        {
+            private readonly IOrganizationService _service;
+
+            public StrictService(IOrganizationService service)
+            {
+                _service = service;
+            }
+
+            private static IEnumerable<ConditionExpression> Conditions(FilterExpression filter) => filter.Conditions.Concat(filter.Filters.SelectMany(Conditions));
+
+            private static void Check(QueryBase query)
+            {
+                var expression = query as QueryExpression;
+                if (expression != null)
+                {
+                    if (Conditions(expression.Criteria).Any(c => c.Operator == ConditionOperator.In && c.Values.Count == 0))
+                    {
+                        throw new InvalidOperationException("An In condition needs at least one value.");
+                    }
+                    expression.PageInfo.Count = 1;
+                }
+            }
+
+            public EntityCollection RetrieveMultiple(QueryBase query)
+            {
+                Check(query);
+                EntityCollection page = _service.RetrieveMultiple(query);
+                page.PagingCookie = null;
+                return page;
+            }
+
+            public OrganizationResponse Execute(OrganizationRequest request)
+            {
+                foreach (var retrieve in ((request as ExecuteMultipleRequest)?.Requests ?? new OrganizationRequestCollection { request }).OfType<RetrieveMultipleRequest>())
+                {
+                    Check(retrieve.Query);
+                }
+                OrganizationResponse response = _service.Execute(request);
+                foreach (var retrieved in ((response as ExecuteMultipleResponse)?.Responses.Select(r => r.Response) ?? new[] { response }).OfType<RetrieveMultipleResponse>())
+                {
+                    retrieved.EntityCollection.PagingCookie = null;
+                }
+                return response;
+            }
+
+            public Guid Create(Entity entity) => _service.Create(entity);
+
+            public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) => _service.Retrieve(entityName, id, columnSet);
+
+            public void Update(Entity entity) => _service.Update(entity);
+
+            public void Delete(string entityName, Guid id) => _service.Delete(entityName, id);
+
+            public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) => _service.Associate(entityName, entityId, relationship, relatedEntities);
+
+            public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) => _service.Disassociate(entityName, entityId, relationship, relatedEntities);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 using Microsoft.Xrm.Sdk;
@@ -21,13 +22,13 @@ namespace ace.DocumentList.Engine.Helper
         private readonly static object _syncObj;
         private static Boolean? _isCrm2011;
 
-        private static Dictionary<string, EntityMetadata> _cache;
+        private static ConcurrentDictionary<string, EntityMetadata> _cache;
 
         private IOrganizationService _crmService;
 
         static MetadataCache()
         {
-            _cache = new Dictionary<string, EntityMetadata>(StringComparer.OrdinalIgnoreCase);
+            _cache = new ConcurrentDictionary<string, EntityMetadata>(StringComparer.OrdinalIgnoreCase);
             _syncObj = new object();
         }
 
@@ -77,8 +78,9 @@ namespace ace.DocumentList.Engine.Helper
                 throw new ArgumentNullException("entityLogicalName");
             }
 
-            // Unlike IsCrm2011, this shared dictionary is read and written without the lock, so
-            // concurrent callers may both query the service and race on the write.
+            // Unlike IsCrm2011, this shared dictionary is read and written without the lock; it is
+            // a concurrent one, so concurrent callers may both query the service, and the last
+            // write wins.
             EntityMetadata entityMeta = null;
             if (!_cache.TryGetValue(entityLogicalName, out entityMeta))
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 using Microsoft.Xrm.Sdk;
@@ -31,12 +32,12 @@ namespace ace.DocumentList.Engine.Helper
         /// Stores keyed by type are also filled as a side effect of lookups by default, document or
         /// folder, so later type lookups can be served from cache.
         /// </summary>
-        private Dictionary<int, StoreConfiguration> _storesByType;
+        private ConcurrentDictionary<int, StoreConfiguration> _storesByType;
         /// <summary>
         /// Document and folder ids share this one dictionary; both are Guids, so each key stands
         /// for one row.
         /// </summary>
-        private Dictionary<Guid, StoreConfiguration> _storesById;
+        private ConcurrentDictionary<Guid, StoreConfiguration> _storesById;
 
         /// <summary>
         /// StoreConfigurationCache 인스턴스를 생성한다.
@@ -50,8 +51,8 @@ namespace ace.DocumentList.Engine.Helper
             this._cfgRepository = new ConfigRepository(this._crmService);
             this._defaultStore = null;
 
-            this._storesById = new Dictionary<Guid, StoreConfiguration>();
-            this._storesByType = new Dictionary<int, StoreConfiguration>();
+            this._storesById = new ConcurrentDictionary<Guid, StoreConfiguration>();
+            this._storesByType = new ConcurrentDictionary<int, StoreConfiguration>();
         }
 
         /// <summary>
@@ -88,8 +89,9 @@ namespace ace.DocumentList.Engine.Helper
         public StoreConfiguration GetStoreConfiguration(int storeType)
         {
             StoreConfiguration retVal = null;
-            // The unlocked TryGetValue can overlap a locked write from another thread on
-            // Dictionary; the second check inside the lock prevents duplicate queries only.
+            // The unlocked TryGetValue may overlap a locked write from another thread, which the
+            // concurrent dictionaries allow; the second check inside the lock prevents duplicate
+            // queries.
             if (!(this._storesByType.TryGetValue(storeType, out retVal)))
             {
                 lock (this._syncObj)

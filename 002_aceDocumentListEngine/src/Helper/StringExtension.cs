@@ -20,12 +20,12 @@ namespace ace.DocumentList.Engine.Helper
 
         static StringExtension()
         {
-            // Characters not allowed in Windows file names; the same string is also fed to the
-            // HashSet, so the brackets become members of that set too.
+            // Characters not allowed in Windows file names; the HashSet gets the same string
+            // without the brackets of the character class.
             string invalidCharsRegexPattern = "[*\\/\\\\|\":<>?]";
 
             _cleaner = new Regex(invalidCharsRegexPattern, RegexOptions.Compiled);
-            _invalidChars = new HashSet<char>(invalidCharsRegexPattern);
+            _invalidChars = new HashSet<char>(invalidCharsRegexPattern.Trim('[', ']'));
 
             // All patterns run right-to-left, so the match is found at the last dot or at the end,
             // which is where the extension and the " (n)" suffix sit.
@@ -46,8 +46,7 @@ namespace ace.DocumentList.Engine.Helper
         public static string ReplaceInvalidChars(this string name, string replaceWith)
         {
             if (replaceWith == null) { throw new ArgumentNullException("replaceWith"); }
-            // replaceWith may not contain any character in the set, which also includes the
-            // brackets from the pattern string.
+            // replaceWith may not contain any character in the set.
             if (_invalidChars.Overlaps(replaceWith))
             {
                 throw new ArgumentException(ace.DocumentList.Engine.Resources.Strings.ErrorStringContainsInvalidChars, "replaceWith");

@@ -19,6 +19,7 @@ namespace ace.DocumentList.Engine.ICAP
         private static NetTcpBinding _netTcpBinding;
         private static NetNamedPipeBinding _netNamedPipeBinding;
         private static NetHttpBinding _netHttpBinding;
+        private static NetHttpBinding _netHttpsBinding;
 
         public static NetTcpBinding GetTCPBinding()
         {
@@ -52,14 +53,15 @@ namespace ace.DocumentList.Engine.ICAP
             return _netTcpBinding;
         }
         /// <summary>
-        /// Shared by both the http and https schemes in ScannerFactory; the security mode is not
-        /// changed from the NetHttpBinding default here.
+        /// One binding each for the http and https schemes in ScannerFactory; the https one uses
+        /// transport security, which an https address requires.
         /// </summary>
-        public static NetHttpBinding GetHttpBinding()
+        public static NetHttpBinding GetHttpBinding(bool transportSecurity = false)
         {
-            if (_netHttpBinding == null)
+            NetHttpBinding binding = transportSecurity ? _netHttpsBinding : _netHttpBinding;
+            if (binding == null)
             {
-                _netHttpBinding = new NetHttpBinding()
+                binding = new NetHttpBinding(transportSecurity ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None)
                 {
                     MaxBufferSize = Int32.MaxValue,
                     MaxReceivedMessageSize = Int32.MaxValue,
@@ -75,10 +77,14 @@ namespace ace.DocumentList.Engine.ICAP
                         MaxNameTableCharCount = Int32.MaxValue
                     }
                 };
-                _netHttpBinding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(1);
+                binding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(1);
+                if (transportSecurity)
+                    _netHttpsBinding = binding;
+                else
+                    _netHttpBinding = binding;
             }
 
-            return _netHttpBinding;
+            return binding;
         }
         /// <summary>
         /// Unlike the other two bindings, no ReliableSession setting is applied here.

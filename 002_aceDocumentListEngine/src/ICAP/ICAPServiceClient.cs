@@ -62,6 +62,13 @@ namespace ace.DocumentList.Engine.ICAP
                 retVal = new ICAPServiceClient(binding, new EndpointAddress(serviceUrl, new AddressHeader[]{}));
                 retVal.Open();
             }
+            catch
+            {
+                // A client that could not be opened is aborted before the error goes on.
+                if (retVal != null)
+                    retVal.Abort();
+                throw;
+            }
             finally
             {
                 Transaction.Current = ambient;

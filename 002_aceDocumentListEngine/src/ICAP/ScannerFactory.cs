@@ -74,7 +74,7 @@ namespace ace.DocumentList.Engine.ICAP
         }
         private static IICAPServiceClient CreateICAPServiceHttps(Uri serviceUri)
         {
-            return ICAPServiceClient.Create(ICAPBinding.GetHttpBinding(), serviceUri);
+            return ICAPServiceClient.Create(ICAPBinding.GetHttpBinding(true), serviceUri);
         }
         private static IICAPServiceClient CreateICAPServiceNetPipe(Uri serviceUri)
         {

@@ -980,6 +980,14 @@ namespace ace.DocumentList.Engine.QueryBuilder
                 .AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.Inner)
                 .LinkCriteria.AddCondition(LookupLogicalName, ConditionOperator.Null);
 
+            if (!includeInactive)
+            {
+                firstSubFolderQuery.Where(
+                    ace_folder.Fields.StateCode,
+                    ConditionOperator.Equal,
+                    (int)ace_folderState.Active);
+            }
+
             requests.FirstSubFoldersRequest = firstSubFolderQuery.AsRetrieveMultipleRequest();
 
 
@@ -1007,6 +1015,14 @@ namespace ace.DocumentList.Engine.QueryBuilder
             rootFoldersQuery
                 .AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.Inner)
                 .LinkCriteria.AddCondition(LookupLogicalName, ConditionOperator.Null);
+
+            if (!includeInactive)
+            {
+                rootFoldersQuery.Where(
+                    ace_folder.Fields.StateCode,
+                    ConditionOperator.Equal,
+                    (int)ace_folderState.Active);
+            }
 
             requests.RootFoldersRequest = rootFoldersQuery.AsRetrieveMultipleRequest();
 

@@ -847,10 +847,7 @@ namespace ace.DocumentList.Engine.QueryBuilder
 			ffilter.AddCondition("parent", this.LookupLogicalName, ConditionOperator.Null);
 
 			var lastlink = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			// The key is built as the logical name plus "id" instead of the looked-up primary key
-			// used elsewhere. Both give the same result only for entities whose key follows that
-			// pattern.
-			lastlink.LinkCriteria.AddCondition(entityLogicalName + "id", ConditionOperator.Equal, currentEntity.Id);
+			lastlink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{

@@ -58,16 +58,22 @@ namespace ace.DocumentList.Engine.Repositories
         }
 
         /// <summary>
-        /// Only active documents are returned; an empty id list still sends an In condition with no
-        /// values.
+        /// Only active documents are returned; an empty id list returns nothing without calling
+        /// the server, since an In condition needs at least one value.
         /// </summary>
         public IEnumerable<Entity> IterateByFolderIds(IEnumerable<Guid> folderIds, params string[] attributes)
         {
+            object[] ids = folderIds.Select(id => (object)id).ToArray();
+            if (ids.Length == 0)
+            {
+                yield break;
+            }
+
             // Select an entity or entities where folderid is in input folderid.
             var query =
                 new QueryExpression("ace_document")
                     .Select(attributes)
-                    .Where("ace_folderid", ConditionOperator.In, folderIds.Select(id => (object)id).ToArray())
+                    .Where("ace_folderid", ConditionOperator.In, ids)
                     .Where("statecode", ConditionOperator.Equal, 0);
 
             foreach (var entity in query.IterateAll(CrmService))
@@ -95,7 +101,8 @@ namespace ace.DocumentList.Engine.Repositories
 
         public IEnumerable<Entity> IterateByNames(Guid folderId, IEnumerable<string> names, params string[] additionalAttributes)
         {
-            if (names == null)
+            // As in the params overload, an In condition needs at least one value.
+            if (names == null || !names.Any())
             {
                 return new Entity[0];
             }

@@ -919,13 +919,13 @@ namespace ace.DocumentList.Engine.Repositories
                         }
 
                         hasMoreRecords = nextRes.MoreRecords;
-                        // The page number is advanced only when a cookie is returned, so it stays
-                        // in step with the cookie.
+                        // The page number is advanced after every page; without a cookie the next
+                        // page is asked for by its number alone.
                         if (nextRes.PagingCookie != null)
                         {
                             query.PageInfo.PagingCookie = nextRes.PagingCookie;
-                            query.PageInfo.PageNumber = ++page;
                         }
+                        query.PageInfo.PageNumber = ++page;
                     }
                 }
             }
