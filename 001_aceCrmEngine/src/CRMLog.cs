@@ -57,10 +57,14 @@ namespace ace.Crm.Engine
     /// </summary>
     public static void RegisterLogServiceFactory(ILoggingServiceFactory factory)
     {
-      // Clearing the cached instance makes the next LoggingService call use the new factory; this
-      // reset runs outside the lock.
-      _factory = factory;
-      _instance = null;
+      // Clearing the cached instance makes the next LoggingService call use the new factory; the
+      // reset runs under the lock, so an instance still being built from the old factory cannot
+      // be stored after it.
+      lock (_syncObject)
+      {
+        _factory = factory;
+        _instance = null;
+      }
     }
   }
 }

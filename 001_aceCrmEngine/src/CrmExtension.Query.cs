@@ -577,9 +577,9 @@ namespace ace.Crm.Engine
                     throw new InvalidOperationException(Errors.NoTopAndIterateAll);
                 }
                 Boolean next = true;
-                Int32 page = 1;
-                // Pages are requested until MoreRecords is false. With no cookie, the page number
-                // is not advanced, so the same page is requested again.
+                Int32 page = Math.Max(query.PageInfo.PageNumber, 1);
+                // Pages are requested until MoreRecords is false. The page number advances with
+                // every page; without a cookie the next page is asked for by its number alone.
                 while (next)
                 {
                     var entities = service.RetrieveMultiple(query);
@@ -588,14 +588,10 @@ namespace ace.Crm.Engine
                         yield return entity;
                     }
                     next = entities.MoreRecords;
-                    if (entities.PagingCookie != null)
-                    {
-                        query.PageInfo.PagingCookie = entities.PagingCookie;
-                        // The counter starts at 1, so the request after the first page asks for
-                        // page 2. This ignores any start page set on the query and assumes paging
-                        // began at page 1.
-                        query.PageInfo.PageNumber = ++page;
-                    }
+                    // The counter starts at the query's start page (page 1 when none is set), so
+                    // each request after it asks for the page that follows.
+                    query.PageInfo.PagingCookie = entities.PagingCookie;
+                    query.PageInfo.PageNumber = ++page;
                 }
             }
         }
@@ -617,7 +613,7 @@ namespace ace.Crm.Engine
                     throw new InvalidOperationException(Errors.NoTopAndIterateAll);
                 }
                 Boolean next = true;
-                Int32 page = 1;
+                Int32 page = Math.Max(query.PageInfo.PageNumber, 1);
                 while (next)
                 {
                     var entities = service.RetrieveMultiple(query);
@@ -626,13 +622,10 @@ namespace ace.Crm.Engine
                         yield return (T)entity;
                     }
                     next = entities.MoreRecords;
-                    if (entities.PagingCookie != null)
-                    {
-                        query.PageInfo.PagingCookie = entities.PagingCookie;
-                        // Same paging rule as the non-generic version: the counter assumes the
-                        // first request was page 1.
-                        query.PageInfo.PageNumber = ++page;
-                    }
+                    // Same paging rule as the non-generic version: the counter starts at the
+                    // query's start page and advances with every page.
+                    query.PageInfo.PagingCookie = entities.PagingCookie;
+                    query.PageInfo.PageNumber = ++page;
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace ace.Crm.Engine
     /// for CustomWorkflowActivities use the CrmSchema.CustomWorkflowActivity wordflow constant for the CustomActionAttribute-attribute 
     /// BoundEntity, FriendlyName and Description values are ignored.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface, AllowMultiple = false)]
     public class CustomActionAttribute : Attribute
     {
         /// <summary>

@@ -172,6 +172,8 @@ namespace ace.Crm.Engine
                         .Select("systemuserid");
 
                     var systemUser = systemUserQuery.FirstOrDefault(client);
+                    if (systemUser == null)
+                        throw new ApplicationException(string.Format(Errors.UserNotFound, upn));
 
                     client.CallerId = systemUser.Id;
                 }

@@ -103,25 +103,21 @@ namespace ace.Crm.Engine
     }
 
     /// <summary>
-    /// Looks in this entity first, then in the given entity (typically an image); returns default
-    /// when entity is null even if this entity has the value. A stored value of another type throws
-    /// InvalidCastException.
+    /// Looks in this entity first, then in the given entity (typically an image), which may be
+    /// null when there is none. A stored value of another type throws InvalidCastException.
     /// </summary>
     public AttrValueType GetAttrValue<AttrValueType>(aceEntity entity, string attrName)
     {
       AttrValueType rValue = default(AttrValueType);
 
-      if (entity != null)
+      // Aktuelles Objekt
+      if (this.Attributes.ContainsKey(attrName))
       {
-        // Aktuelles Objekt
-        if (this.Attributes.ContainsKey(attrName))
-        {
-          rValue = (AttrValueType)this.Attributes[attrName];
-        }
-        else if (entity.Attributes.ContainsKey(attrName))
-        {
-          rValue = (AttrValueType)entity.Attributes[attrName];
-        }
+        rValue = (AttrValueType)this.Attributes[attrName];
+      }
+      else if (entity != null && entity.Attributes.ContainsKey(attrName))
+      {
+        rValue = (AttrValueType)entity.Attributes[attrName];
       }
 
       return rValue;

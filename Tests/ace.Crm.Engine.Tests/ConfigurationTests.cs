@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 using Microsoft.Xrm.Sdk;
@@ -60,6 +61,40 @@ namespace ace.Crm.Engine.Tests
             Assert.Equal("http://localhost/neworg/XRMServices/2011/Organization.svc", reloaded.CrmConnection.GetFullCRMOrgServiceUrl());
         }
 
+        /// <summary>The config text with a section before the engine's whose handler cannot be loaded.</summary>
+        private static readonly string BrokenSectionText = string.Format(ConfigText, "ace.Crm.Engine.CRMOrganizationServiceFactory, ace.Crm.Engine")
+            .Replace("<configSections>", "<configSections>\r\n    <section name=\"other\" type=\"No.Such.Handler, NoSuchAssembly\" />")
+            .Replace("<aceCrmEngine>", "<other setting=\"kept\" />\r\n  <aceCrmEngine>");
+
+        [Fact]
+        public void Save_KeepsSectionsWhoseHandlerCannotLoad()
+        {
+            File.WriteAllText(_path, BrokenSectionText);
+            var provider = new CrmInstallConfigurationProvider(_path);
+            // Bounded: where dropping a section leaves the count as it was, the search never ends.
+            Assert.True(Task.Run(() => provider.SaveConfiguration(provider.LoadConfiguration())).Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal("kept", (string)XDocument.Load(_path).Root.Element("other").Attribute("setting"));
+
+            // The same through the application's own config file, in a domain of its own.
+            File.WriteAllText(_path, BrokenSectionText);
+            var domain = AppDomain.CreateDomain("config", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = _path });
+            try
+            {
+                domain.DoCallBack(SaveDefaultConfiguration);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+            Assert.Equal("kept", (string)XDocument.Load(_path).Root.Element("other").Attribute("setting"));
+        }
+
+        private static void SaveDefaultConfiguration()
+        {
+            var provider = new DefaultConfigurationProvider();
+            provider.SaveConfiguration(provider.LoadConfiguration());
+        }
+
         [Fact]
         public void FactoryTypeThatIsNoOrganizationServiceFactory_IsSkipped()
         {
@@ -80,6 +115,20 @@ namespace ace.Crm.Engine.Tests
             Assert.Equal(typeof(PluginOrganizationServiceFactory), ConfigManager.CurrentConfig.OrganizationServiceFactoryType);
             var id = CRMOrganizationServiceFactory.Instance.CreateOrganizationService(null).Create(new Entity("account"));
             Assert.Equal(Crm.Server.SystemUserId, Crm.Server.Get("account", id).GetAttributeValue<EntityReference>("createdby").Id);
+        }
+
+        [Fact]
+        public void LaterPluginRun_WorksThroughItsOwnPipelinesFactory()
+        {
+            foreach (var user in new[] { Crm.Server.AddUser("First Runner", "STANDIN\\first"), Crm.Server.AddUser("Second Runner", "STANDIN\\second") })
+            {
+                var step = new PluginExecutionContext(Crm.Server) { MessageName = "Create", PrimaryEntityName = "account", UserId = user };
+                Guid id = Guid.Empty;
+                new ServiceProvider(Crm.Server, step).Execute(new TestPlugin(context =>
+                    id = CRMOrganizationServiceFactory.Instance.CreateOrganizationService(Guid.Empty).Create(new Entity("account"))));
+
+                Assert.Equal(user, Crm.Server.Get("account", id).GetAttributeValue<EntityReference>("createdby").Id);
+            }
         }
     }
 }

@@ -15,8 +15,9 @@ using ace.Stubs.Crm;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// The one CRM server stand-in every test works on (ace.Crm.Engine binds the first factory it
-    /// is handed for the whole process), also as CrmServer.Current for the configured factory.
+    /// The one CRM server stand-in every test works on (ace.Crm.Engine keeps its plug-in
+    /// configuration for the whole process once a plug-in has run), also as CrmServer.Current for
+    /// the configured factory.
     /// </summary>
     internal static class Crm
     {

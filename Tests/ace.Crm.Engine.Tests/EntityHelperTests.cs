@@ -69,7 +69,8 @@ namespace ace.Crm.Engine.Tests
             Assert.Equal(project.Id, changes.Id);
             Assert.Equal("ace_name", changes.Attributes.Single().Key);
             Assert.Equal("P-1", new Project().GetAttrValue<string>(project, "ace_code"));
-            Assert.Null(project.GetAttrValue<string>(null, "ace_code"));
+            Assert.Equal("P-1", project.GetAttrValue<string>(null, "ace_code"));
+            Assert.Null(new Project().GetAttrValue<string>(null, "ace_code"));
         }
 
         [Fact]

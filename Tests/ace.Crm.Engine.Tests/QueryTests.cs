@@ -83,6 +83,73 @@ namespace ace.Crm.Engine.Tests
             Assert.Null(new Query<Account>(service).Where("name", ConditionOperator.Equal, "nobody").FirstOrDefault());
         }
 
+        /// <summary>The stand-in's service, but its pages come back without a paging cookie.</summary>
+        private sealed class NoCookieService : IOrganizationService
+        {
+            private readonly IOrganizationService _inner = Crm.Server.CreateService();
+
+            public int Calls { get; private set; }
+
+            public EntityCollection RetrieveMultiple(QueryBase query)
+            {
+                Calls++;
+                var page = _inner.RetrieveMultiple(query);
+                page.PagingCookie = null;
+                return page;
+            }
+
+            public Guid Create(Entity entity) { return _inner.Create(entity); }
+            public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) { return _inner.Retrieve(entityName, id, columnSet); }
+            public void Update(Entity entity) { _inner.Update(entity); }
+            public void Delete(string entityName, Guid id) { _inner.Delete(entityName, id); }
+            public OrganizationResponse Execute(OrganizationRequest request) { return _inner.Execute(request); }
+            public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) { _inner.Associate(entityName, entityId, relationship, relatedEntities); }
+            public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) { _inner.Disassociate(entityName, entityId, relationship, relatedEntities); }
+        }
+
+        private static QueryExpression NamesLike(string prefix, int pageSize)
+        {
+            var query = new QueryExpression("account").Where("name", ConditionOperator.Like, prefix + "%").OrderBy("name").PageSize(pageSize);
+            query.ColumnSet = new ColumnSet("name");
+            return query;
+        }
+
+        [Fact]
+        public void IterateAll_AdvancesPagesWithoutCookie_AndFromTheStartPage()
+        {
+            var service = new NoCookieService();
+            for (int i = 0; i < 5; i++)
+            {
+                service.Create(new Entity("account") { ["name"] = "Cookieless " + i });
+            }
+            var expected = new[] { "Cookieless 0", "Cookieless 1", "Cookieless 2", "Cookieless 3", "Cookieless 4" };
+
+            // Bounded: without the page advancing, the same first page would come back for ever.
+            var all = new Query<Account>(service).Select("name").Where("name", ConditionOperator.Like, "Cookieless %").OrderBy("name")
+                .PageSize(2).IterateAll().Take(10).ToList();
+            Assert.Equal(expected, all.Select(a => a.GetAttributeValue<string>("name")));
+            Assert.Equal(3, service.Calls);
+            Assert.Equal(expected, NamesLike("Cookieless ", 2).IterateAll(service).Take(10).Select(a => a.GetAttributeValue<string>("name")));
+            Assert.Equal(expected, NamesLike("Cookieless ", 2).IterateAll<Account>(service).Take(10).Select(a => a.GetAttributeValue<string>("name")));
+
+            // A start page above one: the walk goes on from there, page after page.
+            var fromPage2 = NamesLike("Cookieless ", 1).Page(2).IterateAll(Crm.Server.CreateService()).Take(10);
+            Assert.Equal(expected.Skip(1), fromPage2.Select(a => a.GetAttributeValue<string>("name")));
+            var typedFromPage3 = new Query<Account>(Crm.Server.CreateService()).Select("name").Where("name", ConditionOperator.Like, "Cookieless %")
+                .OrderBy("name").PageSize(1).Page(3).IterateAll().Take(10);
+            Assert.Equal(expected.Skip(2), typedFromPage3.Select(a => a.GetAttributeValue<string>("name")));
+        }
+
+        [Fact]
+        public void GetById_WithoutSelect_ReturnsEveryColumn()
+        {
+            var id = Crm.Server.Add(new Entity("account") { ["name"] = "Whole", ["telephone1"] = "555" });
+
+            var account = new Query<Account>(Crm.Server.CreateService()).GetById(id);
+
+            Assert.Equal("Whole|555", account["name"] + "|" + account["telephone1"]);
+        }
+
         [Fact]
         public void PagingDropsTop_AndIterateAllRejectsTop()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Web;
 using System.Web.Configuration;
 
@@ -85,7 +86,7 @@ namespace ace.Crm.Engine.Config
             if (_cfgFilePath.EndsWith("\\web.config", StringComparison.OrdinalIgnoreCase))
             {
                 var configMap = new WebConfigurationFileMap();
-                configMap.VirtualDirectories.Add("/", new VirtualDirectoryMapping(_cfgFilePath, true));
+                configMap.VirtualDirectories.Add("/", new VirtualDirectoryMapping(Path.GetDirectoryName(_cfgFilePath), true));
                 result = WebConfigurationManager.OpenMappedWebConfiguration(configMap, "~/web.config");
             }
             else
@@ -127,9 +128,8 @@ namespace ace.Crm.Engine.Config
             int i = 0;
             while (i < sections.Count)
             {
-                // A section that throws when read is removed from the collection and i stays put,
-                // so the next section moves into slot i; the loop still ends because the count
-                // drops.
+                // A section that throws when read is stepped over and kept, so a later save writes
+                // it back unchanged.
                 try
                 {
                     object secObject = sections[i];
@@ -142,7 +142,7 @@ namespace ace.Crm.Engine.Config
                 }
                 catch (Exception)
                 {
-                    sections.RemoveAt(i);
+                    i++;
                 }
             }
 

@@ -138,12 +138,9 @@ namespace ace.Crm.Engine.Config
 				}
 				catch (Exception)
 				{
-					// remove invalid configuration elements from the configuration document so the following calls do not hit again
-					var oldCount = sections.Count;
-					sections.RemoveAt(i);
-					// If RemoveAt did not shrink the collection, step past the entry so the loop
-					// cannot repeat on it forever.
-					if (oldCount == sections.Count) i++;
+					// An invalid section is stepped over and kept in the configuration document, so
+					// a later save writes it back unchanged.
+					i++;
 				}
 			}
 

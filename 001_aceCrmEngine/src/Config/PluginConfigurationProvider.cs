@@ -20,7 +20,8 @@ namespace ace.Crm.Engine.Config
 		private PluginConfigurationProvider(IOrganizationServiceFactory serviceFactory)
 		{
 			_serviceFactory = serviceFactory;
-			// The static factory field is set only once, by the first caller.
+			// The static factory field is set by the first caller here and replaced by every later
+			// caller in GetOrCreate.
 			PluginOrganizationServiceFactory._serviceFactory = _serviceFactory;
 
 			_config = new CrmEngineConfig { OrganizationServiceFactoryType = typeof(PluginOrganizationServiceFactory) };
@@ -30,12 +31,17 @@ namespace ace.Crm.Engine.Config
 		public static IConfigurationProvider GetOrCreate(IOrganizationServiceFactory serviceFactory)
 		{
 			// The lock makes creation happen once across threads; later calls get the first
-			// instance and their serviceFactory argument is not used.
+			// instance, with their own serviceFactory in place of the one of the execution before.
 			lock (_syncObject)
 			{
 				if (_instance == null)
 				{
 					_instance = new PluginConfigurationProvider(serviceFactory);
+				}
+				else
+				{
+					_instance._serviceFactory = serviceFactory;
+					PluginOrganizationServiceFactory._serviceFactory = serviceFactory;
 				}
 			}
 
@@ -44,7 +50,7 @@ namespace ace.Crm.Engine.Config
 
 		/// <summary>
 		/// Returns a cached configuration for the execution within the plugin to avoid requests of the
-		/// environment variables and instantiation of XmlSerializers which cannot be cached
+		/// environment variables and instantiation of XmlSerializers
 		/// </summary>
 		public CrmEngineConfig LoadConfiguration()
 		{

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Configuration;
 using System.Xml;
 using System.Xml.Serialization;
@@ -13,6 +14,9 @@ namespace ace.Crm.Engine.Config
 		where T : class, new()
 	{
 		private static T _config;
+		// A serializer built with a root attribute is not cached by the framework, and each one adds
+		// an assembly that is never unloaded, so one is kept per root element name.
+		private static readonly ConcurrentDictionary<string, XmlSerializer> _serializers = new ConcurrentDictionary<string, XmlSerializer>();
 
 		/// <summary>gets or sets the <typeparamref name="T"/> object in this configuration section</summary>
 		protected static T ConfigObject
@@ -32,7 +36,7 @@ namespace ace.Crm.Engine.Config
 			// The root element name is taken from the reader, so the element name in the
 			// configuration file decides which root the serializer expects.
 			var xmlRoot = new XmlRootAttribute(reader.Name);
-			var ser = new XmlSerializer(typeof(T), xmlRoot);
+			var ser = _serializers.GetOrAdd(reader.Name, name => new XmlSerializer(typeof(T), xmlRoot));
 			var result = ser.Deserialize(reader);
 			// Replaces the shared value for every element of this T.
 			_config = (T)result;
@@ -58,7 +62,7 @@ namespace ace.Crm.Engine.Config
 				// Uses the name the configuration system gives, so saving writes back under the
 				// same element name it was read from.
 				var xmlRoot = new XmlRootAttribute(elementName);
-				var ser = new XmlSerializer(typeof(T), xmlRoot);
+				var ser = _serializers.GetOrAdd(elementName, name => new XmlSerializer(typeof(T), xmlRoot));
 				ser.Serialize(writer, _config);
 			}
 

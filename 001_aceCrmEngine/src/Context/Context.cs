@@ -165,9 +165,8 @@ namespace ace.Crm.Engine.Context
                             object preValue;
                             if (preImage.Attributes.TryGetValue(att, out preValue))
                             {
-                                // A null target value counts as changed even when the pre-image
-                                // value is also null.
-                                result = !(value != null && value.Equals(preValue));
+                                // Equal values, null to null included, count as unchanged.
+                                result = !object.Equals(value, preValue);
                                 if (result)
                                     break;
                             }

@@ -1,5 +1,6 @@
 using ace.Crm.Engine.Query;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
@@ -23,7 +24,7 @@ namespace ace.Crm.Engine.Context
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private DateTime _startTime;
-        private Dictionary<string, Microsoft.Xrm.Sdk.Entity> _configEntities;
+        private ConcurrentDictionary<string, Microsoft.Xrm.Sdk.Entity> _configEntities;
         private readonly object _syncObj;
 
         public abstract Microsoft.Xrm.Sdk.IOrganizationServiceFactory ServiceFactory { get; }
@@ -42,7 +43,7 @@ namespace ace.Crm.Engine.Context
         {
             _startTime = DateTime.UtcNow;
             _syncObj = new object();
-            _configEntities = new Dictionary<string, Microsoft.Xrm.Sdk.Entity>(StringComparer.OrdinalIgnoreCase);
+            _configEntities = new ConcurrentDictionary<string, Microsoft.Xrm.Sdk.Entity>(StringComparer.OrdinalIgnoreCase);
         }
 
         protected virtual void OnDisposing()
@@ -84,7 +85,8 @@ namespace ace.Crm.Engine.Context
             Microsoft.Xrm.Sdk.Entity configEntity = null;
 
             // The first lookup runs outside the lock while another thread may be writing the
-            // dictionary under it. Only the second lookup, inside the lock, is serialized.
+            // dictionary under it, which the concurrent dictionary allows. Only the second lookup,
+            // inside the lock, is serialized, so each entity is queried once.
             if (!_configEntities.TryGetValue(entityLogicalName, out configEntity))
             {
                 lock (_syncObj)

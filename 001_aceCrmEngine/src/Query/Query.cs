@@ -234,11 +234,11 @@ namespace ace.Crm.Engine.Query
         {
             ColumnSet columnSet = null;
 
-            // With no explicit attributes, a null column set counts as all columns, so a query
-            // that never called Select still returns every column.
+            // With no explicit attributes, a null or empty column set counts as all columns, so a
+            // query that never called Select still returns every column.
             if (attributes == null || attributes.Length == 0)
             {
-                if (_innerQuery.ColumnSet == null || _innerQuery.ColumnSet.AllColumns)
+                if (_innerQuery.ColumnSet == null || _innerQuery.ColumnSet.AllColumns || _innerQuery.ColumnSet.Columns.Count == 0)
                 {
                     columnSet = new ColumnSet(true);
                 }
@@ -304,7 +304,7 @@ namespace ace.Crm.Engine.Query
         public IEnumerable<TEntity> IterateAll()
         {
             bool repeat = true;
-            int page = 1;
+            int page = Math.Max(_innerQuery.PageInfo.PageNumber, 1);
 
             while (repeat)
             {
@@ -316,13 +316,10 @@ namespace ace.Crm.Engine.Query
                 }
 
                 repeat = records.MoreRecords;
-                // Without a cookie the same page number is requested again. If MoreRecords is true
-                // in that case, the loop does not advance.
-                if (records.PagingCookie != null)
-                {
-                    _innerQuery.PageInfo.PagingCookie = records.PagingCookie;
-                    _innerQuery.PageInfo.PageNumber = ++page;
-                }
+                // The page number advances with every page; without a cookie the next page is
+                // asked for by its number alone.
+                _innerQuery.PageInfo.PagingCookie = records.PagingCookie;
+                _innerQuery.PageInfo.PageNumber = ++page;
 
                 // MSDN:
                 //    Results are returned in pages. If 5,000 rows are returned, the 5,000 rows are split into 50 pages, each page containing up to 100 rows. The paging cookie is an XML element that represents the state of these 50 pages. To retrieve the next page, resubmit the query, including this paging cookie so that the platform can retrieve the next/prev page.

@@ -27,7 +27,9 @@ namespace ace.Crm.Engine.Tracing.Seq
         public SeqScope(ILogger logger, string scopeText, Action<ILogger> resetLoggerFunc)
         {
             _originalLogger = logger;
-            _scopeText = scopeText;
+            // Braces are doubled, so the text reaches the messages below as it is and is not read
+            // as template placeholders.
+            _scopeText = scopeText?.Replace("{", "{{").Replace("}", "}}");
             _scopeStart = DateTime.Now;
             // All events written through this logger carry the scope text as the Scope property.
             _logger = _originalLogger.ForContext("Scope", scopeText);
