@@ -6,11 +6,7 @@ using System.Xml.Serialization;
 namespace ace.Tracer {
     [Serializable]
     public sealed class TraceReceiverSection : ConfigurationSection {
-        /// <summary>
-        /// The field is static, so every instance of this section shares the configuration last
-        /// deserialized.
-        /// </summary>
-        private static ReceiverConfiguration _config;
+        private ReceiverConfiguration _config;
 
         #region Constructor
 
@@ -36,7 +32,7 @@ namespace ace.Tracer {
         /// <param name="reader">Der XmlReader.</param>
         /// <param name="serializeCollectionKey">Varriable.</param>
         protected override void DeserializeElement(XmlReader reader, bool serializeCollectionKey) {
-            // An empty element leaves the previously loaded configuration in place.
+            // An empty element leaves the configuration taken from the parent configuration.
             if (!reader.IsEmptyElement) {
                 // The root name is taken from the reader, so the section can be declared under any
                 // element name.
@@ -44,6 +40,22 @@ namespace ace.Tracer {
                 XmlSerializer serializer = new XmlSerializer(typeof(ReceiverConfiguration), rootAtt);
                 _config = (ReceiverConfiguration)serializer.Deserialize(reader);
             }
+        }
+
+        /// <summary>
+        /// Übernimmt die Konfiguration der übergeordneten Konfiguration.
+        /// </summary>
+        protected override void Reset(ConfigurationElement parentElement) {
+            base.Reset(parentElement);
+            _config = (parentElement as TraceReceiverSection)?._config;
+        }
+
+        /// <summary>
+        /// Gibt die Konfiguration an die Kopie weiter, die beim Speichern geschrieben wird.
+        /// </summary>
+        protected override void Unmerge(ConfigurationElement sourceElement, ConfigurationElement parentElement, ConfigurationSaveMode saveMode) {
+            base.Unmerge(sourceElement, parentElement, saveMode);
+            _config = ((TraceReceiverSection)sourceElement)._config;
         }
 
         /// <summary>

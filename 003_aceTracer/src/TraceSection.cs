@@ -17,7 +17,7 @@ namespace ace.Tracer
         /// <summary>
         /// Holds the collection of listeners
         /// </summary>
-        static private ListenersCollection _listeners;
+        private ListenersCollection _listeners;
 
         public TraceSection()
 	        : base()
@@ -30,8 +30,6 @@ namespace ace.Tracer
         /// </summary>
         public ListenersCollection Listeners
         {
-	        // The field is static, so every TraceSection instance returns the last collection any
-	        // of them read.
 	        get { return _listeners; }
         }
 
@@ -44,7 +42,7 @@ namespace ace.Tracer
         {
 	        XmlSerializer deserializer = null;
 
-	        // An empty section element leaves the previously loaded listeners in place.
+	        // An empty section element leaves the listeners taken from the parent configuration.
 	        if (!reader.IsEmptyElement)
 	        {
 		        // Steps past the section's start tag so the serializer starts on the listeners
@@ -67,6 +65,24 @@ namespace ace.Tracer
         }
 
         /// <summary>
+        /// Takes the listeners of the parent configuration, which the own section can replace.
+        /// </summary>
+        protected override void Reset(ConfigurationElement parentElement)
+        {
+	        base.Reset(parentElement);
+	        _listeners = (parentElement as TraceSection)?._listeners;
+        }
+
+        /// <summary>
+        /// Hands the listeners on to the copy of the section that is written on save.
+        /// </summary>
+        protected override void Unmerge(ConfigurationElement sourceElement, ConfigurationElement parentElement, ConfigurationSaveMode saveMode)
+        {
+	        base.Unmerge(sourceElement, parentElement, saveMode);
+	        _listeners = ((TraceSection)sourceElement)._listeners;
+        }
+
+        /// <summary>
         /// Serializes the section to a configuration file.
         /// </summary>
         /// <param name="writer">The XmlWriter to output too.</param>
@@ -77,8 +93,7 @@ namespace ace.Tracer
 	        if (writer != null)
 	        {
 		        XmlSerializer serializer = new XmlSerializer(typeof(ListenersCollection));
-		        // Writes the shared static collection, which can be null if no section has been
-		        // read.
+		        // Writes this section's collection, which can be null if none has been read.
 		        serializer.Serialize(writer, _listeners);
 	        }
 	        return true;

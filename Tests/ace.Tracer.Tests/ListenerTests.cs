@@ -57,6 +57,8 @@ namespace ace.Tracer.Tests
             Assert.Null(mixed.FindByName("wrong"));
             Assert.IsType<RejectedListener>(mixed.FindByName("rejected"));
             Assert.Equal(1, mixed.IndexOf("plain"));
+            // Each section keeps its own listeners.
+            Assert.Equal(0, Read("empty").Count);
         }
     }
 }

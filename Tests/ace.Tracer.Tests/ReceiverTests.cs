@@ -72,6 +72,7 @@ namespace ace.Tracer.Tests
         [Fact]
         public void SavedSectionReadsBackItsReceiversAndTheirSettings()
         {
+            var own = (TraceReceiverSection)ConfigurationManager.GetSection("traceReceivers");
             string path = Path.Combine(Path.GetTempPath(), "ace.Tracer.Tests.receivers.config");
             string saved = Path.Combine(Path.GetTempPath(), "ace.Tracer.Tests.receivers.saved.config");
             File.WriteAllText(path, @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -100,6 +101,8 @@ namespace ace.Tracer.Tests
 
             Assert.True(Read(path).UseAsyncReceivedHandler);
             Assert.True(Read(saved).UseAsyncReceivedHandler);
+            // Each section keeps its own receivers: App.config's first and second.
+            Assert.Equal(2, own.Receivers.Count);
         }
     }
 }
