@@ -599,7 +599,7 @@ namespace ace.Tracer
 
         private Boolean MapSharedMemory(NativeMethods.FileMapAccess fileMapAccess)
         {
-            _sharedMemory = NativeMethods.MapViewOfFile(_sharedFileHandle, fileMapAccess, 0, 0, (UInt32)DEBUG_MEMORY_SIZE);
+            _sharedMemory = NativeMethods.MapViewOfFile(_sharedFileHandle, fileMapAccess, 0, 0, DEBUG_MEMORY_SIZE);
             return _sharedMemory != IntPtr.Zero;
         }
 

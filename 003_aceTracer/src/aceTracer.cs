@@ -898,7 +898,7 @@ namespace ace.Tracer
             data.User = Environment.UserDomainName + "\\" + Environment.UserName;
 
             // The indent is sent as leading spaces, one per level.
-            string textToSend = new String(' ', (int)_indentLevel);
+            string textToSend = new String(' ', _indentLevel);
             textToSend += text;
             // At most 7743 characters fit in one record; longer text goes out in chunks flagged
             // HasMoreData=1 and ends with a record flagged 0. For example, 16000 characters give
