@@ -265,8 +265,7 @@ namespace ace.Tracer
                 throw new ArgumentOutOfRangeException("index", Strings.ERR_INDEX_OUT_OF_RANGE);
             }
 
-            string key = _keys[index];
-            return key;
+            return _keys[index];
         }
 
         #endregion

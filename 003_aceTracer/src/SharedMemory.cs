@@ -308,8 +308,7 @@ namespace ace.Tracer
         [Obsolete]
         public System.Nullable<TraceData> ReadTraceData()
         {
-            System.Nullable<TraceData> traceData = (TraceData) Marshal.PtrToStructure(_sharedMemory, typeof(TraceData));
-            return traceData;
+            return (TraceData) Marshal.PtrToStructure(_sharedMemory, typeof(TraceData));
         }
 
         public void ResumeListening()

@@ -147,9 +147,8 @@ namespace ace.Tracer
             if (!sh.IsInvalid)
             {
                 // OpenEvent never creates an object, so this instance is never the owner.
-                bool owner = false;
 				ue = new UnmanagedEventWaitHandle(sh);
-				ue._isOwner = owner;
+				ue._isOwner = false;
 				ue._name = lpName;
             }
             return ue;

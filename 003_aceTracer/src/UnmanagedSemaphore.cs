@@ -122,9 +122,8 @@ namespace ace.Tracer
             {
                 // OpenSemaphore only opens an existing object and never creates one, so this
                 // instance is never the owner.
-                bool owner = false;
                 us = new UnmanagedSemaphore(sh);
-				us._isOwner = owner;
+				us._isOwner = false;
 			}
             return us;
         }
