@@ -186,7 +186,7 @@ namespace ace.Tracer
             }
             else if (_waitForStackTrace == true)
             {
-                if (data.MsgType != MessageType.Info && data.MessageLevel > 10)
+                if (data.MsgType != MessageType.Info && data.MessageLevel > (byte)TraceDefaultLevel.dl_stack)
                     // the stack trace is complete, we must flush now
                     // we allow high verbosity lines to pass a bit
                     return true;

@@ -210,7 +210,7 @@ namespace ace.Tracer
         public static void TME(string text) {
             // Default levels by type: Nuke 10, Error 20, Party 30, Success and Warning 40,
             // Question 50, Info 70, Scope 80, Value 90.
-            SendTraceMessageInternal(MessageType.Error, 20, text);
+            SendTraceMessageInternal(MessageType.Error, (byte)TraceDefaultLevel.dl_error, text);
         }
         /// <summary>
         /// Error
@@ -218,7 +218,7 @@ namespace ace.Tracer
         /// <param name="text"></param>
         /// <param name="args"></param>
         public static void TME(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Error, 20, text, args);
+            SendTraceMessageInternal(MessageType.Error, (byte)TraceDefaultLevel.dl_error, text, args);
         }
         /// <summary>
         /// Error
@@ -243,7 +243,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">The text.</param>
         public static void TMI(string text) {
-            SendTraceMessageInternal(MessageType.Info, 70, text);
+            SendTraceMessageInternal(MessageType.Info, (byte)TraceDefaultLevel.dl_info, text);
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace ace.Tracer
         /// <param name="text">The text.</param>
         /// <param name="args">The args.</param>
         public static void TMI(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Info, 70, text, args);
+            SendTraceMessageInternal(MessageType.Info, (byte)TraceDefaultLevel.dl_info, text, args);
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMN(string text) {
-            SendTraceMessageInternal(MessageType.Nuke, 10, text);
+            SendTraceMessageInternal(MessageType.Nuke, (byte)TraceDefaultLevel.dl_nuke, text);
         }
         /// <summary>
         /// Tracing Nuke
@@ -287,7 +287,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMN(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Nuke, 10, text, args);
+            SendTraceMessageInternal(MessageType.Nuke, (byte)TraceDefaultLevel.dl_nuke, text, args);
         }
         /// <summary>
         /// Tracing Nuke
@@ -312,7 +312,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMP(string text) {
-            SendTraceMessageInternal(MessageType.Party, 30, text);
+            SendTraceMessageInternal(MessageType.Party, (byte)TraceDefaultLevel.dl_party, text);
         }
         /// <summary>
         /// Tracing Party
@@ -320,7 +320,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMP(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Party, 30, text, args);
+            SendTraceMessageInternal(MessageType.Party, (byte)TraceDefaultLevel.dl_party, text, args);
         }
         /// <summary>
         /// Tracing Party
@@ -345,7 +345,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMQ(string text) {
-            SendTraceMessageInternal(MessageType.Question, 50, text);
+            SendTraceMessageInternal(MessageType.Question, (byte)TraceDefaultLevel.dl_question, text);
         }
         /// <summary>
         /// Tracing Question
@@ -353,7 +353,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMQ(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Question, 50, text, args);
+            SendTraceMessageInternal(MessageType.Question, (byte)TraceDefaultLevel.dl_question, text, args);
         }
         /// <summary>
         /// Tracing Question
@@ -378,7 +378,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMS(string text) {
-            SendTraceMessageInternal(MessageType.Success, 40, text);
+            SendTraceMessageInternal(MessageType.Success, (byte)TraceDefaultLevel.dl_success, text);
         }
         /// <summary>
         /// Tracing Success
@@ -386,7 +386,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMS(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Success, 40, text, args);
+            SendTraceMessageInternal(MessageType.Success, (byte)TraceDefaultLevel.dl_success, text, args);
         }
         /// <summary>
         /// Tracing Success
@@ -417,7 +417,7 @@ namespace ace.Tracer
             var mb = sf.GetMethod();
             string text = string.Format("{0}.{1}()", mb.DeclaringType.FullName, mb.Name);
 
-            SendTraceMessageInternal(MessageType.Scope, 80, text);
+            SendTraceMessageInternal(MessageType.Scope, (byte)TraceDefaultLevel.dl_scope, text);
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMSC(string text) {
-            SendTraceMessageInternal(MessageType.Scope, 80, text);
+            SendTraceMessageInternal(MessageType.Scope, (byte)TraceDefaultLevel.dl_scope, text);
         }
         /// <summary>
         /// Tracing Scope
@@ -433,7 +433,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMSC(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Scope, 80, text, args);
+            SendTraceMessageInternal(MessageType.Scope, (byte)TraceDefaultLevel.dl_scope, text, args);
         }
         /// <summary>
         /// Tracing Scope
@@ -458,7 +458,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMV(string text) {
-            SendTraceMessageInternal(MessageType.Value, 90, text);
+            SendTraceMessageInternal(MessageType.Value, (byte)TraceDefaultLevel.dl_value, text);
         }
         /// <summary>
         /// Tracing Value
@@ -466,7 +466,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMV(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Value, 90, text, args);
+            SendTraceMessageInternal(MessageType.Value, (byte)TraceDefaultLevel.dl_value, text, args);
         }
         /// <summary>
         /// Tracing Value
@@ -491,7 +491,7 @@ namespace ace.Tracer
         /// </summary>
         /// <param name="text">String text</param>
         public static void TMW(string text) {
-            SendTraceMessageInternal(MessageType.Warning, 40, text);
+            SendTraceMessageInternal(MessageType.Warning, (byte)TraceDefaultLevel.dl_warning, text);
         }
         /// <summary>
         /// Tracing Warning
@@ -499,7 +499,7 @@ namespace ace.Tracer
         /// <param name="text">String text</param>
         /// <param name="args">Arguments</param>
         public static void TMW(string text, params object[] args) {
-            SendTraceMessageInternal(MessageType.Warning, 40, text, args);
+            SendTraceMessageInternal(MessageType.Warning, (byte)TraceDefaultLevel.dl_warning, text, args);
         }
         /// <summary>
         /// Tracing Warning
@@ -525,7 +525,7 @@ namespace ace.Tracer
         /// <param name="ex">Exception to trace</param>
         public static void TMX(Exception ex) {
             // An exception and its stack trace both use level 10 by default.
-            SendTraceExceptionInternal(10, 10, ex);
+            SendTraceExceptionInternal((byte)TraceDefaultLevel.dl_nuke, (byte)TraceDefaultLevel.dl_stack, ex);
         }
         /// <summary>
         /// Tracing Exception
