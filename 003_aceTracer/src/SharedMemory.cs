@@ -211,7 +211,7 @@ namespace ace.Tracer
 
                             // release notify writes
                             if (readNotifier != null)
-                                readNotifier.WaitFinished(-1, false);
+                                readNotifier.WaitFinished(Timeout.Infinite, false);
                         }
                     }
                     else
@@ -632,7 +632,7 @@ namespace ace.Tracer
         {
             if (_slaveReady != null)
             {
-                _waitHandle = ThreadPool.RegisterWaitForSingleObject(_slaveReady, ReadSlaveReadyCallback, data, -1, true);
+                _waitHandle = ThreadPool.RegisterWaitForSingleObject(_slaveReady, ReadSlaveReadyCallback, data, Timeout.Infinite, true);
             }
         }
 

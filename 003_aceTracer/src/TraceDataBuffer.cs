@@ -36,7 +36,7 @@ namespace ace.Tracer
             _buffer = new TraceData[size];
             _curPos = 0;
             _autoFlushPeriod = autoFlushPeriod;
-            _flushTimer = new System.Threading.Timer(FlushTimerCallback, null, -1, -1);
+            _flushTimer = new System.Threading.Timer(FlushTimerCallback, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         #endregion "Constructor/Destructor"
@@ -92,7 +92,7 @@ namespace ace.Tracer
         protected virtual void OnFlush()
         {
             // Stop the timer
-            _flushTimer.Change(-1, -1);
+            _flushTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 			if (Flush != null) 
 			{
@@ -122,7 +122,7 @@ namespace ace.Tracer
 			    }
 			    else if (_autoFlushPeriod != 0)
 			    {
-				    _flushTimer.Change(_autoFlushPeriod, -1);
+				    _flushTimer.Change(_autoFlushPeriod, Timeout.Infinite);
 			    }
             }
         }
