@@ -448,7 +448,7 @@ namespace ace.Tracer
                 // ListenersCollection.ReadXml.
                 while (reader.Name != endElementName)
                 {
-                    bool isHandled = true;
+                    bool readNextNode = true;
 
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -461,7 +461,7 @@ namespace ace.Tracer
                             T value = ReadItem(reader, xmlRoot, itemName, typeName);
                             // ReadItem has already moved the reader past this element, so the
                             // extra Read is skipped.
-                            isHandled = false;
+                            readNextNode = false;
 
                             // Add this value to the collection.
                             if (!object.Equals(value, default(T)))
@@ -471,7 +471,7 @@ namespace ace.Tracer
                         }
                     }
 
-                    if (isHandled)
+                    if (readNextNode)
                     {
                         reader.Read();
                     }
@@ -654,10 +654,10 @@ namespace ace.Tracer
             Assembly assembly = type.Assembly;
             // The instance is created only to check its type; a second instance is created and
             // returned.
-            object x = assembly.CreateInstance(type.FullName);
+            object instance = assembly.CreateInstance(type.FullName);
                     
             // A type that does not implement T gives default rather than throwing.
-            if (x is T)
+            if (instance is T)
             {
                 value = (T)assembly.CreateInstance(type.FullName);
             }

@@ -62,7 +62,7 @@ namespace ace.Tracer
         [DebuggerBrowsable( DebuggerBrowsableState.Never )]
         private IDisposable _writeLock = null;
         [DebuggerBrowsable( DebuggerBrowsableState.Never )]
-        private Boolean _useAsnyReceivedHandler = false;
+        private Boolean _useAsyncReceivedHandler = false;
         [DebuggerBrowsable( DebuggerBrowsableState.Never )]
         private Boolean _isListening = false;
         [DebuggerBrowsable( DebuggerBrowsableState.Never )]
@@ -129,7 +129,7 @@ namespace ace.Tracer
         {
             if (TraceReceived != null)
             {
-                if (_useAsnyReceivedHandler)
+                if (_useAsyncReceivedHandler)
                 {
                     // BeginInvoke takes a single target only, so each handler is started on its own
                     foreach (EventHandler<TraceReceivedEventArgs> handler in TraceReceived.GetInvocationList())
@@ -278,8 +278,8 @@ namespace ace.Tracer
 
         public Boolean UseAsyncReceivedHandler
         {
-            get { return _useAsnyReceivedHandler; }
-            set { _useAsnyReceivedHandler = value; }
+            get { return _useAsyncReceivedHandler; }
+            set { _useAsyncReceivedHandler = value; }
         }
 
         #endregion "Properties"
@@ -469,7 +469,7 @@ namespace ace.Tracer
         {
             _isOwner = true;
             _openingType = SharedMemoryType.Owner;
-            _useAsnyReceivedHandler = false;
+            _useAsyncReceivedHandler = false;
 
             _debugMutex = UnmanagedMutex.CreateOrOpen(_sa, false, STR_DEBUG_MUTEX);
             _sharedFileHandle = NativeMethods.CreateFileMapping(new IntPtr(-1), ref _sa, NativeMethods.PageProtection.PAGE_READWRITE, 0, DEBUG_MEMORY_SIZE, STR_DEBUG_BUFFER);
@@ -519,7 +519,7 @@ namespace ace.Tracer
             Boolean ok = false;
             _isOwner = false;
             _openingType = SharedMemoryType.Writer;
-            _useAsnyReceivedHandler = true;
+            _useAsyncReceivedHandler = true;
 
             _debugMutex = UnmanagedMutex.OpenAndLock( MutexRights.Synchronize | MutexRights.Modify, false, STR_DEBUG_MUTEX, _lockTimeout.LockTimeout );
             // when we got the write lock
@@ -544,7 +544,7 @@ namespace ace.Tracer
             _isOwner = false;
             _openingType = SharedMemoryType.Slave;
             Boolean ok = false;
-            _useAsnyReceivedHandler = true;
+            _useAsyncReceivedHandler = true;
 
             _debugMutex = UnmanagedMutex.Open(MutexRights.Synchronize | MutexRights.Modify, false, STR_DEBUG_MUTEX);
             if (_debugMutex != null)
@@ -658,7 +658,7 @@ namespace ace.Tracer
 
                     // configure owner
                     _isOwner = true;
-                    _useAsnyReceivedHandler = false;
+                    _useAsyncReceivedHandler = false;
                     _openingType = SharedMemoryType.Owner;
                     // open owner handles if this is no error
                     OpenOwnerHandles(false);

@@ -840,9 +840,9 @@ namespace ace.Tracer
                                             i = -1;
                                         }
                                         else if (conf.Sections[i].SectionInformation.Type.StartsWith(@"ace.Tracer.ConfigurationHandler")) {
-                                            object o = ConfigurationManager.GetSection(conf.Sections[i].SectionInformation.Name);
-                                            if (o != null) {
-                                                _listeners = o as ListenersCollection;
+                                            object section = ConfigurationManager.GetSection(conf.Sections[i].SectionInformation.Name);
+                                            if (section != null) {
+                                                _listeners = section as ListenersCollection;
                                                 if (_listeners != null) {
                                                     i = -1;
                                                 }
