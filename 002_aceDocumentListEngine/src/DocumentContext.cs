@@ -920,7 +920,7 @@ namespace ace.DocumentList.Engine
             // Reference comparison: this relies on the store cache handing out the same
             // StoreConfiguration instance for the same store, so two equal but separate instances
             // would pass this check.
-            if ((object)sourceCfg == (object)destCfg)
+            if (sourceCfg == destCfg)
             {
                 throw new InvalidOperationException("The source and the destination store are identical");
             }

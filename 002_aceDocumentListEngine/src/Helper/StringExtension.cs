@@ -91,7 +91,7 @@ namespace ace.DocumentList.Engine.Helper
             int retVal = 0;
             if (!String.IsNullOrEmpty(name))
             {
-                var match = (Match)null;
+                Match match = null;
                 if (name.IndexOf('.') >= 0)
                 {
                     match = _sequentialNumberParser.Match(name);

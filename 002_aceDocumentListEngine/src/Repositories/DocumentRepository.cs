@@ -185,7 +185,7 @@ namespace ace.DocumentList.Engine.Repositories
                     namesInFilter.Add(name);
 
                     // Computer the max number in this filter in case the same name is returned from query.
-                    var maxNumberInFilter = (MaxNumber)null;
+                    MaxNumber maxNumberInFilter = null;
                     if (!maxNumberMap.TryGetValue(filterName, out maxNumberInFilter))
                     {
                         maxNumberInFilter = new MaxNumber();
@@ -210,7 +210,7 @@ namespace ace.DocumentList.Engine.Repositories
                     // Returned names are grouped by their own filter name, which must match the
                     // key built from the inputs for the entity to be found again below.
                     var filterName = name.GetSimilarFilterName();
-                    var nameEntityMap = (Dictionary<string, Entity>)null;
+                    Dictionary<string, Entity> nameEntityMap = null;
                     if (!resultEntityMap.TryGetValue(filterName, out nameEntityMap))
                     {
                         nameEntityMap = new Dictionary<string, Entity>(StringComparer.OrdinalIgnoreCase);
@@ -219,7 +219,7 @@ namespace ace.DocumentList.Engine.Repositories
                     nameEntityMap[name] = entity;
 
                     // Computer the max number in this filter.
-                    var maxNumberInFilter = (MaxNumber)null;
+                    MaxNumber maxNumberInFilter = null;
                     if (!maxNumberMap.TryGetValue(filterName, out maxNumberInFilter))
                     {
                         maxNumberInFilter = new MaxNumber();
@@ -235,12 +235,12 @@ namespace ace.DocumentList.Engine.Repositories
                 // folder produce nothing.
                 foreach (var requestedNamesByFilter in namesMapByFilter)
                 {
-                    var entityMap = (Dictionary<string, Entity>)null;
+                    Dictionary<string, Entity> entityMap = null;
                     if (resultEntityMap.TryGetValue(requestedNamesByFilter.Key, out entityMap))
                     {
                         foreach (var name in requestedNamesByFilter.Value)
                         {
-                            var entity = (Entity)null;
+                            Entity entity = null;
                             if (entityMap.TryGetValue(name, out entity))
                             {
                                 var maxNumberInFilter = maxNumberMap[requestedNamesByFilter.Key];

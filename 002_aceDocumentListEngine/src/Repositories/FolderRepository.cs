@@ -851,7 +851,7 @@ namespace ace.DocumentList.Engine.Repositories
             {
                 // The fault of the root folder query is rethrown with its message; faults of the
                 // count and subfolder queries are ignored and only leave counts or children unset.
-                throw new FaultException<OrganizationServiceFault>(res.Responses[4].Fault, ((BaseServiceFault)res.Responses[4].Fault).Message);
+                throw new FaultException<OrganizationServiceFault>(res.Responses[4].Fault, res.Responses[4].Fault.Message);
             }
         }
 
@@ -931,7 +931,7 @@ namespace ace.DocumentList.Engine.Repositories
             }
             else
             {
-                throw new FaultException<OrganizationServiceFault>(res.Responses[1].Fault, ((BaseServiceFault)res.Responses[1].Fault).Message);
+                throw new FaultException<OrganizationServiceFault>(res.Responses[1].Fault, res.Responses[1].Fault.Message);
             }
         }
 
