@@ -1317,8 +1317,7 @@ namespace ace.DocumentList.Engine
                 e["ace_name"] = newName;
             }
 
-            OrganizationRequest request = new UpdateRequest() { Target = e };
-            return request;
+            return new UpdateRequest() { Target = e };
         }
 
         private void DeleteCrmDocument(Guid documentId)
@@ -1356,7 +1355,7 @@ namespace ace.DocumentList.Engine
 
         private PropertyCollection GetDefaultProperties()
         {
-            var allDocumentProperties = new PropertyCollection()
+            return new PropertyCollection()
             {
                 ["CreatedBy"] = new Dictionary<string, object>() {
                     { "Id", CurrentUser.Id },
@@ -1365,7 +1364,6 @@ namespace ace.DocumentList.Engine
                 },
                 ["LastModifiedAt"] = DateTime.Now.ToUniversalTime()
             };
-            return allDocumentProperties;
         }
 
         private StoreConfiguration GetDefaultStore()
@@ -1418,12 +1416,11 @@ namespace ace.DocumentList.Engine
 
         private IEnumerable<Entity> GetDocumentEntities(IEnumerable<Guid> documentIds)
         {
-            var result = new QueryExpression("ace_document")
+            return new QueryExpression("ace_document")
                 .Where("ace_documentid", ConditionOperator.In, documentIds.Select(id => (Object)id).ToArray())
                 .Select(_defaultAttributes)
-                .Execute(_crmService);
-
-            return result.Entities;
+                .Execute(_crmService)
+                .Entities;
         }
 
         private Entity GetDocumentEntity(Guid documentId)
@@ -1502,10 +1499,6 @@ namespace ace.DocumentList.Engine
 
         private IEnumerable<DocumentModel> IterateDocumentModels(List<Guid> documentIds)
         {
-            // This copy of the ids into an object array is not used below.
-            object[] objectIds = new object[documentIds.Count];
-            Array.Copy(documentIds.ToArray(), objectIds, documentIds.Count);
-
             // Documents are yielded lazily in query order, not input order; ids without a record
             // are skipped silently.
             foreach (var doc in GetDocumentEntities(documentIds))

@@ -194,7 +194,6 @@ namespace ace.DocumentList.Engine
                 throw new ArgumentNullException( "service" );
             }
 
-            Entity firstEntity = null;
             // An existing TopCount is kept and only the first row returned is used; this change to
             // the query is not undone.
             if( !query.TopCount.HasValue ) {
@@ -207,7 +206,7 @@ namespace ace.DocumentList.Engine
                 return entityCol.Entities[ 0 ];
             }
 
-            return firstEntity;
+            return null;
         }
 
         public static EntityCollection Execute( this QueryExpression query, IOrganizationService service )
@@ -276,7 +275,6 @@ namespace ace.DocumentList.Engine
         /// </summary>
         public static string AsFetchXml( this QueryExpression query, IOrganizationService service )
         {
-            string fetchXmlStr = null;
             if( service == null ) {
                 throw new ArgumentNullException( "service" );
             }
@@ -287,9 +285,7 @@ namespace ace.DocumentList.Engine
             // retrieve fetch xml
             var fetchXmlResponse = (QueryExpressionToFetchXmlResponse)service.Execute( fetchXmlRequest );
 
-            fetchXmlStr = fetchXmlResponse.FetchXml;
-
-            return fetchXmlStr;
+            return fetchXmlResponse.FetchXml;
         }
 
     }

@@ -229,8 +229,7 @@ namespace ace.DocumentList.Engine.Repositories
                     throw new ArgumentNullException("parentFolderId");
                 }
 
-                QueryExpression query = null;
-                query = new QueryExpression("ace_folder")
+                QueryExpression query = new QueryExpression("ace_folder")
                         .Select("ace_name", "ace_folderid", "statecode")
                         .Where("ace_parentfolderid", ConditionOperator.Equal, parentFolderId)
                         .Where("ace_name", ConditionOperator.In, folderNames.Select(n => (object)n).ToArray());
