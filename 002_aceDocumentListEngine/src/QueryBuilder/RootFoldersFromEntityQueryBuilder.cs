@@ -638,8 +638,6 @@ namespace ace.DocumentList.Engine.QueryBuilder
                             ConditionOperator.EqualUserId);
                         l.EntityAlias = "fav";
                     });
-            // The stray semicolon is an empty statement and has no effect.
-            ;
             if (additionalProperties != null && additionalProperties.Length > 0)
             {
                 rootFoldersQuery.ColumnSet.AddColumns(additionalProperties);
