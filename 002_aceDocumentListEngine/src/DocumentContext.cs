@@ -662,10 +662,10 @@ namespace ace.DocumentList.Engine
             {
                 // The Guids are copied into an object array because the In condition takes object
                 // values.
-                object[] idObjcts = new object[documentIds.Length];
-                Array.Copy(documentIds, idObjcts, documentIds.Length);
+                object[] idObjects = new object[documentIds.Length];
+                Array.Copy(documentIds, idObjects, documentIds.Length);
 
-                locked = LockInfo.GetActiveLockQuery().Where("ace_documentid", ConditionOperator.In, idObjcts)
+                locked = LockInfo.GetActiveLockQuery().Where("ace_documentid", ConditionOperator.In, idObjects)
                     .Any(_crmService);
             }
 

@@ -81,23 +81,23 @@ namespace ace.DocumentList.Engine.QueryBuilder
         {
             // Falls back to the logical name plus "id", for example "account" gives "accountid",
             // when there is no cache, no metadata or no activity flag.
-            string is_activity = entityLogicalName + "id";
+            string primaryKeyAttribute = entityLogicalName + "id";
 
             if (_metadataCache != null)
             {
-                Microsoft.Xrm.Sdk.Metadata.EntityMetadata metadataCustomerEntity = _metadataCache.GetMetadata(entityLogicalName);
+                Microsoft.Xrm.Sdk.Metadata.EntityMetadata entityMetadata = _metadataCache.GetMetadata(entityLogicalName);
 
                 // IsActivity is nullable, and only an explicit true switches the key to
                 // activityid.
-                if (metadataCustomerEntity != null &&
-                    metadataCustomerEntity.IsActivity.HasValue &&
-                    metadataCustomerEntity.IsActivity.Value)
+                if (entityMetadata != null &&
+                    entityMetadata.IsActivity.HasValue &&
+                    entityMetadata.IsActivity.Value)
                 {
-                    is_activity = "activityid";
+                    primaryKeyAttribute = "activityid";
                 }
             }
 
-            return is_activity;
+            return primaryKeyAttribute;
         }
 
         protected virtual void AddExpandedFolderIdsQuerys(LoadRootFoldersRequests requests, List<Guid> expandedFolderIds, params string[] additionalProperties)

@@ -1119,8 +1119,8 @@ namespace ace.DocumentList.Engine.Repositories
         /// Processes the folder count response and adds the counts of subfolders to their parent folders.
         /// </summary>
         /// <param name="folderCountResponse">The folder count response.</param>
-        /// <param name="subFolderCunts">The sub folder counts.</param>
-        private static void ProcessFolderCountResponse(RetrieveMultipleResponse folderCountResponse, Dictionary<Guid, AliasedValue> subFolderCunts)
+        /// <param name="subFolderCounts">The sub folder counts.</param>
+        private static void ProcessFolderCountResponse(RetrieveMultipleResponse folderCountResponse, Dictionary<Guid, AliasedValue> subFolderCounts)
         {
             if (folderCountResponse != null)
             {
@@ -1128,7 +1128,7 @@ namespace ace.DocumentList.Engine.Repositories
                 {
                     // Keyed on the parent folder, so the value is the number of children that
                     // parent has.
-                    subFolderCunts[((EntityReference)entity.GetAttributeValue<AliasedValue>("ace_parentfolderid").Value).Id] = entity.GetAttributeValue<AliasedValue>("ace_subfolder_count");
+                    subFolderCounts[((EntityReference)entity.GetAttributeValue<AliasedValue>("ace_parentfolderid").Value).Id] = entity.GetAttributeValue<AliasedValue>("ace_subfolder_count");
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace ace.DocumentList.Engine.Repositories
         /// Both caches live per instance, so a repository keeps the first user it resolved for its
         /// whole life.
         /// </summary>
-        private EntityReference _currentUser;
+        private EntityReference _currentUserId;
         private Entity _currentUserEntity;
         #endregion Fields
 
@@ -48,7 +48,7 @@ namespace ace.DocumentList.Engine.Repositories
             {
                 // An impersonated caller on a proxy wins; otherwise, including non-proxy services,
                 // the id comes from querying the calling user.
-                if (_currentUser == null)
+                if (_currentUserId == null)
                 {
                     var id = Guid.Empty;
                     var proxy = CrmService as OrganizationServiceProxy;
@@ -57,9 +57,9 @@ namespace ace.DocumentList.Engine.Repositories
                     // Default to CurrentUser
                     if (id == Guid.Empty)
                         id = CurrentUser.Id;
-                    _currentUser = new EntityReference("systemuser", id);
+                    _currentUserId = new EntityReference("systemuser", id);
                 }
-                return _currentUser;
+                return _currentUserId;
             }
         }
 
