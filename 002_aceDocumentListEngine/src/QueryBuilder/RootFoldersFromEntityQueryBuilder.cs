@@ -713,27 +713,27 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
             // The chain runs child to named parent to top-level folder of the record. This mirrors
             // ace_folder1 to ace_folder3 in the fetch variant.
-            var l = firstSubFolderQuery.AddLink(
+            var namedParentLink = firstSubFolderQuery.AddLink(
                 ace_folder.EntityLogicalName,
                 ace_folder.Fields.ace_ParentFolderId,
                 ace_folder.Fields.ace_folderId);
 
-            l.LinkCriteria.AddCondition(
+            namedParentLink.LinkCriteria.AddCondition(
                 ace_folder.Fields.ace_name,
                 ConditionOperator.Equal,
                 FolderPath);
 
-            var ll = l.AddLink(
+            var topLevelFolderLink = namedParentLink.AddLink(
                 ace_folder.EntityLogicalName,
                 ace_folder.Fields.ace_ParentFolderId,
                 ace_folder.Fields.ace_folderId);
 
-            ll.LinkCriteria.AddCondition(
+            topLevelFolderLink.LinkCriteria.AddCondition(
                 LookupLogicalName,
                 ConditionOperator.Equal,
                 rootObjectId);
 
-            ll.LinkCriteria.AddCondition(
+            topLevelFolderLink.LinkCriteria.AddCondition(
                 ace_folder.Fields.ace_ParentFolderId,
                 ConditionOperator.Null);
 
@@ -838,30 +838,30 @@ namespace ace.DocumentList.Engine.QueryBuilder
             }
             // Both links are left outer so that rows survive until the criteria below decide. An
             // inner join would drop roots without a parent before the OR test.
-            var subFolder = firstSubFolderQuery.AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.LeftOuter);
-            subFolder.EntityAlias = "root";
-            var rootFolder = subFolder.AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.LeftOuter);
-            rootFolder.EntityAlias = "parent";
+            var rootLink = firstSubFolderQuery.AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.LeftOuter);
+            rootLink.EntityAlias = "root";
+            var parentLink = rootLink.AddLink(ace_folder.EntityLogicalName, ace_folder.Fields.ace_ParentFolderId, ace_folder.Fields.ace_folderId, JoinOperator.LeftOuter);
+            parentLink.EntityAlias = "parent";
 
             // The OR group picks rows whose grandparent is absent or has an empty lookup. In other
             // words, the parent is a root.
             var criteriaFilterExpression = firstSubFolderQuery.Criteria.AddFilter(LogicalOperator.Or);
             criteriaFilterExpression.AddCondition(
-                rootFolder.EntityAlias,
+                parentLink.EntityAlias,
                 ace_folder.Fields.ace_folderId,
                 ConditionOperator.Null);
             criteriaFilterExpression.AddCondition(
-                rootFolder.EntityAlias,
+                parentLink.EntityAlias,
                 LookupLogicalName,
                 ConditionOperator.Null);
             // The parent must exist and belong to the same record. Otherwise a root itself would
             // also match this query.
             firstSubFolderQuery.Criteria.AddCondition(
-                    subFolder.EntityAlias,
+                    rootLink.EntityAlias,
                     ace_folder.Fields.ace_folderId,
                     ConditionOperator.NotNull);
             firstSubFolderQuery.Criteria.AddCondition(
-                    subFolder.EntityAlias,
+                    rootLink.EntityAlias,
                     LookupLogicalName,
                     ConditionOperator.Equal,
                     entityId);
@@ -898,16 +898,16 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
             // The parent link is outer for the same reason. A folder with no parent yields a null
             // "parent" row and passes the OR filter.
-            var rootFolderAlias = rootFoldersQuery.AddLink(
+            var rootParentLink = rootFoldersQuery.AddLink(
                 ace_folder.EntityLogicalName,
                 ace_folder.Fields.ace_ParentFolderId,
                 ace_folder.Fields.ace_folderId,
                 JoinOperator.LeftOuter);
-            rootFolderAlias.EntityAlias = "parent";
+            rootParentLink.EntityAlias = "parent";
 
             var rootFoldersFilter = rootFoldersQuery.Criteria.AddFilter(LogicalOperator.Or);
-            rootFoldersFilter.AddCondition(rootFolderAlias.EntityAlias, ace_folder.Fields.ace_folderId, ConditionOperator.Null);
-            rootFoldersFilter.AddCondition(rootFolderAlias.EntityAlias, LookupLogicalName, ConditionOperator.Null);
+            rootFoldersFilter.AddCondition(rootParentLink.EntityAlias, ace_folder.Fields.ace_folderId, ConditionOperator.Null);
+            rootFoldersFilter.AddCondition(rootParentLink.EntityAlias, LookupLogicalName, ConditionOperator.Null);
 
             if (!includeInactive)
             {
@@ -1084,17 +1084,17 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
             // The link filters the parent by name and record. The child's own lookup is not
             // checked, so the link alone decides membership.
-            var l = firstSubFolderQuery.AddLink(
+            var parentLink = firstSubFolderQuery.AddLink(
                 ace_folder.EntityLogicalName,
                 ace_folder.Fields.ace_ParentFolderId,
                 ace_folder.Fields.ace_folderId);
 
-            l.LinkCriteria.AddCondition(
+            parentLink.LinkCriteria.AddCondition(
                 ace_folder.Fields.ace_name,
                 ConditionOperator.Equal,
                 FolderPath);
 
-            l.LinkCriteria.AddCondition(
+            parentLink.LinkCriteria.AddCondition(
                 LookupLogicalName,
                 ConditionOperator.Equal,
                 entityId);

@@ -524,10 +524,10 @@ namespace ace.DocumentList.Engine.QueryBuilder
 			});
 
 			// Filter to the expected ace_folder associated to the current entity
-			var td_link = query.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			var recordLink = query.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
 			// The link joins the folder lookup to the referenced entity's lookup, so this keeps
 			// folders whose referenced record points to the current record.
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			requests.RootFoldersRequest = query.AsRetrieveMultipleRequest();
 			return requests;
@@ -584,8 +584,8 @@ namespace ace.DocumentList.Engine.QueryBuilder
 			// filter applies to the child folder only, not to the root.
 			var link = query.AddLink("ace_folder", "ace_parentfolderid", "ace_folderid");
 			link.LinkCriteria.AddCondition("ace_parentfolderid", ConditionOperator.Null);
-			var td_link = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			var recordLink = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
@@ -603,10 +603,10 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
 			if (additionalProperties != null && additionalProperties.Length > 0) { fquery.ColumnSet.AddColumns(additionalProperties); }
 
-			// td_link is reused here for the root query. The first-level query already holds its
+			// recordLink is reused here for the root query. The first-level query already holds its
 			// own link, so reassigning it has no effect on that query.
-			td_link = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			recordLink = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
@@ -665,8 +665,8 @@ namespace ace.DocumentList.Engine.QueryBuilder
 			// literally and would fail to match names that contain '&' or '<'.
 			link.LinkCriteria.AddCondition("ace_name", ConditionOperator.Equal, this.FolderPath);
 
-			var td_link = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			var recordLink = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
@@ -683,8 +683,8 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
 			if (additionalProperties != null && additionalProperties.Length > 0) { fquery.ColumnSet.AddColumns(additionalProperties); }
 
-			td_link = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			recordLink = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
@@ -737,8 +737,8 @@ namespace ace.DocumentList.Engine.QueryBuilder
 			var link = query.AddLink("ace_folder", "ace_parentfolderid", "ace_folderid", JoinOperator.Inner);
 			link.LinkCriteria.AddCondition("ace_name", ConditionOperator.Equal, this.FolderPath);
 
-			var td_link = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			var recordLink = link.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
@@ -754,8 +754,8 @@ namespace ace.DocumentList.Engine.QueryBuilder
 
 			if (additionalProperties != null && additionalProperties.Length > 0) { fquery.ColumnSet.AddColumns(additionalProperties); }
 
-			td_link = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
-			td_link.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
+			recordLink = fquery.AddLink(entityLogicalName, this.LookupLogicalName, this.ParentEntityLookupLogicalName, JoinOperator.Inner);
+			recordLink.LinkCriteria.AddCondition(entityPrimaryKey, ConditionOperator.Equal, currentEntity.Id);
 
 			if (!includeInactive)
 			{
