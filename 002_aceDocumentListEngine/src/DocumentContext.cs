@@ -1749,8 +1749,8 @@ namespace ace.DocumentList.Engine
             SetStateRequest disableRequest = new SetStateRequest()
             {
                 EntityMoniker = new EntityReference("ace_document", documentId),
-                State = new OptionSetValue(0),
-                Status = new OptionSetValue(1),
+                State = new OptionSetValue((int)DocumentHelper.ace_documentEnums.ace_document_statecode.Active),
+                Status = new OptionSetValue((int)DocumentHelper.ace_documentEnums.ace_document_statuscode.Active),
             };
 
             RetrieveRequest retrieveRequest = new RetrieveRequest()

@@ -294,7 +294,7 @@ namespace ace.DocumentList.Engine
 		public static QueryExpression GetActiveLockQuery()
 		{
 			return new QueryExpression(LockInfo.EntityLogicalName)
-				.Where("statecode", ConditionOperator.Equal, 0)
+				.Where("statecode", ConditionOperator.Equal, (int)ace_lockinfoEnums.ace_lockinfo_statecode.Active)
 				.Where(new[]
 					{
 						new ConditionExpression("ace_lockeduntil", ConditionOperator.Null),

@@ -83,7 +83,7 @@ namespace ace.DocumentList.Engine.Repositories
             return new QueryExpression(ace_documentcontrolconfig.EntityLogicalName)
                 .SelectAll()
                 .Where(ace_documentcontrolconfig.AttrNames.ace_flatlistconfigid, ConditionOperator.Equal, flatListConfigId)
-                .Where(ace_documentcontrolconfig.AttrNames.statecode, ConditionOperator.Equal, 0)
+                .Where(ace_documentcontrolconfig.AttrNames.statecode, ConditionOperator.Equal, (int)ace_documentcontrolconfig.ace_documentcontrolconfigEnums.ace_documentcontrolconfig_statecode.Active)
                 .IterateAll(this.CrmService);
         }
 

@@ -47,11 +47,11 @@ namespace ace.DocumentList.Engine.Repositories
                 {
                     if (stateEnum.Value)
                     {
-                        query.Where("statecode", ConditionOperator.Equal, 0);
+                        query.Where("statecode", ConditionOperator.Equal, (int)ace_document.ace_documentEnums.ace_document_statecode.Active);
                     }
                     else
                     {
-                        query.Where("statecode", ConditionOperator.Equal, 1);
+                        query.Where("statecode", ConditionOperator.Equal, (int)ace_document.ace_documentEnums.ace_document_statecode.Inactive);
                     }
                 }
             }, attributes);
@@ -74,7 +74,7 @@ namespace ace.DocumentList.Engine.Repositories
                 new QueryExpression("ace_document")
                     .Select(attributes)
                     .Where("ace_folderid", ConditionOperator.In, ids)
-                    .Where("statecode", ConditionOperator.Equal, 0);
+                    .Where("statecode", ConditionOperator.Equal, (int)ace_document.ace_documentEnums.ace_document_statecode.Active);
 
             foreach (var entity in query.IterateAll(CrmService))
             {
@@ -274,7 +274,7 @@ namespace ace.DocumentList.Engine.Repositories
             lockedInfoLink.EntityAlias = "lockInfo";
             lockedInfoLink.Columns =
                 new ColumnSet("ace_lockinfoid", "ace_lockedbyid", "ace_lockedsince", "ace_lockeduntil");
-            lockedInfoLink.LinkCriteria.AddCondition("statecode", ConditionOperator.Equal, 0);
+            lockedInfoLink.LinkCriteria.AddCondition("statecode", ConditionOperator.Equal, (int)LockInfo.ace_lockinfoEnums.ace_lockinfo_statecode.Active);
 
             var linkCriteriaFilter = lockedInfoLink.LinkCriteria.AddFilter(LogicalOperator.Or);
             linkCriteriaFilter.AddCondition("ace_lockeduntil", ConditionOperator.Null);

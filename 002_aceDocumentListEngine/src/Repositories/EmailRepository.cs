@@ -121,7 +121,7 @@ namespace ace.DocumentList.Engine.Repositories
             {
                 queryEmail = new QueryExpression("contact");
                 queryEmail.Criteria.AddCondition("emailaddress1", ConditionOperator.Equal, email);
-                queryEmail.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0);
+                queryEmail.Criteria.AddCondition("statecode", ConditionOperator.Equal, (int)contact.contactEnums.contact_statecode.Active);
                 queryEmail.TopCount = 2;
                 var foundContacts = queryEmail.Execute(this.CrmService);
                 if (foundContacts.Entities.Count == 1)
@@ -135,7 +135,7 @@ namespace ace.DocumentList.Engine.Repositories
                 {
                     queryEmail = new QueryExpression("account");
                     queryEmail.Criteria.AddCondition("emailaddress1", ConditionOperator.Equal, email);
-                    queryEmail.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0);
+                    queryEmail.Criteria.AddCondition("statecode", ConditionOperator.Equal, (int)account.accountEnums.account_statecode.Active);
                     queryEmail.TopCount = 2;
                     var foundAccounts = queryEmail.Execute(this.CrmService);
                     if (foundAccounts.Entities.Count == 1)

@@ -50,7 +50,7 @@ namespace ace.DocumentList.Engine.Repositories
             var folder = new Entity("ace_folder", folderId);
             // statecode 0 is the active state; statuscode must be a status valid for that state, 1
             // by default.
-            folder["statecode"] = new OptionSetValue(0);
+            folder["statecode"] = new OptionSetValue((int)FolderHelper.ace_folderEnums.ace_folder_statecode.Active);
             folder["statuscode"] = new OptionSetValue(statusCode);
             this.CrmService.Update(folder);
         }
@@ -549,7 +549,7 @@ namespace ace.DocumentList.Engine.Repositories
             // child folders.
             if (!includeInactive)
             {
-                query.Where("statecode", ConditionOperator.Equal, 0);
+                query.Where("statecode", ConditionOperator.Equal, (int)FolderHelper.ace_folderEnums.ace_folder_statecode.Active);
             }
 
             if (propertiesToLoad != null && propertiesToLoad.Length > 0)
@@ -1101,7 +1101,7 @@ namespace ace.DocumentList.Engine.Repositories
                 {
                     // The statecode of the aggregated document decides the bucket: 0 counts as
                     // active, any other value as archived.
-                    if (((OptionSetValue)entity.GetAttributeValue<AliasedValue>("statecode").Value).Value == 0)
+                    if (((OptionSetValue)entity.GetAttributeValue<AliasedValue>("statecode").Value).Value == (int)DocumentHelper.ace_documentEnums.ace_document_statecode.Active)
                     {
                         // Keyed on the folder the documents belong to; a later row for the same
                         // folder and state overwrites an earlier one.
