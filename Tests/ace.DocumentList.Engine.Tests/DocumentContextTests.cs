@@ -32,7 +32,7 @@ namespace ace.DocumentList.Engine.Tests
         private static List<DocumentMoveModel> Models(params DocumentMoveModel[] models) => models.ToList();
 
         [Fact]
-        public void D1_CreateStoresContentAndRecord()
+        public void CreateStoresContentAndRecord()
         {
             Guid folder = _host.Folder("D1");
             using (var context = DocumentContextFactory.CreateDocumentContext(_host.Service))
@@ -59,7 +59,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D2_UploadAddsOrReplacesTheLatestVersion()
+        public void UploadAddsOrReplacesTheLatestVersion()
         {
             using (var context = _host.Context())
             {
@@ -79,7 +79,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D3_ReadsContentModelModelsAndHash()
+        public void ReadsContentModelModelsAndHash()
         {
             Guid folder = _host.Folder("D3");
             using (var context = _host.Context())
@@ -105,7 +105,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D4_CreatesListsAndReadsVersions()
+        public void CreatesListsAndReadsVersions()
         {
             using (var context = _host.Context())
             {
@@ -124,7 +124,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D5_LocksAndUnlocks()
+        public void LocksAndUnlocks()
         {
             using (var context = _host.Context())
             using (var other = DocumentHelper.CreateDocumentContext(_host.Server.CreateService(_host.OtherUserId)))
@@ -155,7 +155,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D6_MovesAndRenames()
+        public void MovesAndRenames()
         {
             Guid from = _host.Folder("D6 from"), to = _host.Folder("D6 to");
             using (var context = _host.Context())
@@ -182,7 +182,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D7_CopiesAndReplaces()
+        public void CopiesAndReplaces()
         {
             Guid folder = _host.Folder("D7"), copies = _host.Folder("D7 copies"), otherStore = _host.Folder("D7 store 1", 1);
             using (var context = _host.Context())
@@ -216,7 +216,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D7_ReplaceKeepsTheStoreLinkOfTheTarget()
+        public void ReplaceKeepsTheStoreLinkOfTheTarget()
         {
             Guid folder = _host.Folder("D7 replace"), otherStore = _host.Folder("D7 replace store 1", 1);
             using (var context = _host.Context())
@@ -236,7 +236,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D8_DeletesRecordsAndContent()
+        public void DeletesRecordsAndContent()
         {
             Guid folder = _host.Folder("D8");
             using (var context = _host.Context())
@@ -259,7 +259,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D9_ArchivesAndRestores()
+        public void ArchivesAndRestores()
         {
             using (var context = _host.Context())
             {
@@ -274,7 +274,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D10_MovesADocumentToAnotherStore()
+        public void MovesADocumentToAnotherStore()
         {
             using (var context = _host.Context())
             {
@@ -296,7 +296,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D11_MailsDocumentsAsAttachments()
+        public void MailsDocumentsAsAttachments()
         {
             Guid folder = _host.Folder("D11");
             using (var context = _host.Context())
@@ -323,7 +323,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D16_ScansOnCreateUploadAndRead()
+        public void ScansOnCreateUploadAndRead()
         {
             byte[] eicar = Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
             Guid folder = _host.Folder("D16");

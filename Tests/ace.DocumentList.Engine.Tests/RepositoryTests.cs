@@ -53,7 +53,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D12_ListsRootSubAllAndFavouriteFoldersWithCounts()
+        public void ListsRootSubAllAndFavouriteFoldersWithCounts()
         {
             Entity contracts, year, quarter;
             EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
@@ -79,7 +79,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D12_ListsRootFoldersOfAnActivityAndOnCrm2011()
+        public void ListsRootFoldersOfAnActivityAndOnCrm2011()
         {
             Entity contracts, year, quarter;
             EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
@@ -118,7 +118,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D12_PagesWithoutACookie()
+        public void PagesWithoutACookie()
         {
             Entity contracts, year, quarter;
             EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
@@ -132,7 +132,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D12_ChangesFolders()
+        public void ChangesFolders()
         {
             Entity contracts, year, quarter;
             EntityReference account = AccountWithFolders(out contracts, out year, out quarter);
@@ -157,7 +157,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D12_CreatesTheConfiguredFolderStructure()
+        public void CreatesTheConfiguredFolderStructure()
         {
             var template = _host.Server.Add(new Entity("ace_folder") { ["ace_name"] = "Inbox",
                 ["ace_controlconfigurationid"] = new EntityReference("ace_documentcontrolconfig", _host.ControlConfigurationId) });
@@ -175,7 +175,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D13_QueriesDocuments()
+        public void QueriesDocuments()
         {
             Guid folder = _host.Folder("D13"), second = _host.Folder("D13 second");
             IDocumentRepository documents = DocumentRepositoryFactory.Instance.CreateRepository(_host.Service);
@@ -201,7 +201,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D13_QueriesNoDocumentsForNoIdsOrNames()
+        public void QueriesNoDocumentsForNoIdsOrNames()
         {
             var service = new StrictService(_host.Service);
             IDocumentRepository documents = DocumentRepositoryFactory.Instance.CreateRepository(service);
@@ -215,7 +215,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D14_ReadsTheGlobalDocumentsConfiguration()
+        public void ReadsTheGlobalDocumentsConfiguration()
         {
             _host.Server.Add(new Entity("ace_globaldocuments") { ["ace_name"] = "All records" });
             _host.Server.Add(new Entity("ace_globaldocuments") { ["ace_name"] = "Accounts", ["ace_entitylogicalname"] = "account" });
@@ -227,7 +227,7 @@ namespace ace.DocumentList.Engine.Tests
         }
 
         [Fact]
-        public void D15_ReadsStoreControlAndIcapConfiguration()
+        public void ReadsStoreControlAndIcapConfiguration()
         {
             IConfigRepository configuration = ConfigRepositoryFactory.Instance.CreateRepository(_host.Service);
             Guid storeOne = _host.Folder("D15", 1);
