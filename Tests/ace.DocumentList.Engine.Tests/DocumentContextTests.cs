@@ -14,7 +14,7 @@ using static ace.DocumentList.Engine.Tests.DocumentListHost;
 namespace ace.DocumentList.Engine.Tests
 {
     /// <summary>
-    /// The document jobs D1-D11 and D16 through DocumentHelper/DocumentContextFactory on the CRM
+    /// The document context, made by DocumentHelper/DocumentContextFactory, on the CRM
     /// stand-in, the PostgreSQL store and the ICAP stand-in (every write and read is scanned).
     /// </summary>
     [Collection(DocumentListHost.Name)]
@@ -34,7 +34,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void CreateStoresContentAndRecord()
         {
-            Guid folder = _host.Folder("D1");
+            Guid folder = _host.Folder("create");
             using (var context = DocumentContextFactory.CreateDocumentContext(_host.Service))
             {
                 Guid id = context.Create(" a.txt ", folder, Bytes("one"), new AttributeCollection { { "ace_readonly", true } },
@@ -63,7 +63,7 @@ namespace ace.DocumentList.Engine.Tests
         {
             using (var context = _host.Context())
             {
-                Guid id = context.Create("b.txt", _host.Folder("D2"), Bytes("one"));
+                Guid id = context.Create("b.txt", _host.Folder("upload"), Bytes("one"));
 
                 context.UploadDocument(id, "b.txt", Bytes("second"));
                 Assert.Equal("second", Text(context.GetDocumentContent(id)));
@@ -81,7 +81,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void ReadsContentModelModelsAndHash()
         {
-            Guid folder = _host.Folder("D3");
+            Guid folder = _host.Folder("read");
             using (var context = _host.Context())
             {
                 Guid id = context.Create("report.pdf", folder, Bytes("pdf"));
@@ -109,7 +109,7 @@ namespace ace.DocumentList.Engine.Tests
         {
             using (var context = _host.Context())
             {
-                Guid id = context.Create("c.txt", _host.Folder("D4"), Bytes("v1"));
+                Guid id = context.Create("c.txt", _host.Folder("versions"), Bytes("v1"));
 
                 Assert.Equal(2, context.CreateVersion(id, null, "checked"));
                 Assert.Equal(5, context.CreateVersion(id, 5, "released"));
@@ -129,7 +129,7 @@ namespace ace.DocumentList.Engine.Tests
             using (var context = _host.Context())
             using (var other = DocumentHelper.CreateDocumentContext(_host.Server.CreateService(_host.OtherUserId)))
             {
-                Guid id = context.Create("d.txt", _host.Folder("D5"), Bytes("lock me"));
+                Guid id = context.Create("d.txt", _host.Folder("locks"), Bytes("lock me"));
                 Entity info;
 
                 Guid lockId = context.LockDocument(id, 10);
@@ -157,7 +157,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void MovesAndRenames()
         {
-            Guid from = _host.Folder("D6 from"), to = _host.Folder("D6 to");
+            Guid from = _host.Folder("move from"), to = _host.Folder("move to");
             using (var context = _host.Context())
             {
                 Guid id = context.Create("m.txt", from, Bytes("moved"));
@@ -184,7 +184,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void CopiesAndReplaces()
         {
-            Guid folder = _host.Folder("D7"), copies = _host.Folder("D7 copies"), otherStore = _host.Folder("D7 store 1", 1);
+            Guid folder = _host.Folder("copy"), copies = _host.Folder("copies"), otherStore = _host.Folder("copy store 1", 1);
             using (var context = _host.Context())
             {
                 Guid source = context.Create("s.txt", folder, Bytes("source"));
@@ -218,7 +218,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void ReplaceKeepsTheStoreLinkOfTheTarget()
         {
-            Guid folder = _host.Folder("D7 replace"), otherStore = _host.Folder("D7 replace store 1", 1);
+            Guid folder = _host.Folder("replace"), otherStore = _host.Folder("replace store 1", 1);
             using (var context = _host.Context())
             {
                 Guid source = context.Create("s.txt", folder, Bytes("source"));
@@ -238,7 +238,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void DeletesRecordsAndContent()
         {
-            Guid folder = _host.Folder("D8");
+            Guid folder = _host.Folder("delete");
             using (var context = _host.Context())
             {
                 Guid first = context.Create("x.txt", folder, Bytes("x")), second = context.Create("y.txt", folder, Bytes("y"));
@@ -263,7 +263,7 @@ namespace ace.DocumentList.Engine.Tests
         {
             using (var context = _host.Context())
             {
-                Guid id = context.Create("z.txt", _host.Folder("D9"), Bytes("z"));
+                Guid id = context.Create("z.txt", _host.Folder("archive"), Bytes("z"));
 
                 context.Archive(new[] { id }, true);
                 Assert.Equal((1, 805290000), (_host.Document(id).GetAttributeValue<OptionSetValue>("statecode").Value, _host.Document(id).GetAttributeValue<OptionSetValue>("statuscode").Value));
@@ -278,7 +278,7 @@ namespace ace.DocumentList.Engine.Tests
         {
             using (var context = _host.Context())
             {
-                Guid id = context.Create("s.txt", _host.Folder("D10"), Bytes("stored"));
+                Guid id = context.Create("s.txt", _host.Folder("move store"), Bytes("stored"));
                 string oldExternalId = ExternalId(id);
 
                 string newExternalId = context.MoveStore(id, 1);
@@ -298,7 +298,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void MailsDocumentsAsAttachments()
         {
-            Guid folder = _host.Folder("D11");
+            Guid folder = _host.Folder("mail");
             using (var context = _host.Context())
             {
                 Guid a = context.Create("a.txt", folder, Bytes("alpha")), b = context.Create("b.pdf", folder, Bytes("beta"));
@@ -326,7 +326,7 @@ namespace ace.DocumentList.Engine.Tests
         public void ScansOnCreateUploadAndRead()
         {
             byte[] eicar = Encoding.ASCII.GetBytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
-            Guid folder = _host.Folder("D16");
+            Guid folder = _host.Folder("scan");
             using (var context = _host.Context())
             {
                 int documents = _host.Server.GetAll("ace_document").Count;

@@ -15,7 +15,7 @@ using static ace.DocumentList.Engine.Tests.DocumentListHost;
 namespace ace.DocumentList.Engine.Tests
 {
     /// <summary>
-    /// The repository jobs D12-D15 through the repository factories on the CRM stand-in.
+    /// The repositories, made by their factories, on the CRM stand-in.
     /// </summary>
     [Collection(DocumentListHost.Name)]
     public class RepositoryTests
@@ -177,7 +177,7 @@ namespace ace.DocumentList.Engine.Tests
         [Fact]
         public void QueriesDocuments()
         {
-            Guid folder = _host.Folder("D13"), second = _host.Folder("D13 second");
+            Guid folder = _host.Folder("documents"), second = _host.Folder("documents second");
             IDocumentRepository documents = DocumentRepositoryFactory.Instance.CreateRepository(_host.Service);
             using (var context = _host.Context())
             {
@@ -207,7 +207,7 @@ namespace ace.DocumentList.Engine.Tests
             IDocumentRepository documents = DocumentRepositoryFactory.Instance.CreateRepository(service);
 
             Assert.Empty(documents.IterateByFolderIds(new Guid[0], "ace_name"));
-            Assert.Empty(documents.IterateByNames(_host.Folder("D13 none"), new List<string>()));
+            Assert.Empty(documents.IterateByNames(_host.Folder("no documents"), new List<string>()));
             using (var context = DocumentHelper.CreateDocumentContext(service))
             {
                 Assert.Empty(context.Copy(new List<DocumentMoveModel>()));
@@ -230,7 +230,7 @@ namespace ace.DocumentList.Engine.Tests
         public void ReadsStoreControlAndIcapConfiguration()
         {
             IConfigRepository configuration = ConfigRepositoryFactory.Instance.CreateRepository(_host.Service);
-            Guid storeOne = _host.Folder("D15", 1);
+            Guid storeOne = _host.Folder("store 1", 1);
             Guid below = _host.Folders.CreateFolder("below", storeOne).Id;
             Guid flatList = Guid.NewGuid();
             _host.Server.Add(new Entity("ace_documentcontrolconfig") { ["ace_entitylogicalname"] = "contact", ["ace_flatlistconfigid"] = new EntityReference("ace_documentcontrolconfig", flatList) });
