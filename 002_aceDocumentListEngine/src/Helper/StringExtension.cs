@@ -12,11 +12,11 @@ namespace ace.DocumentList.Engine.Helper
         private static Regex _cleaner;
         private static HashSet<char> _invalidChars;
         private static Regex _similarFilterNameBuilder;
-        private static Regex _similarFilterNameBuilder2;
+        private static Regex _similarFilterNameBuilderNoExtension;
         private static Regex _sequentialNumberParser;
-        private static Regex _sequentialNumberParser2;
+        private static Regex _sequentialNumberParserNoExtension;
         private static Regex _sequentialNumberUpdater;
-        private static Regex _sequentialNumberUpdater2;
+        private static Regex _sequentialNumberUpdaterNoExtension;
 
         static StringExtension()
         {
@@ -30,11 +30,11 @@ namespace ace.DocumentList.Engine.Helper
             // All patterns run right-to-left, so the match is found at the last dot or at the end,
             // which is where the extension and the " (n)" suffix sit.
             _similarFilterNameBuilder = new Regex("( \\(\\d+\\))?\\.", RegexOptions.Compiled | RegexOptions.RightToLeft);
-            _similarFilterNameBuilder2 = new Regex("( \\(\\d+\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
+            _similarFilterNameBuilderNoExtension = new Regex("( \\(\\d+\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
             _sequentialNumberParser = new Regex("( \\((?<number>\\d+)\\))?\\.", RegexOptions.Compiled | RegexOptions.RightToLeft);
-            _sequentialNumberParser2 = new Regex("( \\((?<number>\\d+)\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
+            _sequentialNumberParserNoExtension = new Regex("( \\((?<number>\\d+)\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
             _sequentialNumberUpdater = new Regex("( \\(\\d+\\))?\\.", RegexOptions.Compiled | RegexOptions.RightToLeft);
-            _sequentialNumberUpdater2 = new Regex("( \\(\\d+\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
+            _sequentialNumberUpdaterNoExtension = new Regex("( \\(\\d+\\))?$", RegexOptions.Compiled | RegexOptions.RightToLeft);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace ace.DocumentList.Engine.Helper
             }
             else
             {
-                return _similarFilterNameBuilder2.Replace(name, "%", 1);
+                return _similarFilterNameBuilderNoExtension.Replace(name, "%", 1);
             }
         }
 
@@ -98,7 +98,7 @@ namespace ace.DocumentList.Engine.Helper
                 }
                 else
                 {
-                    match = _sequentialNumberParser2.Match(name);
+                    match = _sequentialNumberParserNoExtension.Match(name);
                 }
 
                 if ((match != null) && match.Success)
@@ -134,7 +134,7 @@ namespace ace.DocumentList.Engine.Helper
             }
             else
             {
-                return _sequentialNumberUpdater2.Replace(name, String.Format(" ({0})", number), 1);
+                return _sequentialNumberUpdaterNoExtension.Replace(name, String.Format(" ({0})", number), 1);
             }
         }
     }
