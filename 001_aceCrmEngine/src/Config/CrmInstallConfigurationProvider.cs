@@ -40,12 +40,12 @@ namespace ace.Crm.Engine.Config
                 // ServiceFactory
                 if (crmSection.OrganizationServiceFactory != null)
                 {
-                    var facrotyTypeName = crmSection.OrganizationServiceFactory.TypeName;
-                    if (!string.IsNullOrEmpty(facrotyTypeName))
+                    var factoryTypeName = crmSection.OrganizationServiceFactory.TypeName;
+                    if (!string.IsNullOrEmpty(factoryTypeName))
                     {
                         // An unresolved type name or one that does not implement
                         // IOrganizationServiceFactory is silently skipped, leaving the default.
-                        var factoryType = Type.GetType(facrotyTypeName, false);
+                        var factoryType = Type.GetType(factoryTypeName, false);
                         if (factoryType != null && typeof(IOrganizationServiceFactory).IsAssignableFrom(factoryType))
                         {
                             config.OrganizationServiceFactoryType = factoryType;

@@ -32,7 +32,7 @@ namespace ace.Crm.Engine.Context
         private ActivityContext _workflowActivityContext;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private Func<IOrganizationService> _systenServiceFactoryFunc;
+        private Func<IOrganizationService> _systemServiceFactoryFunc;
         #endregion Class Members
 
         #region Constructors
@@ -60,14 +60,14 @@ namespace ace.Crm.Engine.Context
                     previousTraceMessages = (string[])traceMessages;
                 }
                 _tracingService = new CrmTracingService(new PluginTraceWriter(innerService, previousTraceMessages), new aceCrmTracer());
-                _systenServiceFactoryFunc = CreateSystemServiceNone;
+                _systemServiceFactoryFunc = CreateSystemServiceNone;
             }
             else
             {
                // In the sandbox earlier messages are not read, a dummy tracer is used and the
                // system service keeps no caller override.
                _tracingService = new CrmTracingService(new PluginTraceWriter(innerService), new aceDummyTracer());
-               _systenServiceFactoryFunc = CreateSystemServiceSandbox;
+               _systemServiceFactoryFunc = CreateSystemServiceSandbox;
             }
         }
         #endregion Constructors
@@ -153,7 +153,7 @@ namespace ace.Crm.Engine.Context
 
         protected override IOrganizationService CreateSystemService()
         {
-            return _systenServiceFactoryFunc();
+            return _systemServiceFactoryFunc();
         }
 
         protected override string GetLastExceptionMessage()

@@ -12,12 +12,12 @@ namespace ace.Crm.Engine.Tracing.Seq
     /// </summary>
     internal class ExternalLogEnricher : ILogEventEnricher
     {
-        private Guid _corelationId;
+        private Guid _correlationId;
         private string _name;
 
-        public ExternalLogEnricher(Guid corelationId, string name)
+        public ExternalLogEnricher(Guid correlationId, string name)
         {
-            _corelationId = corelationId;
+            _correlationId = correlationId;
             _name = name;
         }
 
@@ -26,7 +26,7 @@ namespace ace.Crm.Engine.Tracing.Seq
         /// </summary>
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
-            logEvent.AddPropertyIfAbsent(new LogEventProperty("CorrelationId", new ScalarValue(_corelationId)));
+            logEvent.AddPropertyIfAbsent(new LogEventProperty("CorrelationId", new ScalarValue(_correlationId)));
 
             LogEventProperty name = new LogEventProperty("Name", new ScalarValue(_name));
             logEvent.AddPropertyIfAbsent(name);
