@@ -261,12 +261,12 @@ namespace ace.Crm.Engine
                 // Int32 values are boxed one by one into an Object array so that each code is a
                 // separate In value. Passing the Int32 array directly would make it a single
                 // value. A null statecodes array throws here.
-                Object[] objs = new Object[statecodes.Length];
+                Object[] values = new Object[statecodes.Length];
                 for (Int32 i = 0; i < statecodes.Length; ++i)
                 {
-                    objs[i] = statecodes[i];
+                    values[i] = statecodes[i];
                 }
-                query.Criteria.AddCondition(new ConditionExpression("statecode", ConditionOperator.In, objs));
+                query.Criteria.AddCondition(new ConditionExpression("statecode", ConditionOperator.In, values));
             }
             return query;
         }
@@ -452,7 +452,7 @@ namespace ace.Crm.Engine
             {
                 throw new ArgumentNullException("service");
             }
-            Entity fou = null;
+            Entity first = null;
             if (query != null)
             {
                 // Paging is reset so the first record of the whole result is returned, not the
@@ -465,12 +465,12 @@ namespace ace.Crm.Engine
                 var found = service.RetrieveMultiple(query);
                 if (found != null && found.Entities != null && found.Entities.Count > 0)
                 {
-                    fou = found.Entities[0];
+                    first = found.Entities[0];
                 }
                 query.TopCount = tmpTop;
                 query.PageInfo = tmpPaging;
             }
-            return fou;
+            return first;
         }
 
         /// <summary>

@@ -177,13 +177,13 @@ namespace ace.Crm.Engine
             Type[] typeParameters = new Type[] { typeof(string), typeof(object[]) };
             MethodInfo info = tracerType.GetMethod(methodName, typeParameters);
             // Owning the dynamic method by CrmTracer ties its visibility checks to this type.
-            DynamicMethod _method = new DynamicMethod("_FastTrace" + methodName, null, typeParameters, typeof(CrmTracer));
-            ILGenerator generator = _method.GetILGenerator();
+            DynamicMethod method = new DynamicMethod("_FastTrace" + methodName, null, typeParameters, typeof(CrmTracer));
+            ILGenerator generator = method.GetILGenerator();
             generator.Emit(OpCodes.Ldarg_0);
             generator.Emit(OpCodes.Ldarg_1);
             generator.EmitCall(OpCodes.Call, info, null);
             generator.Emit(OpCodes.Ret);
-            return (__FastTraceMessage)_method.CreateDelegate(typeof(__FastTraceMessage));
+            return (__FastTraceMessage)method.CreateDelegate(typeof(__FastTraceMessage));
         }
 
         /// <summary>
@@ -193,12 +193,12 @@ namespace ace.Crm.Engine
         {
             Type[] typeParameters = new Type[] { typeof(Exception) };
             MethodInfo info = tracerType.GetMethod(methodName, typeParameters);
-            DynamicMethod _method = new DynamicMethod("_FastTrace" + methodName, null, typeParameters, typeof(CrmTracer));
-            ILGenerator generator = _method.GetILGenerator();
+            DynamicMethod method = new DynamicMethod("_FastTrace" + methodName, null, typeParameters, typeof(CrmTracer));
+            ILGenerator generator = method.GetILGenerator();
             generator.Emit(OpCodes.Ldarg_0);
             generator.EmitCall(OpCodes.Call, info, null);
             generator.Emit(OpCodes.Ret);
-            return (__FastTraceException)_method.CreateDelegate(typeof(__FastTraceException));
+            return (__FastTraceException)method.CreateDelegate(typeof(__FastTraceException));
         } 
         #endregion 
     }

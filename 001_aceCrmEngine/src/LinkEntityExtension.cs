@@ -77,15 +77,15 @@ namespace ace.Crm.Engine
         /// </summary>
         public static LinkEntity Where(this LinkEntity linkedEntity, System.Collections.Generic.IEnumerable<ConditionExpression> conditionExpressions, LogicalOperator logicalOp = LogicalOperator.And)
         {
-            FilterExpression example = new FilterExpression();
-            example.FilterOperator = logicalOp;
+            FilterExpression filter = new FilterExpression();
+            filter.FilterOperator = logicalOp;
 
             foreach (var conditionExpression in conditionExpressions)
             {
-                example.AddCondition(conditionExpression);
+                filter.AddCondition(conditionExpression);
             }
 
-            linkedEntity.LinkCriteria.AddFilter(example);
+            linkedEntity.LinkCriteria.AddFilter(filter);
             return linkedEntity;
         }
 

@@ -134,25 +134,25 @@ namespace ace.Crm.Engine
                     else
                     {
                         // WhoAmI supplies the organization id that the external-id lookup needs.
-                        var response1 = (WhoAmIResponse)service.Execute(new WhoAmIRequest());
+                        var whoAmIResponse = (WhoAmIResponse)service.Execute(new WhoAmIRequest());
                         var request = new RetrieveUserIdByExternalIdRequest
                         {
                             ExternalId = "C:" + userPrincipalName,
-                            OrganizationId = response1.OrganizationId,
+                            OrganizationId = whoAmIResponse.OrganizationId,
                         };
 
-                        using (var dclient = new DiscoveryServiceProxy(_discServiceManagement, response))
+                        using (var discoveryClient = new DiscoveryServiceProxy(_discServiceManagement, response))
                         {
-                            var response2 = (RetrieveUserIdByExternalIdResponse)dclient.Execute(request);
+                            var userIdResponse = (RetrieveUserIdByExternalIdResponse)discoveryClient.Execute(request);
                             // An empty id means the UPN is not mapped to a CRM user, so the call
                             // fails rather than running as the service account.
-                            if (response2 == null || Guid.Empty.Equals(response2.UserId))
+                            if (userIdResponse == null || Guid.Empty.Equals(userIdResponse.UserId))
                             {
                                 throw new ApplicationException(string.Format(Errors.UserNotFound, userPrincipalName));
                             }
                             else
                             {
-                                service.CallerId = response2.UserId;
+                                service.CallerId = userIdResponse.UserId;
                             }
                         }
                     }

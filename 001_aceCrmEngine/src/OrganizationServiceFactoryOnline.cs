@@ -178,11 +178,11 @@ namespace ace.Crm.Engine
 
             if (System.Security.Claims.ClaimsPrincipal.Current != null)
             {
-                var claims = System.Security.Claims.ClaimsPrincipal.Current.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn");
+                var upnClaim = System.Security.Claims.ClaimsPrincipal.Current.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn");
 
-                if(claims != null && !string.IsNullOrEmpty(claims.Value))
+                if(upnClaim != null && !string.IsNullOrEmpty(upnClaim.Value))
                 {
-                    upn = claims.Value;
+                    upn = upnClaim.Value;
                     upnFound = true;
                 }
             }

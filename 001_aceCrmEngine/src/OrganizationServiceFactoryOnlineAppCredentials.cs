@@ -196,10 +196,10 @@ namespace ace.Crm.Engine
         {
             var result = false;
             upn = null;
-            var claimIdentity = ClaimsPrincipal.Current;
-            if(claimIdentity != null)
+            var claimsPrincipal = ClaimsPrincipal.Current;
+            if(claimsPrincipal != null)
             {
-                var upnClaim = claimIdentity.FindFirst(System.Security.Claims.ClaimTypes.Upn);
+                var upnClaim = claimsPrincipal.FindFirst(System.Security.Claims.ClaimTypes.Upn);
                 if(upnClaim != null && !string.IsNullOrEmpty(upnClaim.Value))
                 {
                     upn = upnClaim.Value;

@@ -123,9 +123,9 @@ namespace ace.Crm.Engine
                         context.Tracer.TMW(aex.Message);
                         throw;
                     }
-                    catch (InvalidPluginExecutionException soap)
+                    catch (InvalidPluginExecutionException crmCustomEx)
                     {
-                        context.Tracer.TMX(soap);
+                        context.Tracer.TMX(crmCustomEx);
                         throw;
                     }
                     catch (FaultException<OrganizationServiceFault> orgex)

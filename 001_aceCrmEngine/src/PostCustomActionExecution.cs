@@ -15,9 +15,9 @@ namespace ace.Crm.Engine
             // A plug-in registered after the main step can use this to return values the earlier
             // step put in shared variables. An existing output parameter with the same key is
             // overwritten.
-            foreach (var key in context.SharedVariables)
+            foreach (var entry in context.SharedVariables)
             {
-                context.OutputParameters[key.Key] = key.Value;
+                context.OutputParameters[entry.Key] = entry.Value;
             }
         }
     }

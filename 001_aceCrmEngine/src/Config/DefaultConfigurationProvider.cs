@@ -34,10 +34,10 @@ namespace ace.Crm.Engine.Config
 			// Only the connection is copied; the engine config starts with a null factory type.
 			engineConfig.CrmConnection = configSection.CrmConnection.CrmConnection;
 
-			var orgSvcFactoryActType = configSection.OrganizationServiceFactory;
-			if (orgSvcFactoryActType != null)
+			var orgSvcFactoryElement = configSection.OrganizationServiceFactory;
+			if (orgSvcFactoryElement != null)
 			{
-				string orgSvcFactoryTypeName = orgSvcFactoryActType.TypeName;
+				string orgSvcFactoryTypeName = orgSvcFactoryElement.TypeName;
 				if (!String.IsNullOrEmpty(orgSvcFactoryTypeName))
 				{
 					// An unknown or non-factory type name is ignored rather than thrown, leaving

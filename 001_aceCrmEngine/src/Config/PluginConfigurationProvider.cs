@@ -24,7 +24,7 @@ namespace ace.Crm.Engine.Config
 			// caller in GetOrCreate.
 			PluginOrganizationServiceFactory._serviceFactory = _serviceFactory;
 
-			_config = new CrmEngineConfig { OrganizationServiceFactoryType = typeof(PluginOrganizationServiceFactory) };
+			Configuration = new CrmEngineConfig { OrganizationServiceFactoryType = typeof(PluginOrganizationServiceFactory) };
 		}
 
 		/// <summary>Gets or creates the current configuration provider for plugin execution.</summary>
@@ -56,7 +56,7 @@ namespace ace.Crm.Engine.Config
 		{
 			// Always the same instance, so changes made by a caller are seen by every later
 			// caller.
-			return _config;
+			return Configuration;
 		}
 
 		/// <summary>NOT IMPLEMENTED (since no file writes possible)</summary>
@@ -68,6 +68,6 @@ namespace ace.Crm.Engine.Config
 		/// <summary>
 		/// Gets or sets the saved configurations for plugin execution
 		/// </summary>
-		public CrmEngineConfig _config { get;set;}
+		public CrmEngineConfig Configuration { get;set;}
 	}
 }

@@ -36,13 +36,13 @@ namespace ace.Crm.Engine.Tracing.Seq
 
             // Plugin contexts add the numeric stage and workflow contexts add the stage name;
             // other contexts add neither.
-            if (_executionContext is IPluginExecutionContext pec)
+            if (_executionContext is IPluginExecutionContext pluginContext)
             {
-                logEvent.AddPropertyIfAbsent(new LogEventProperty("Stage", new ScalarValue(pec.Stage)));
+                logEvent.AddPropertyIfAbsent(new LogEventProperty("Stage", new ScalarValue(pluginContext.Stage)));
             }
-            else if (_executionContext is IWorkflowContext wec)
+            else if (_executionContext is IWorkflowContext workflowContext)
             {
-                logEvent.AddPropertyIfAbsent(new LogEventProperty("StageName", new ScalarValue(wec.StageName)));
+                logEvent.AddPropertyIfAbsent(new LogEventProperty("StageName", new ScalarValue(workflowContext.StageName)));
             }
             LogEventProperty name = new LogEventProperty("Name", new ScalarValue(_name));
             logEvent.AddPropertyIfAbsent(name);

@@ -43,9 +43,9 @@ namespace ace.Crm.Engine.Tracing.Seq
                         var propertyToken = (Serilog.Parsing.PropertyToken)token;
                         // Properties that are missing or not scalar, such as structures or
                         // sequences, are left out of the text.
-                        if (logEvent.Properties.TryGetValue(propertyToken.PropertyName, out LogEventPropertyValue value) && value is ScalarValue sv)
+                        if (logEvent.Properties.TryGetValue(propertyToken.PropertyName, out LogEventPropertyValue value) && value is ScalarValue scalar)
                         {
-                            stringWriter.Write($"'{sv.Value}'");
+                            stringWriter.Write($"'{scalar.Value}'");
                         }
                     }
                 }
