@@ -56,7 +56,7 @@ namespace ace.Crm.Engine.Context
             // are passed through the parent rather than lost.
             if (innerContext.Stage == (int)PluginStepStage.MainOperation && innerContext.ParentContext != null)
                 innerContext = innerContext.ParentContext;
-            _sharedVariables = ((IExecutionContext)innerContext).SharedVariables;
+            _sharedVariables = innerContext.SharedVariables;
 
             ITracingService innerService = (ITracingService)provider.GetService(typeof(ITracingService));
 

@@ -152,7 +152,7 @@ namespace ace.Crm.Engine.Context
                 traceEntity["ace_depth"] = _crmExecutionContext.Depth;
                 // The option set values are offset by 100000000. For example, Mode 0 is stored as
                 // 100000000 and Mode 1 as 100000001.
-                traceEntity["ace_mode"] = new OptionSetValue((int)_crmExecutionContext.Mode + 100000000);
+                traceEntity["ace_mode"] = new OptionSetValue(_crmExecutionContext.Mode + 100000000);
                 traceEntity["ace_operationtype"] = new OptionSetValue(100000001);
 
                 traceEntity["ace_persistencekey"] = _crmExecutionContext.PrimaryEntityId.ToString("D");
