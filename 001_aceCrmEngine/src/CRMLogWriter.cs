@@ -67,8 +67,7 @@ namespace ace.Crm.Engine
           {
             // WindowsIdentity may be denied in restricted sandboxes; the user field then stays
             // null.
-            var wi = WindowsIdentity.GetCurrent();
-            user = wi.Name;
+            user = WindowsIdentity.GetCurrent().Name;
           }
           catch (SecurityException)
           {

@@ -40,7 +40,6 @@ namespace ace.Crm.Engine
         public IOrganizationService CreateOrganizationService(Guid? userId)
         {
             var credentials = new ClientCredentials();
-            var cid = userId;
             // A configured account wins; otherwise the process's own Windows credentials are used.
             if (!string.IsNullOrEmpty(_userName))
             {
@@ -54,7 +53,7 @@ namespace ace.Crm.Engine
             var service = new OrganizationServiceProxy(_orgServiceManagement, credentials);
             // Any id, including Guid.Empty, is set as CallerId; no UPN lookup happens here, unlike
             // the federated factory.
-            if (cid.HasValue)
+            if (userId.HasValue)
             {
                 service.CallerId = userId.Value;
             }

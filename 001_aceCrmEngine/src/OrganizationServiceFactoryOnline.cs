@@ -135,8 +135,7 @@ namespace ace.Crm.Engine
             // as the caller id, without checking that such a user exists.
             if (userId.HasValue)
             {
-                Guid emptyGuid = Guid.Empty;
-                if (emptyGuid.Equals(userId.Value))
+                if (Guid.Empty.Equals(userId.Value))
                 {
                     //UPN abfragen
                     if (String.IsNullOrEmpty(upn))

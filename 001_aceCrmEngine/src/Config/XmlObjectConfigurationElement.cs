@@ -37,9 +37,8 @@ namespace ace.Crm.Engine.Config
 			// configuration file decides which root the serializer expects.
 			var xmlRoot = new XmlRootAttribute(reader.Name);
 			var ser = _serializers.GetOrAdd(reader.Name, name => new XmlSerializer(typeof(T), xmlRoot));
-			var result = ser.Deserialize(reader);
 			// Replaces the shared value for every element of this T.
-			_config = (T)result;
+			_config = (T)ser.Deserialize(reader);
 		}
 
 		/// <summary>Tells configuration system that the values have been modified</summary>

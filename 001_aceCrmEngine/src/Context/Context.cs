@@ -355,8 +355,7 @@ namespace ace.Crm.Engine.Context
             object targetEntity = null;
             if (_executionContext.InputParameters.TryGetValue("Target", out targetEntity) && targetEntity != null && targetEntity is Entity)
             {
-                var entity = (Entity)targetEntity;
-                _target = entity.ToEntity<EntityType>();
+                _target = ((Entity)targetEntity).ToEntity<EntityType>();
             }
         }
 
@@ -387,8 +386,7 @@ namespace ace.Crm.Engine.Context
         {
             if (_sharedVariables != null && _sharedVariables != null)
             {
-                var messages = _tracingService.GetAllTraceMessages();
-                _sharedVariables["TraceMessages"] = messages;
+                _sharedVariables["TraceMessages"] = _tracingService.GetAllTraceMessages();
             }
 
             base.OnDisposed();

@@ -71,8 +71,7 @@ namespace ace.Crm.Engine.Context
         /// </summary>
         public T GetConfigurationEntity<T>() where T : Microsoft.Xrm.Sdk.Entity, new()
         {
-            string entityLogicalName = Query<T>.EntityLogicalName;
-            return (T)GetConfigurationEntity(entityLogicalName);
+            return (T)GetConfigurationEntity(Query<T>.EntityLogicalName);
         }
 
         public Microsoft.Xrm.Sdk.Entity GetConfigurationEntity(string entityLogicalName)

@@ -118,9 +118,7 @@ namespace ace.Crm.Engine.Context
         /// </summary>
         public virtual TContext GetOriginalContext<TContext>()
         {
-            Type type = typeof(TContext);
-
-            if (typeof(IExecutionContext).IsAssignableFrom(type))
+            if (typeof(IExecutionContext).IsAssignableFrom(typeof(TContext)))
             {
                 if (_crmExecutionContext is TContext)
                 {

@@ -103,9 +103,7 @@ namespace ace.Crm.Engine.Tracing
 		public void Write(MessageType messageType, string text)
 		{
 			// Example: Warning with "x" gives "Warning: x".
-			string message = String.Format("{0} {1}", GetMessageTypeName(messageType), text);
-
-			WriteMessage(message);
+			WriteMessage(String.Format("{0} {1}", GetMessageTypeName(messageType), text));
 		}
 
 		public void Write(MessageType messageType, string format, params object[] args)

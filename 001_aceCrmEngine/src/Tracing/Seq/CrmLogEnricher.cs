@@ -44,8 +44,7 @@ namespace ace.Crm.Engine.Tracing.Seq
             {
                 logEvent.AddPropertyIfAbsent(new LogEventProperty("StageName", new ScalarValue(workflowContext.StageName)));
             }
-            LogEventProperty name = new LogEventProperty("Name", new ScalarValue(_name));
-            logEvent.AddPropertyIfAbsent(name);
+            logEvent.AddPropertyIfAbsent(new LogEventProperty("Name", new ScalarValue(_name)));
         }
     }
 }

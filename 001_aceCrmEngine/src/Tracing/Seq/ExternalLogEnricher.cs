@@ -28,8 +28,7 @@ namespace ace.Crm.Engine.Tracing.Seq
         {
             logEvent.AddPropertyIfAbsent(new LogEventProperty("CorrelationId", new ScalarValue(_correlationId)));
 
-            LogEventProperty name = new LogEventProperty("Name", new ScalarValue(_name));
-            logEvent.AddPropertyIfAbsent(name);
+            logEvent.AddPropertyIfAbsent(new LogEventProperty("Name", new ScalarValue(_name)));
         }
     }
 }
