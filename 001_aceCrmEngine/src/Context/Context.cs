@@ -384,7 +384,7 @@ namespace ace.Crm.Engine.Context
         /// </summary>
         protected override void OnDisposed()
         {
-            if (_sharedVariables != null && _sharedVariables != null)
+            if (_sharedVariables != null)
             {
                 _sharedVariables["TraceMessages"] = _tracingService.GetAllTraceMessages();
             }
