@@ -177,7 +177,7 @@ namespace ace.Crm.Engine
 
             if (System.Security.Claims.ClaimsPrincipal.Current != null)
             {
-                var upnClaim = System.Security.Claims.ClaimsPrincipal.Current.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn");
+                var upnClaim = System.Security.Claims.ClaimsPrincipal.Current.FindFirst(System.Security.Claims.ClaimTypes.Upn);
 
                 if(upnClaim != null && !string.IsNullOrEmpty(upnClaim.Value))
                 {
