@@ -3,9 +3,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace ace.Crm.Engine
 {
-    /// <summary>
-    /// Handwritten addition.
-    /// </summary>
     public static class FilterExtension
     {
         /// <summary>
