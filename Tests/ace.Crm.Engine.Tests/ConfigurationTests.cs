@@ -12,7 +12,7 @@ using ace.Stubs.Crm;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C5 configuration: CrmInstallConfigurationProvider reads and writes the aceCrmEngine section
+    /// Configuration: CrmInstallConfigurationProvider reads and writes the aceCrmEngine section
     /// of a given config file; a plug-in run makes PluginConfigurationProvider the engine's source.
     /// (DefaultConfigurationProvider, the app.config section, runs in ExternalContextTests.)
     /// </summary>

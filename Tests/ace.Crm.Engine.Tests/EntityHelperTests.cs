@@ -11,7 +11,7 @@ using Xunit;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C7 entity helpers: aceEntity with aceDataContext, EntityExtension, EntityReferenceExtension,
+    /// Entity helpers: aceEntity with aceDataContext, EntityExtension, EntityReferenceExtension,
     /// EnumExtension and StringExtension on the CRM server stand-in.
     /// </summary>
     public class EntityHelperTests

@@ -9,7 +9,7 @@ using ace.Crm.Engine.Config;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C4 external context: CrmContextFactory.Instance.CreateContext() -> ExternalServiceContext on
+    /// External context: CrmContextFactory.Instance.CreateContext() -> ExternalServiceContext on
     /// CRMOrganizationServiceFactory with the factory type this assembly's app.config names.
     /// </summary>
     public class ExternalContextTests

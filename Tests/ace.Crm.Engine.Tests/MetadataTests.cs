@@ -9,7 +9,7 @@ using Xunit;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C8 MetadataHelper (option labels, display names) and C9 ExecuteQuickFindRequest/Response,
+    /// MetadataHelper (option labels, display names) and ExecuteQuickFindRequest/Response,
     /// answered by the CRM server stand-in.
     /// </summary>
     public class MetadataTests

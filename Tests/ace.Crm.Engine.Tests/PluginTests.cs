@@ -25,7 +25,7 @@ namespace ace.Crm.Engine.Tests
     }
 
     /// <summary>
-    /// C1 plug-in base: Plugin&lt;T&gt;.Execute through Context&lt;T&gt; on an Update step with a pre-image.
+    /// Plug-in base: Plugin&lt;T&gt;.Execute through Context&lt;T&gt; on an Update step with a pre-image.
     /// </summary>
     public class PluginTests
     {

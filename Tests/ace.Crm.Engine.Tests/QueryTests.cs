@@ -12,7 +12,7 @@ using ace.Crm.Engine.Query;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C6 query API: Query&lt;T&gt; and the query extensions, rendered as fetch XML (by the server's
+    /// Query API: Query&lt;T&gt; and the query extensions, rendered as fetch XML (by the server's
     /// QueryExpressionToFetchXml) and run on the CRM server stand-in.
     /// </summary>
     public class QueryTests

@@ -10,8 +10,8 @@ using ace.Stubs.Crm;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C10 tracing (ICrmTracingService levels and scopes, trace content and last exception in the
-    /// context log) and C11 CRM log records (CRMLog.LoggingService -> CRMLogWriter -> ace_log).
+    /// Tracing (ICrmTracingService levels and scopes, trace content and last exception in the
+    /// context log) and CRM log records (CRMLog.LoggingService -> CRMLogWriter -> ace_log).
     /// </summary>
     public class TracingTests
     {

@@ -8,7 +8,7 @@ using ace.Stubs.Crm;
 namespace ace.Crm.Engine.Tests
 {
     /// <summary>
-    /// C2 custom workflow activity (CodeActivityBase -> WorkflowContext) and C3 custom action
+    /// Custom workflow activity (CodeActivityBase -> WorkflowContext) and custom action
     /// (CustomActionBase -> CustomActionContext, then PostCustomActionExecution), run by the
     /// System.Activities stand-in as the CRM workflow host runs them.
     /// </summary>
