@@ -69,7 +69,7 @@ namespace ace.Crm.Engine
                 // is null, the type name is used instead.
                 _entityLogicalName = (Activator.CreateInstance(type) as EntityType).LogicalName;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _entityLogicalName = _childClassName;
             }
